@@ -6,7 +6,6 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using BrarafenRuntime;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Events;

@@ -328,7 +328,7 @@ namespace GalroBex
             // the origin.
             float hx = bigW / (2f * scale), hy = bigH / (2f * scale);
 
-            if (ends == GalroBexPlugin.LineEnds.Flat)
+            if (ends == GalroBexPlugin.LineEnds.Default)
             {
                 Color32[] outFlat = Warp(src, m, width, gap, length, bigW, bigH, scale, hx, hy);
                 return Finish(src, outFlat, bigW, bigH, scale, width, gap, length, px, ends, W / (w * resolution), H / (h * resolution), pop);

@@ -26,15 +26,15 @@ internal static class IdleCameraEffect
         Type owner = typeof(IdleCameraEffect);
 
         // Disable a scene's CameraEffect as soon as it wakes.
-        Harmony.Patch(Target(typeof(CameraEffect), "Awake"), postfix: Patch(owner, nameof(SleepPostfix)));
+        GalroBexPlugin.Harmony.Patch(Target(typeof(CameraEffect), "Awake"), postfix: Patch(owner, nameof(SleepPostfix)));
 
         // Wake it when it takes a hit or is suppressed.
-        Harmony.Patch(Target(typeof(CameraEffect), "TakeHit"), postfix: Patch(owner, nameof(WakePostfix)));
+        GalroBexPlugin.Harmony.Patch(Target(typeof(CameraEffect), "TakeHit"), postfix: Patch(owner, nameof(WakePostfix)));
         // Harmony runs this postfix even when NearMiss's prefix skipped TrigSup.
-        Harmony.Patch(Target(typeof(CameraEffect), "TrigSup"), postfix: Patch(owner, nameof(WakePostfix)));
+        GalroBexPlugin.Harmony.Patch(Target(typeof(CameraEffect), "TrigSup"), postfix: Patch(owner, nameof(WakePostfix)));
 
         // Put it back to sleep once both values have faded to zero.
-        Harmony.Patch(Target(typeof(CameraEffect), "OnRenderImage"), postfix: Patch(owner, nameof(DonePostfix)));
+        GalroBexPlugin.Harmony.Patch(Target(typeof(CameraEffect), "OnRenderImage"), postfix: Patch(owner, nameof(DonePostfix)));
     }
 
     // --- disable / re-enable ---------------------------------------------------------------

@@ -68,9 +68,9 @@ namespace GalroBex
         }
 
         /// Every object of the type in the loaded scenes, including inactive ones.
-        internal static UnityEngine.Object[] FindAll(Type type)
+        internal static List<UnityEngine.Object> FindAll(Type type)
         {
-            return UnityEngine.Object.FindObjectsOfType(type, true);
+            return new List<UnityEngine.Object>(UnityEngine.Object.FindObjectsOfType(type, true));
         }
 
         internal static bool InMainMenu()

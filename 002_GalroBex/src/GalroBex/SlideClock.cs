@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BrarafenRuntime;
 using FishNet.Object;
 using HarmonyLib;
 using UnityEngine;

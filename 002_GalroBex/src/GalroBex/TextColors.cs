@@ -21,8 +21,8 @@ internal static class TextColors
     {
         // Only the PauseManager that is PauseManager.Instance after its Awake gets styled; any
         // other one is skipped in the postfix.
-        Harmony.Patch(Target(typeof(PauseManager), "Awake"), postfix: Patch(typeof(TextColors), nameof(PauseManagerPostfix)));
-        Harmony.Patch(Target(typeof(FirstPersonController), "Awake___UserLogic"), postfix: Patch(typeof(TextColors), nameof(PlayerPostfix)));
+        GalroBexPlugin.Harmony.Patch(Target(typeof(PauseManager), "Awake"), postfix: Patch(typeof(TextColors), nameof(PauseManagerPostfix)));
+        GalroBexPlugin.Harmony.Patch(Target(typeof(FirstPersonController), "Awake___UserLogic"), postfix: Patch(typeof(TextColors), nameof(PlayerPostfix)));
 
         MinimalHudColor.Changed += ApplyHud;
         PromptColor.Changed += ApplyPrompts;

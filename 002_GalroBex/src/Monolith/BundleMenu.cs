@@ -2318,6 +2318,23 @@ namespace Monolith {
             _modeFrame = Time.frameCount;
         }
 
+        /// <summary>
+        /// The typed RRGGBB (keeping the setting's alpha, as the swatches do) or RRGGBBAA goes into the
+        /// colour row's entry. False when it does not parse.
+        /// </summary>
+        private bool TryHex(Pop pop) {
+            if ((pop.Typed.Length != 6 && pop.Typed.Length != 8)
+                || !ColorUtility.TryParseHtmlString("#" + pop.Typed, out Color c)) return false;
+            try {
+                if (pop.Typed.Length == 6) c.a = ((Color)pop.Row.Entry.BoxedValue).a;
+                pop.Row.Entry.BoxedValue = c;
+            } catch (Exception e) {
+                Warn("typing a colour", e);
+                return false;
+            }
+            return true;
+        }
+
         private void PopMove(int to) {
             Pop pop = _pop;
             to = Mathf.Clamp(to, 0, pop.Values.Length - 1);

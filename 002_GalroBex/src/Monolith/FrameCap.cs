@@ -33,6 +33,9 @@ namespace Monolith {
         static bool _in, _menu, _ready, _hiRes, _period1;
         static long _next, _period, _margin, _peak;
         static readonly PlayerLoopSystem.UpdateFunction StartFn = Start, EndFn = End;
+        // The marker types of the two PlayerLoop steps.
+        struct StartStep { }
+        struct EndStep { }
 
         internal static void Bind(ConfigFile c) {
             On = c.Bind("Frame Cap", "Enabled", false,

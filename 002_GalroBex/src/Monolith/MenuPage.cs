@@ -35,7 +35,7 @@ namespace Monolith
             if (e != null) Rows.Add(new MenuRow { Kind = RowKind.Entry, Label = label, Entry = e, Needs = needs, Tip = tip, Icon = icon, IconReady = iconReady });
             return this;
         }
-        public MenuPage Part(string label, ConfigEntryBase e, Func<string> needs, string tip)
+        public MenuPage Part(string label, ConfigEntryBase e, Func<string> needs, string tip = null)
         { if (e != null) Rows.Add(new MenuRow { Kind = RowKind.Entry, Label = label, Entry = e, Needs = needs, Tip = tip, Covered = true }); return this; }
 
         public MenuPage All(string label, string info, Func<string> needs, params ConfigEntryBase[] parts)

@@ -22,7 +22,7 @@ namespace Monolith
             if (!Chainloader.PluginInfos.ContainsKey(OldMod)) return;
             // Removes only the patches registered under this exact Harmony ID, for the current
             // session only.
-            Harmony.UnpatchID(OldMod);
+            new Harmony(OldMod).UnpatchAll(OldMod);
             BundlePlugin.Log.LogWarning("MONOLITH-STREPLAY is still installed. MONOLITH does its job now and " +
                 "has switched its hooks off for this session. You can remove MONOLITH-STREPLAY.");
         }

@@ -81,6 +81,7 @@ namespace NoGore
             // Each feature is installed on its own, so one failing leaves the other working.
             Install("deaths", () => Deaths.Install(harmony));
             Install("blood", () => Blood.Install(harmony));
+            Install("menu links", () => MenuLinks.Install(harmony));
         }
 
         // Older releases kept an "Enabled" switch per section. Where the ones for

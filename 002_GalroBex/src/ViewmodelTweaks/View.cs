@@ -99,12 +99,12 @@ namespace ViewmodelTweaks
 
                 // The finalizer ends the frame even when the game's method throws, keeping Begin
                 // and End paired.
-                h.Patch(AccessTools.Method(typeof(Weapon), "OnShoot"), prefix: M("FxCase"), finalizer: done);
+                h.Patch(AccessTools.Method(typeof(global::Weapon), "OnShoot"), prefix: M("FxCase"), finalizer: done);
                 h.Patch(AccessTools.Method(typeof(DualLauncher), "Update"), prefix: M("FxSmoke"), finalizer: done);
 
-                foreach (var t in AccessTools.GetTypesFromAssembly(typeof(Weapon).Assembly))
+                foreach (var t in AccessTools.GetTypesFromAssembly(typeof(global::Weapon).Assembly))
                 {
-                    if (t == typeof(Weapon) || !typeof(Weapon).IsAssignableFrom(t)) { continue; }
+                    if (t == typeof(global::Weapon) || !typeof(global::Weapon).IsAssignableFrom(t)) { continue; }
                     foreach (var m in AccessTools.GetDeclaredMethods(t))
                     {
                         if (!m.Name.StartsWith("RpcLogic___ShootObserversEffect", StringComparison.Ordinal)) { continue; }
@@ -426,9 +426,9 @@ namespace ViewmodelTweaks
             _saved.RemoveRange(from, _saved.Count - from);
         }
 
-        static bool Mine(Weapon w) { return w != null && w.IsOwner && (object)WeaponCam != null; }
+        static bool Mine(global::Weapon w) { return w != null && w.IsOwner && (object)WeaponCam != null; }
 
-        static void Fx(Weapon w, GameObject prefab)
+        static void Fx(global::Weapon w, GameObject prefab)
         {
             // Begin runs even for other players' weapons or a null effect, because the finalizer
             // always calls End. Skipping it would make End pop a frame that belongs to an
@@ -438,10 +438,10 @@ namespace ViewmodelTweaks
             catch (Exception e) { ViewmodelTweaksPlugin.WarnOnce("A weapon effect: " + e.Message); }
         }
 
-        static void FxCase(Weapon __instance, GameObject ___ejectCaseVfx) { Fx(__instance, ___ejectCaseVfx); }
+        static void FxCase(global::Weapon __instance, GameObject ___ejectCaseVfx) { Fx(__instance, ___ejectCaseVfx); }
 
-        static void FxFlash(Weapon __instance, GameObject ___muzzleFlash) { Fx(__instance, ___muzzleFlash); }
-        static void FxFlash2(Weapon __instance, GameObject ___muzzleFlash2) { Fx(__instance, ___muzzleFlash2); }
+        static void FxFlash(global::Weapon __instance, GameObject ___muzzleFlash) { Fx(__instance, ___muzzleFlash); }
+        static void FxFlash2(global::Weapon __instance, GameObject ___muzzleFlash2) { Fx(__instance, ___muzzleFlash2); }
 
         static void FxSmoke(DualLauncher __instance, bool ___grenadeOpen, ParticleSystem ___grenadeSmoke)
         {
@@ -452,7 +452,7 @@ namespace ViewmodelTweaks
 
         // Moves the trail's hit point from the weapon's camera onto the weapon camera and
         // lifts the local bullet trail.
-        internal static void TrailLift(Weapon w, ref Vector3 hitPoint)
+        internal static void TrailLift(global::Weapon w, ref Vector3 hitPoint)
         {
             var mine = WeaponCam;
             if (mine == null || w.cam == null) { return; }

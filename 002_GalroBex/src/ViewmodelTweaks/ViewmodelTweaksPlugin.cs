@@ -78,6 +78,19 @@ namespace ViewmodelTweaks
         private static readonly HashSet<int> _pins = new HashSet<int>();
         private static readonly Dictionary<int, Slot> SlotOf = new Dictionary<int, Slot>();
 
+        private static readonly HashSet<string> _said = new HashSet<string>();
+
+        /// <summary>
+        /// Logs each warning text once; at most 32 distinct ones, so the log never fills.
+        /// </summary>
+        internal static void WarnOnce(string message)
+        {
+            if (_said.Count < 32 && _said.Add(message))
+            {
+                Log.LogWarning(message);
+            }
+        }
+
         internal static void Note(string message)
         {
             if (Detail != null && Detail.Value)
@@ -875,6 +888,7 @@ namespace ViewmodelTweaks
             View.Begin();
             try
             {
+                if (__instance != null && Replay.Playing) { Replay.Trail(__instance, ref hitPoint); return; }
                 if (__instance == null || !__instance.IsOwner)
                 {
                     return;
@@ -1130,6 +1144,7 @@ namespace ViewmodelTweaks
 
         private void Start()
         {
+            if (Chainloader.PluginInfos.ContainsKey("1nf.streplay")) Replay.Start();
             try
             {
                 if (!Chainloader.PluginInfos.ContainsKey("kestrel.straftat.minimalviewmodels"))
@@ -1137,7 +1152,7 @@ namespace ViewmodelTweaks
                     return;
                 }
                 // Removes every Harmony patch made under the other plugin's ID, for this session.
-                Harmony.UnpatchID("kestrel.straftat.minimalviewmodels");
+                new Harmony("kestrel.straftat.minimalviewmodels").UnpatchAll("kestrel.straftat.minimalviewmodels");
                 Log.LogWarning("Minimal Viewmodels Reborn is still installed. ViewmodelTweaks 2.0 does its job now and has switched its hooks off for this session; your settings were taken over. You can remove Minimal Viewmodels Reborn.");
             }
             catch (Exception ex)
@@ -1419,6 +1434,7 @@ namespace ViewmodelTweaks
             }
             try
             {
+                if (View.Resized()) View.Apply();
                 Slot held = Held();
                 TrackHeld();
                 // Reference comparison: nothing is applied unless the slot changed or something
