@@ -559,7 +559,7 @@ public class KillCam : MonoBehaviour
         if (spectateText != null) spectateText.text = "Spectating " + enemy.name;
         if (killerText != null && killer != null) killerText.text = "Killed by " + killer.name + "!";
         if (distanceText != null && killer != null) distanceText.text = string.Format("{0:0.0} m", Vector3.Distance(killer.position, transform.position));
-        if (weaponText != null && killer != null) weaponText.text = killer.gameObject.name;
+        if (weaponText != null && killer != null) weaponText.text = "with " + killer.gameObject.name;
         if (keyText != null) keyText.text = "[" + KeyCode.Mouse0.ToString() + "]";
     }
 }

@@ -138,6 +138,7 @@ public class Weapon : NetworkBehaviour
     {
         PlayerHealth health = hit.GetComponentInParent<PlayerHealth>();
         if (health == null) { TriggerEnvironment(hit, point, Vector3.up); return; }
+        if (health.isDead) return;
         bool head = hit.name == "Head_Col";
         bool neck = hit.name == "Neck_1_Col";
         Settings settings = Settings.Instance;

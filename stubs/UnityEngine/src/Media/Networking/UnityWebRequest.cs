@@ -117,7 +117,13 @@ namespace UnityEngine.Networking
                 if (r._task.IsCompleted) { Running.Remove(r); r.Complete(); }
         }
 
-        public void Dispose() { Running.Remove(this); }
+        // A request still on its way is aborted.
+        public void Dispose()
+        {
+            if (isDone || _op == null || !Running.Remove(this)) return;
+            result = Result.ConnectionError; error = "Request aborted"; isDone = true;
+            _op.Finish();
+        }
     }
 
     public static class UnityWebRequestMultimedia

@@ -18,8 +18,8 @@ namespace UnityEngine
         internal int W, H;
         internal static int AnisoMin = -1, AnisoMax = -1;
 
-        public int width { get { return W; } set { W = value; } }
-        public int height { get { return H; } set { H = value; } }
+        public int width { get { return W; } }
+        public int height { get { return H; } }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
