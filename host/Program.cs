@@ -25,6 +25,8 @@ namespace Host
                 foreach (string dll in Directory.GetFiles(built, "*.dll"))
                     File.Copy(dll, Path.Combine(plugins, Path.GetFileName(dll)), true);
 
+            GameScenes.Install();
+            Driver.GameFolder = game;
             Driver.LoadScene("MainMenu");
             Chainloader.Start(game);
             Driver.Frames(3);

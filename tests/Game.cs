@@ -26,11 +26,18 @@ namespace Tests
                 Directory.CreateDirectory(plugins);
                 foreach (string dll in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "plugins"), "*.dll"))
                     File.Copy(dll, Path.Combine(plugins, Path.GetFileName(dll)));
+                GameScenes.Install();
                 Driver.LoadScene("MainMenu");
                 Chainloader.Start(folder);
                 Driver.Frames(3);
                 Folder = folder;
             }
+        }
+
+        // Presses each key in its own frame, as a player types them.
+        public static void Keys(params UnityEngine.KeyCode[] keys)
+        {
+            foreach (var key in keys) { Driver.Press(key); Driver.Frame(); }
         }
 
         public static string Log => File.ReadAllText(Path.Combine(Folder, "BepInEx", "LogOutput.log"));

@@ -5,6 +5,8 @@ using UnityEngine;
 using TMPro;
 using UnityEngine.UI;
 
+using Object = UnityEngine.Object;
+
 namespace TrueSens
 {
     /// <summary>
@@ -28,18 +30,23 @@ namespace TrueSens
             // The screen loads its values whenever it's built or shown, so this is where it's found.
             harmony.Patch(AccessTools.Method(typeof(DisplayLoadValues), "LoadValues"),
                 postfix: new HarmonyMethod(typeof(SettingsMenu), nameof(Loading)));
+            // Screens that loaded before the plugin did are taken over now.
+            foreach (var screen in Object.FindObjectsOfType<DisplayLoadValues>(true)) Loading(screen);
         }
 
         static void Loading(DisplayLoadValues __instance)
         {
             // A screen that can't be taken over keeps its sliders. The game's menu must still open.
             try { Attach(__instance); }
-            catch (Exception e)
-            {
-                if (warned) return;
-                warned = true;
-                Plugin.Log.LogWarning("The game's settings screen could not be taken over: " + e.Message);
-            }
+            catch (Exception e) { Warn(e); }
+        }
+
+        // One warning is enough: the same screen fails the same way each time it loads.
+        static void Warn(Exception e)
+        {
+            if (warned) return;
+            warned = true;
+            Plugin.Log.LogWarning("The game's settings screen could not be taken over: " + e.Message);
         }
 
         static void Attach(DisplayLoadValues screen)
@@ -85,11 +92,18 @@ namespace TrueSens
         /// </summary>
         internal static void Refresh()
         {
-            // Backwards, and skipping destroyed ones, in case a refresh ends one.
+            // Backwards, and skipping destroyed ones, in case a refresh ends one. A screen that
+            // fails doesn't keep the others from following.
             for (int i = switches.Count - 1; i >= 0; i--)
-                if (i < switches.Count && switches[i] != null) switches[i].Refresh();
+            {
+                try { if (i < switches.Count && switches[i] != null) switches[i].Refresh(); }
+                catch (Exception e) { Warn(e); }
+            }
             for (int i = takeovers.Count - 1; i >= 0; i--)
-                if (i < takeovers.Count && takeovers[i] != null) takeovers[i].Refresh();
+            {
+                try { if (i < takeovers.Count && takeovers[i] != null) takeovers[i].Refresh(); }
+                catch (Exception e) { Warn(e); }
+            }
         }
     }
 }

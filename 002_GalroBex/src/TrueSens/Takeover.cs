@@ -177,11 +177,13 @@ namespace TrueSens
             figure.alignment = TextAlignmentOptions.Right;
             figure.enableWordWrapping = false;
             var r = figure.rectTransform;
-            var place = (RectTransform)row.Slider.transform;
-            r.anchorMin = place.anchorMin;
-            r.anchorMax = place.anchorMax;
-            r.offsetMin = place.offsetMin;
-            r.offsetMax = place.offsetMax;
+            if (row.Slider.transform is RectTransform place)
+            {
+                r.anchorMin = place.anchorMin;
+                r.anchorMax = place.anchorMax;
+                r.offsetMin = place.offsetMin;
+                r.offsetMax = place.offsetMax;
+            }
             var kind = row.Kind;
             figure.text = Shown(kind);
             row.TypeIn = go.AddComponent<TypeIn>();

@@ -481,13 +481,13 @@ public class OutlineHandler : MonoBehaviour
     public void SaveTeamOutline(Color color)
     {
         TeamColor = color;
-        PlayerPrefs.SetString("TeamOutline", ColorUtility.ToHtmlStringRGBA(color));
+        PlayerPrefs.SetString("TeamOutlineColor", ColorUtility.ToHtmlStringRGBA(color));
     }
 
     public void SaveEnemyOutline(Color color)
     {
         EnemyColor = color;
-        PlayerPrefs.SetString("EnemyOutline", ColorUtility.ToHtmlStringRGBA(color));
+        PlayerPrefs.SetString("EnemyOutlineColor", ColorUtility.ToHtmlStringRGBA(color));
     }
 }
 

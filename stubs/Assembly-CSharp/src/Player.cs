@@ -61,6 +61,8 @@ public class FirstPersonController : NetworkBehaviour
         playerPickupScript = GetComponent<PlayerPickup>();
         if (playerCamera == null) playerCamera = GetComponentInChildren<Camera>();
         if (audio == null) audio = GetComponent<AudioSource>();
+        if (volume == null) volume = GetComponentInChildren<PostProcessVolume>();
+        if (volume != null && volume.profile != null) volume.profile.TryGetSettings(out colorGrading);
         if (InputManager.inputActions != null) InputManager.inputActions.Player.Jump.performed += Jump;
     }
 
@@ -78,6 +80,7 @@ public class FirstPersonController : NetworkBehaviour
     {
         if (!IsOwner) return;
         if (slideResetTimer > 0f) slideResetTimer -= Time.deltaTime;
+        if (colorGrading != null && colorGrading.saturation.value < 0f) colorGrading.saturation.value = Mathf.Min(0f, colorGrading.saturation.value + 100f * Time.deltaTime);
         if (canMove)
         {
             HandleCameraController();
@@ -216,6 +219,12 @@ public class FirstPersonController : NetworkBehaviour
         if (!wallAhead) return;
         velocity.y = jumpForce * 0.8f;
         (playerCamera != null ? playerCamera.transform : transform).DOPunchRotation(new Vector3(-5f, 0f, 0f), 0.4f, 8, 1f);
+    }
+
+    // A kill: the screen loses its colour for a moment.
+    public void KillShockWave()
+    {
+        if (colorGrading != null) colorGrading.saturation.value = -100f;
     }
 
     public void RpcLogic___PlayVoiceChatObservers_3345084894(byte[] voiceData)
@@ -674,6 +683,10 @@ public class InputManager : MonoBehaviour
     private void Awake()
     {
         if (inputActions == null) inputActions = new PlayerControls();
+        // The player's own bindings, kept in PlayerPrefs under map, action and binding index.
+        foreach (InputAction a in inputActions.asset)
+            for (int i = 0; i < a.bindings.Count; i++)
+                if (PlayerPrefs.GetString(a.actionMap + a.name + i, "").Length > 0) a.ApplyBindingOverride(i, PlayerPrefs.GetString(a.actionMap + a.name + i));
         inputActions.Enable();
     }
 }
@@ -687,6 +700,7 @@ public class PlayerControls : System.IDisposable
     public PlayerControls()
     {
         asset = ScriptableObject.CreateInstance<InputActionAsset>();
+        asset.name = "PlayerControls";
         m_Player = new InputActionMap("Player");
         m_Player.AddAction("Jump", InputActionType.Button, "<Keyboard>/space");
         m_Player.AddAction("Drop", InputActionType.Button, "<Keyboard>/g");

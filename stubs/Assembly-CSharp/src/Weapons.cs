@@ -161,6 +161,7 @@ public class Weapon : NetworkBehaviour
         {
             LocalSound(2);
             if (settings != null) settings.IncreaseKillsAmount();
+            if (playerController != null) playerController.KillShockWave();
         }
     }
 

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum TextClipping { Overflow = 0, Clip = 1 }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
@@ -22,8 +22,6 @@ namespace UnityEngine
         public char character { get; set; }
         public int button { get; set; }
         public bool shift { get; set; }
-        public bool control { get; set; }
-        public bool alt { get; set; }
         public Vector2 delta { get; set; }
         /// <summary>In the space of the current GUI clip, as Unity gives it.</summary>
         public Vector2 mousePosition { get => _mouse - GUI.Offset; set => _mouse = value + GUI.Offset; }
@@ -160,8 +158,7 @@ namespace UnityEngine
     public sealed class Font : Object
     {
         private static readonly string[] Installed = { "Arial", "Consolas", "Courier New", "Segoe UI", "Tahoma", "Verdana" };
-        public Font() { }
-        public Font(string name) { this.name = name; }
+        private Font(string name) { this.name = name; }
         public string[] fontNames { get; set; } = new string[0];
         public int fontSize { get; private set; }
         public static string[] GetOSInstalledFontNames() { return (string[])Installed.Clone(); }

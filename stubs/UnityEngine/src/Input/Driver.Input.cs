@@ -32,8 +32,8 @@ namespace StandIn
                     if (Input.GetMouseButton(b)) { Queue(EventType.MouseDrag, KeyCode.None, '\0', b, delta); break; }
             });
         }
-        /// <summary>The wheel in the next frame: +dy is away from the user (Input.mouseScrollDelta.y and
-        /// Mouse.current.scroll y are +dy; the IMGUI ScrollWheel event's delta.y is -dy, as in Unity).</summary>
+        /// <summary>The wheel in the next frame: +dy is away from the user (Mouse.current.scroll y is +dy;
+        /// the IMGUI ScrollWheel event's delta.y is -dy, as in Unity).</summary>
         public static void Scroll(float dy)
         {
             _next.Add(() => { Input.Scrolled += new Vector2(0f, dy); Queue(EventType.ScrollWheel, KeyCode.None, '\0', 0, new Vector2(0f, -dy)); });
@@ -126,8 +126,6 @@ namespace StandIn
             {
                 type = type, keyCode = key, character = c, button = button, delta = delta, mousePosition = Input.Pointer,
                 shift = h.Contains(KeyCode.LeftShift) || h.Contains(KeyCode.RightShift),
-                control = h.Contains(KeyCode.LeftControl) || h.Contains(KeyCode.RightControl),
-                alt = h.Contains(KeyCode.LeftAlt) || h.Contains(KeyCode.RightAlt),
             };
         }
     }

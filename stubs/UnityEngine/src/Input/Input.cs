@@ -8,7 +8,7 @@ namespace UnityEngine
     {
         internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Downs = new HashSet<KeyCode>(), Ups = new HashSet<KeyCode>();
         internal static Vector2 Pointer;            // GUI coordinates, top-left origin
-        internal static Vector2 Scrolled;           // this frame's wheel, +y = away from the user
+        internal static Vector2 Scrolled;           // this frame's wheel (Mouse.current.scroll), +y = away from the user
         internal static string Typed = "";
 
         public static bool GetKey(KeyCode key) { return Held.Contains(key); }
@@ -16,13 +16,9 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) { return Ups.Contains(key); }
         public static bool GetMouseButton(int button) { return Held.Contains(KeyCode.Mouse0 + button); }
         public static bool GetMouseButtonDown(int button) { return Downs.Contains(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return Ups.Contains(KeyCode.Mouse0 + button); }
-        public static bool anyKey => Held.Count > 0;
-        public static bool anyKeyDown => Downs.Count > 0;
         public static string inputString => Typed;
         /// <summary>Pixels from the bottom-left corner, as Unity gives it.</summary>
         public static Vector3 mousePosition => new Vector3(Pointer.x, Screen.height - Pointer.y, 0f);
-        public static Vector2 mouseScrollDelta => Scrolled;
     }
 
     public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }

@@ -9,7 +9,7 @@ using UnityEngine.InputSystem.Utilities;
 namespace UnityEngine.InputSystem
 {
     public enum InputActionType { Value, Button, PassThrough }
-    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
+    internal enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
 
     /// <summary>The Input System's key names and numbers.</summary>
     public enum Key
@@ -28,13 +28,11 @@ namespace UnityEngine.InputSystem
     public struct InputBinding
     {
         public InputBinding(string path) : this() { this.path = path; }
-        public string name { get; set; }
         public string path { get; set; }
         public string overridePath { get; set; }
         public string effectivePath => overridePath ?? path;
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
-        public override string ToString() { return effectivePath; }
     }
 
     public sealed class InputAction : IDisposable
@@ -48,16 +46,15 @@ namespace UnityEngine.InputSystem
 
         public InputAction(string name = null, InputActionType type = default, string binding = null)
         {
-            this.name = name; this.type = type;
+            this.name = name;
             if (!string.IsNullOrEmpty(binding)) Bindings.Add(new InputBinding(binding));
         }
 
         public string name { get; }
-        public InputActionType type { get; }
         public InputActionMap actionMap { get; internal set; }
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(Bindings.ToArray());
-        public bool enabled { get; private set; }
-        public InputActionPhase phase { get; private set; }
+        private bool enabled;
+        private InputActionPhase phase;
 
         public event Action<CallbackContext> started { add => m_OnStarted.Add(value); remove => m_OnStarted.Remove(value); }
         public event Action<CallbackContext> performed { add => m_OnPerformed.Add(value); remove => m_OnPerformed.Remove(value); }
@@ -80,8 +77,6 @@ namespace UnityEngine.InputSystem
         }
 
         public void Dispose() { Disable(); m_OnStarted.Clear(); m_OnPerformed.Clear(); m_OnCanceled.Clear(); }
-
-        public override string ToString() { return (actionMap != null ? actionMap + "/" : "") + name; }
 
         /// <summary>Start of a frame: each enabled action whose bound control went from rest to actuated is started and
         /// performed; one that came back to rest is canceled.</summary>
@@ -109,7 +104,7 @@ namespace UnityEngine.InputSystem
         private void Raise(InputActionPhase p, CallbackArray<Action<CallbackContext>> list, InputControl c)
         {
             phase = p;
-            var ctx = new CallbackContext(this, c, p);
+            var ctx = new CallbackContext(c, p);
             foreach (var d in list.ToArray())
             {
                 try { d(ctx); }
@@ -119,14 +114,10 @@ namespace UnityEngine.InputSystem
 
         public struct CallbackContext
         {
-            internal CallbackContext(InputAction action, InputControl control, InputActionPhase phase) { this.action = action; this.control = control; this.phase = phase; }
-            public InputAction action { get; }
+            private readonly InputActionPhase _phase;
+            internal CallbackContext(InputControl control, InputActionPhase phase) { this.control = control; _phase = phase; }
             public InputControl control { get; }
-            public InputActionPhase phase { get; }
-            public bool started => phase == InputActionPhase.Started;
-            public bool performed => phase == InputActionPhase.Performed;
-            public bool canceled => phase == InputActionPhase.Canceled;
-            public TValue ReadValue<TValue>() where TValue : struct { return control is InputControl<TValue> c ? c.ReadValue() : default; }
+            public bool performed => _phase == InputActionPhase.Performed;
         }
     }
 
@@ -135,16 +126,13 @@ namespace UnityEngine.InputSystem
         internal readonly List<InputAction> Actions = new List<InputAction>();
         public InputActionMap(string name = null) { this.name = name; }
         public string name { get; }
-        public InputActionAsset asset { get; internal set; }
-        public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(Actions.ToArray());
+        internal InputActionAsset asset { get; set; }
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
             var a = Actions.Find(x => string.Equals(x.name, actionNameOrId, StringComparison.OrdinalIgnoreCase));
             if (a == null && throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "' in map '" + name + "'");
             return a;
         }
-        public void Enable() { foreach (var a in Actions) a.Enable(); }
-        public void Disable() { foreach (var a in Actions) a.Disable(); }
         /// <summary>"asset name:map name", or the map's name alone outside an asset, as the Input System writes it.</summary>
         public override string ToString() { return asset != null ? asset.name + ":" + name : name; }
         public IEnumerator<InputAction> GetEnumerator() { return Actions.GetEnumerator(); }
@@ -154,25 +142,8 @@ namespace UnityEngine.InputSystem
     public class InputActionAsset : ScriptableObject, IEnumerable<InputAction>
     {
         internal readonly List<InputActionMap> Maps = new List<InputActionMap>();
-        public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(Maps.ToArray());
-        public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
-        {
-            var m = Maps.Find(x => string.Equals(x.name, nameOrId, StringComparison.OrdinalIgnoreCase));
-            if (m == null && throwIfNotFound) throw new ArgumentException("No action map '" + nameOrId + "'");
-            return m;
-        }
-        /// <summary>"Map/Action" or the first action of that name in any map.</summary>
-        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
-        {
-            int slash = actionNameOrId.IndexOf('/');
-            InputAction a = null;
-            if (slash > 0) a = FindActionMap(actionNameOrId.Substring(0, slash))?.FindAction(actionNameOrId.Substring(slash + 1));
-            else foreach (var m in Maps) if ((a = m.FindAction(actionNameOrId)) != null) break;
-            if (a == null && throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "'");
-            return a;
-        }
-        public void Enable() { foreach (var m in Maps) m.Enable(); }
-        public void Disable() { foreach (var m in Maps) m.Disable(); }
+        public void Enable() { foreach (var a in this) a.Enable(); }
+        public void Disable() { foreach (var a in this) a.Disable(); }
         public IEnumerator<InputAction> GetEnumerator() { foreach (var m in Maps) foreach (var a in m.Actions) yield return a; }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
@@ -186,7 +157,6 @@ namespace UnityEngine.InputSystem
             map.Actions.Add(a);
             return a;
         }
-        public static void AddBinding(this InputAction action, string path) { action.Bindings.Add(new InputBinding(path)); }
     }
 
     public static class InputActionRebindingExtensions

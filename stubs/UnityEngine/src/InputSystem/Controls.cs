@@ -36,13 +36,12 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputControl> Children = new List<InputControl>();
         private readonly InputControl _parent;
-        internal InputControl(string name, InputControl parent, string displayName = null)
+        internal InputControl(string name, InputControl parent)
         {
-            this.name = name; this.displayName = displayName ?? name; _parent = parent;
+            this.name = name; _parent = parent;
             parent?.Children.Add(this);
         }
         public string name { get; }
-        public string displayName { get; }
         public InputDevice device => _parent != null ? _parent.device : this as InputDevice;
         public string path => (_parent != null ? _parent.path : "") + "/" + name;
         /// <summary>Whether the control is away from its resting value (a pressed button, a turned wheel).</summary>
@@ -60,7 +59,7 @@ namespace UnityEngine.InputSystem
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
-        internal InputControl(string name, InputControl parent, string displayName = null) : base(name, parent, displayName) { }
+        internal InputControl(string name, InputControl parent) : base(name, parent) { }
         public abstract TValue ReadValue();
     }
 
@@ -94,16 +93,13 @@ namespace UnityEngine.InputSystem
             _keys = list.ToArray();
             var codes = new List<KeyCode>();
             foreach (var c in _keys) codes.AddRange(c.Codes);
-            anyKey = new ButtonControl("anyKey", this, codes.ToArray(), "Any Key");
+            anyKey = new ButtonControl("anyKey", this, codes.ToArray());
         }
 
         public ReadOnlyArray<KeyControl> allKeys => new ReadOnlyArray<KeyControl>(_keys);
         public ButtonControl anyKey { get; }
-        public KeyControl this[Key key] => Array.Find(_keys, c => c.keyCode == key);
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl numpadEnterKey => this[Key.NumpadEnter];
-        public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl spaceKey => this[Key.Space];
+        public KeyControl enterKey => Array.Find(_keys, c => c.keyCode == Key.Enter);
+        public KeyControl numpadEnterKey => Array.Find(_keys, c => c.keyCode == Key.NumpadEnter);
     }
 
     public class Mouse : InputDevice
@@ -113,20 +109,17 @@ namespace UnityEngine.InputSystem
 
         private Mouse() : base("Mouse")
         {
-            position = new Vector2Control("position", this, () => Input.mousePosition);
             scroll = new Vector2Control("scroll", this, () => Input.Scrolled);
-            leftButton = new ButtonControl("leftButton", this, new[] { KeyCode.Mouse0 }, "Left Button");
-            rightButton = new ButtonControl("rightButton", this, new[] { KeyCode.Mouse1 }, "Right Button");
-            middleButton = new ButtonControl("middleButton", this, new[] { KeyCode.Mouse2 }, "Middle Button");
-            backButton = new ButtonControl("backButton", this, new[] { KeyCode.Mouse3 }, "Back Button");
-            forwardButton = new ButtonControl("forwardButton", this, new[] { KeyCode.Mouse4 }, "Forward Button");
+            leftButton = new ButtonControl("leftButton", this, new[] { KeyCode.Mouse0 });
+            new ButtonControl("rightButton", this, new[] { KeyCode.Mouse1 });
+            middleButton = new ButtonControl("middleButton", this, new[] { KeyCode.Mouse2 });
+            backButton = new ButtonControl("backButton", this, new[] { KeyCode.Mouse3 });
+            forwardButton = new ButtonControl("forwardButton", this, new[] { KeyCode.Mouse4 });
         }
 
-        public Vector2Control position { get; }
         /// <summary>This frame's wheel; +y is away from the user (StandIn.Driver.Scroll).</summary>
         public Vector2Control scroll { get; }
         public ButtonControl leftButton { get; }
-        public ButtonControl rightButton { get; }
         public ButtonControl middleButton { get; }
         public ButtonControl backButton { get; }
         public ButtonControl forwardButton { get; }
@@ -138,7 +131,7 @@ namespace UnityEngine.InputSystem.Controls
     public class AxisControl : InputControl<float>
     {
         private readonly Func<float> _read;
-        internal AxisControl(string name, InputControl parent, Func<float> read, string displayName = null) : base(name, parent, displayName) { _read = read; }
+        internal AxisControl(string name, InputControl parent, Func<float> read) : base(name, parent) { _read = read; }
         public override float ReadValue() { return _read(); }
         internal override bool Actuated => ReadValue() != 0f;
     }
@@ -146,8 +139,7 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : AxisControl
     {
         internal readonly KeyCode[] Codes;
-        internal ButtonControl(string name, InputControl parent, KeyCode[] codes, string displayName = null)
-            : base(name, parent, null, displayName) { Codes = codes; }
+        internal ButtonControl(string name, InputControl parent, KeyCode[] codes) : base(name, parent, null) { Codes = codes; }
         public override float ReadValue() { return isPressed ? 1f : 0f; }
         public bool isPressed => Any(c => Input.Held.Contains(c));
         public bool wasPressedThisFrame => isPressed && !Before;
@@ -160,7 +152,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        internal KeyControl(Key key, Keyboard keyboard) : base(NameOf(key), keyboard, CodesOf(key), key.ToString()) { keyCode = key; }
+        internal KeyControl(Key key, Keyboard keyboard) : base(NameOf(key), keyboard, CodesOf(key)) { keyCode = key; }
         public Key keyCode { get; }
 
         // the Input System's control names: the key's name starting lower case, digits as themselves
@@ -192,15 +184,11 @@ namespace UnityEngine.InputSystem.Controls
         internal Vector2Control(string name, InputControl parent, Func<Vector2> read) : base(name, parent)
         {
             _read = read;
-            x = new AxisControl("x", this, () => ReadValue().x);
-            y = new AxisControl("y", this, () => ReadValue().y);
             new AxisControl("up", this, () => Mathf.Max(0f, ReadValue().y));
             new AxisControl("down", this, () => Mathf.Max(0f, -ReadValue().y));
             new AxisControl("left", this, () => Mathf.Max(0f, -ReadValue().x));
             new AxisControl("right", this, () => Mathf.Max(0f, ReadValue().x));
         }
-        public AxisControl x { get; }
-        public AxisControl y { get; }
         public override Vector2 ReadValue() { return _read(); }
         internal override bool Actuated => ReadValue() != Vector2.zero;
     }

@@ -22,7 +22,6 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public Camera worldCamera { get; set; }
         public bool pixelPerfect { get; set; }
-        public bool isRootCanvas => rootCanvas == this;
 
         /// <summary>The top-most canvas among this one and its parents.</summary>
         public Canvas rootCanvas
@@ -114,8 +113,6 @@ namespace UnityEngine.EventSystems
         protected virtual void OnDisable() { }
     }
 
-    public abstract class BaseRaycaster : UIBehaviour { }
-
     public class EventSystem : UIBehaviour
     {
         private static readonly List<EventSystem> Systems = new List<EventSystem>();
@@ -124,43 +121,11 @@ namespace UnityEngine.EventSystems
         public bool sendNavigationEvents { get; set; } = true;
         public GameObject currentSelectedGameObject { get; private set; }
 
-        public void SetSelectedGameObject(GameObject selected)
-        {
-            if (currentSelectedGameObject == selected) return;
-            var data = new BaseEventData(this);
-            if (currentSelectedGameObject != null)
-                foreach (var h in currentSelectedGameObject.GetComponents<IDeselectHandler>()) h.OnDeselect(data);
-            currentSelectedGameObject = selected;
-            if (selected != null)
-                foreach (var h in selected.GetComponents<ISelectHandler>()) h.OnSelect(data);
-        }
+        public void SetSelectedGameObject(GameObject selected) { currentSelectedGameObject = selected; }
 
         protected override void OnEnable() { base.OnEnable(); Systems.Add(this); }
         protected override void OnDisable() { Systems.Remove(this); base.OnDisable(); }
     }
-
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) { selectedObject = eventSystem?.currentSelectedGameObject; }
-        public GameObject selectedObject { get; set; }
-    }
-
-    public class PointerEventData : BaseEventData
-    {
-        public enum InputButton { Left, Right, Middle }
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 position { get; set; }
-        public InputButton button { get; set; }
-    }
-
-    public interface IEventSystemHandler { }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
-    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
 }
 
 namespace UnityEngine.UI
@@ -192,7 +157,6 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
-        public float fillAmount { get; set; } = 1f;
         public override Texture mainTexture => sprite != null ? sprite.texture : null;
     }
 
@@ -277,5 +241,5 @@ namespace UnityEngine.UI
         public float matchWidthOrHeight { get; set; }
     }
 
-    public class GraphicRaycaster : BaseRaycaster { }
+    public class GraphicRaycaster : UIBehaviour { }
 }

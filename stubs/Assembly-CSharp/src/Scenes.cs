@@ -1,0 +1,400 @@
+// Stand-in for the game's scenes (the engine's scene files are not available): makes each scene's objects when it loads.
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.Rendering.PostProcessing;
+using UnityEngine.UI;
+using UnityStandardAssets.Water;
+using VLB;
+
+public static class GameScenes
+{
+    private static bool installed;
+    private static bool managers;
+
+    public static void Install()
+    {
+        if (installed) return;
+        installed = true;
+        StandIn.Driver.SceneBuilding += Build;
+    }
+
+    public static void Build(string scene)
+    {
+        if (scene == "MainMenu") MainMenu();
+        else if (scene == "VictoryScene") Victory();
+        else if (scene != "EmptyScene" && scene != "Lobby") Map();
+    }
+
+    // A new object under parent; inactive ones wake (Awake) only when set active, after their fields are set.
+    private static GameObject Go(string name, Transform parent = null, bool active = true)
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(active);
+        if (parent != null) go.transform.SetParent(parent, false);
+        return go;
+    }
+
+    private static T Add<T>(string name, Transform parent = null) where T : Component
+    {
+        return Go(name, parent).AddComponent<T>();
+    }
+
+    private static TextMeshProUGUI Text(string name, Transform parent, string text)
+    {
+        TextMeshProUGUI t = Add<TextMeshProUGUI>(name, parent);
+        t.text = text;
+        return t;
+    }
+
+    private static Canvas Canvas(string name, Transform parent = null)
+    {
+        Canvas canvas = Go(name, parent).AddComponent<Canvas>();
+        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+        ((RectTransform)canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
+        CanvasScaler scaler = canvas.gameObject.AddComponent<CanvasScaler>();
+        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+        scaler.referenceResolution = new Vector2(1920f, 1080f);
+        canvas.gameObject.AddComponent<GraphicRaycaster>();
+        return canvas;
+    }
+
+    private static AudioClip Clip(string name)
+    {
+        return AudioClip.Create(name, 4410, 1, 44100, false);
+    }
+
+    private static Sprite Sprite(string name)
+    {
+        Sprite s = UnityEngine.Sprite.Create(new Texture2D(16, 16), new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f));
+        s.name = name;
+        return s;
+    }
+
+    // ---- MainMenu: the managers kept across scenes (made once), the menu and the settings screen ----
+    private static void MainMenu()
+    {
+        if (!managers)
+        {
+            managers = true;
+            Managers();
+        }
+        Add<EventSystem>("EventSystem");
+        Camera cam = Add<Camera>("Main Camera");
+        cam.tag = "MainCamera";
+        Add<Light>("Directional Light").type = LightType.Directional;
+        Add<MenuAnimation>("MenuModel");
+        // The outfit preview doll, drawn by its own camera into the menu.
+        GameObject host = Go("HostGameCamera");
+        host.AddComponent<Camera>().enabled = false;
+        GameObject doll = Go("Preview", host.transform);
+        doll.AddComponent<Animator>();
+        doll.AddComponent<AboubiPreview>();
+        Add<SkinnedMeshRenderer>("Body", doll.transform);
+
+        Canvas canvas = Canvas("MainMenuCanvas");
+        Text("TrainingGroundText", canvas.transform, "Training Ground");
+        foreach (string label in new[] { "Play", "Settings", "Quit" })
+        {
+            Button b = Add<Button>(label + "Button", canvas.transform);
+            ButtonSizeTween tween = b.gameObject.AddComponent<ButtonSizeTween>();
+            tween.textChild = Text("Text", b.transform, label);
+        }
+        Add<ModelButtonTween>("TrainingGroundModel");
+        Add<WindowPositionTween>("Window", canvas.transform);
+        TMP_InputField chat = Add<TMP_InputField>("ChatInput", canvas.transform);
+        chat.gameObject.AddComponent<MatchChat>().inputField = chat;
+        Settings(canvas.transform);
+
+        OutlineHandler outline = Add<OutlineHandler>("OutlineHandler", canvas.transform);
+        outline.teamOutline = ColorInput("TeamOutlineColor", outline.transform);
+        outline.enemyOutline = ColorInput("EnemyOutlineColor", outline.transform);
+    }
+
+    private static ColorInputSetting ColorInput(string key, Transform parent)
+    {
+        ColorInputSetting c = Add<ColorInputSetting>(key, parent);
+        c.key = key;
+        c.preview = Add<Image>("Preview", c.transform);
+        return c;
+    }
+
+    // The settings screen: one row per control, a TMP label and the control (TrueSens reads the rows).
+    private static void Settings(Transform parent)
+    {
+        GameObject screen = Go("SettingsMenu", parent, false);
+        DisplayLoadValues d = screen.AddComponent<DisplayLoadValues>();
+        d.fovSlider = Slider(screen.transform, "FOV", 60f, 120f, 90f);
+        d.sensitivitySlider = Slider(screen.transform, "Sensitivity", 0.01f, 10f, 1f);
+        d.aimSensitivitySlider = Slider(screen.transform, "Aim sensitivity", 0.01f, 10f, 1f);
+        d.scopeSensitivitySlider = Slider(screen.transform, "Scope sensitivity", 0.01f, 10f, 1f);
+        d.horizontalSensitivitySlider = Slider(screen.transform, "Horizontal sensitivity", 0.01f, 10f, 1f);
+        d.verticalSensitivitySlider = Slider(screen.transform, "Vertical sensitivity", 0.01f, 10f, 1f);
+        d.twoAxisToggle = Toggle(screen.transform, "Two-axis sensitivity");
+        d.minimalistToggle = Toggle(screen.transform, "Minimalist UI");
+        screen.SetActive(true);
+    }
+
+    private static Slider Slider(Transform parent, string label, float min, float max, float value)
+    {
+        Transform row = Go(label + " Row", parent).transform;
+        Text("Label", row, label);
+        Slider s = Add<Slider>("Slider", row);
+        s.minValue = min;
+        s.maxValue = max;
+        s.SetValueWithoutNotify(value);
+        Text("Value", row, value.ToString("0.00"));
+        return s;
+    }
+
+    private static Toggle Toggle(Transform parent, string label)
+    {
+        Transform row = Go(label + " Row", parent).transform;
+        Text("Label", row, label);
+        return Add<Toggle>("Toggle", row);
+    }
+
+    private static void Managers()
+    {
+        GameObject root = Go("Managers");
+        Object.DontDestroyOnLoad(root);
+        Transform t = root.transform;
+        Add<InputManager>("InputManager", t);
+        Add<global::Settings>("Settings", t);
+
+        SoundManager sound = Add<SoundManager>("SoundManager", t);
+        sound._effectsSource = sound.gameObject.AddComponent<AudioSource>();
+        sound._musicSource = sound.gameObject.AddComponent<AudioSource>();
+        sound._ambientSource = sound.gameObject.AddComponent<AudioSource>();
+        SetMenuMusicVolume music = sound.gameObject.AddComponent<SetMenuMusicVolume>();
+        music.source = sound._musicSource;
+
+        SteamLobby steamLobby = Add<SteamLobby>("SteamLobby", t);
+        steamLobby.enemyOutlineToggle = Add<Toggle>("EnemyOutlineToggle", steamLobby.transform);
+        steamLobby.friendlyFireToggle = Add<Toggle>("FriendlyFireToggle", steamLobby.transform);
+        LobbyController lobby = Add<LobbyController>("LobbyController", t);
+        lobby.playerListContent = Go("PlayerList", lobby.transform).transform;
+        lobby.tabScreen = Go("TabScreen", lobby.transform).transform;
+        Add<PlayerNameGradientManager>("PlayerNameGradientManager", t);
+        Add<SceneLoader>("SceneLoader", t);
+        Add<GameManager>("GameManager", t);
+        Add<ScoreManager>("ScoreManager", t);
+        Add<RoundManager>("RoundManager", t);
+
+        CosmeticsManager cosmetics = Add<CosmeticsManager>("CosmeticsManager", t);
+        Shader shader = Shader.Find("Standard");
+        cosmetics.mats = new[] { new Material(shader) { name = "Default suit" }, new Material(shader) { name = "Red suit" }, new Material(shader) { name = "Blue suit" } };
+        GameObject hats = Go("Hats", cosmetics.transform, false);
+        cosmetics.hats = new[] { Go("Cap", hats.transform), Go("Top hat", hats.transform) };
+        foreach (GameObject hat in cosmetics.hats) hat.AddComponent<MeshRenderer>();
+        cosmetics.suitsChildren = new CosmeticInstance[cosmetics.mats.Length];
+        for (int i = 0; i < cosmetics.mats.Length; i++) cosmetics.suitsChildren[i] = Cosmetic(cosmetics.transform, cosmetics.mats[i].name);
+        cosmetics.hatsChildren = new CosmeticInstance[cosmetics.hats.Length];
+        for (int i = 0; i < cosmetics.hats.Length; i++) cosmetics.hatsChildren[i] = Cosmetic(cosmetics.transform, cosmetics.hats[i].name);
+
+        Add<MapsManager>("MapsManager", t);
+        ProgressManager progress = Add<ProgressManager>("ProgressManager", t);
+
+        // The pause menu and the HUD that the pause manager drives.
+        GameObject pmGo = Go("PauseManager", t, false);
+        PauseManager pm = pmGo.AddComponent<PauseManager>();
+        Canvas canvas = Canvas("PauseCanvas", pmGo.transform);
+        Transform c = canvas.transform;
+        pm.audio = pmGo.AddComponent<AudioSource>();
+        pm.genericMenuClip = Clip("menu");
+        pm.pressMenuClip = Clip("press");
+        pm.pauseMenu = Go("PauseMenu", c, false);
+        Text("Title", pm.pauseMenu.transform, "Paused");
+        pm.grabPopup = Text("GrabPopup", c, "");
+        pm.grabPopup.gameObject.SetActive(false);
+        pm.interactPopup = Text("InteractPopup", c, "");
+        pm.interactPopup.gameObject.SetActive(false);
+        pm.rightGunAmmo = Text("RightGunAmmo", c, "");
+        pm.leftGunAmmo = Text("LeftGunAmmo", c, "");
+        pm.rightGunAmmoReload = Text("RightGunAmmoReload", c, "");
+        pm.leftGunAmmoReload = Text("LeftGunAmmoReload", c, "");
+        pm.logText = Text("Log", c, "");
+        pm.minimalistUi = Go("MinimalistUI", c, false);
+        Transform min = pm.minimalistUi.transform;
+        pm.minimalistHealthText = Text("Health", min, "4/4");
+        pm.minimalFpsText = Text("FPS", min, "");
+        pm.minimalPingText = Text("Ping", min, "");
+        pm.crosshairImage = Add<Image>("CrosshairImage", c);
+        progress.levelText = Text("Level", pm.pauseMenu.transform, "");
+        progress.xpText = Text("Xp", pm.pauseMenu.transform, "");
+        pm.inMainMenu = true;
+        pmGo.SetActive(true);
+    }
+
+    private static CosmeticInstance Cosmetic(Transform parent, string name)
+    {
+        CosmeticInstance c = Add<CosmeticInstance>(name, parent);
+        c.cosmeticName = name;
+        c.sprite = Sprite(name);
+        return c;
+    }
+
+    // ---- A map: the local player with arms, cameras and a gun, another player, the HUD and the world ----
+    private static void Map()
+    {
+        Add<Light>("Directional Light").type = LightType.Directional;
+        Add<PostProcessVolume>("Global Volume");
+
+        KillCam killCam = Add<KillCam>("KillCam");
+        killCam.gameObject.AddComponent<Camera>().enabled = false;
+        killCam.enabled = false;
+
+        FirstPersonController local = Player("Player", true, new Vector3(0f, 0f, 0f), killCam);
+        Player("Enemy", false, new Vector3(0f, 0f, 10f), killCam);
+
+        // The HUD: FPS and ping counters, the health, the crosshair.
+        Canvas hud = Canvas("HUD");
+        Transform h = hud.transform;
+        Text("FPS", h, "").gameObject.AddComponent<HUD>().fpsDisplay = true;
+        Text("Ping", h, "").gameObject.AddComponent<HUD>().pingDisplay = true;
+        Text("AmmoRight", h, "").gameObject.AddComponent<HUD>().ammoRight = true;
+        Text("Health", h, "100").gameObject.AddComponent<HealthTween>().text = h.Find("Health").GetComponent<TMP_Text>();
+        local.speedometer = Text("Speedometer", h, "0");
+        TabScreen tab = Add<TabScreen>("TabScreen", h);
+        tab.mapText = Text("MapName", tab.transform, "");
+        GameObject crossGo = Go("Crosshair", h, false);
+        crossGo.AddComponent<Image>();
+        Crosshair cross = crossGo.AddComponent<Crosshair>();
+        cross.normalCrosshair = Sprite("crosshair");
+        cross.aimCrosshair = Sprite("aim crosshair");
+        cross.invisibleCrosshair = Sprite("invisible crosshair");
+        crossGo.SetActive(true);
+
+        // The world: rain with its sound, glass, a loose chunk, a pot, water, a light beam, a fire.
+        GameObject rain = Go("HeavyRain");
+        rain.AddComponent<ParticleSystem>();
+        rain.AddComponent<ParticleSystemRenderer>();
+        rain.AddComponent<AudioSource>().loop = true;
+        GameObject glass = Go("Window Glass");
+        glass.AddComponent<MeshRenderer>();
+        glass.AddComponent<BoxCollider>();
+        glass.AddComponent<ShatterableGlass>().SoundEmitter = glass.AddComponent<AudioSource>();
+        GameObject building = Go("Building");
+        building.AddComponent<MeshRenderer>();
+        GameObject chunk = Go("Chunk", building.transform);
+        chunk.AddComponent<MeshRenderer>();
+        chunk.AddComponent<DetachableObject>();
+        GameObject pot = Go("Pot");
+        pot.AddComponent<MeshRenderer>();
+        pot.AddComponent<Pot>().brokenPot = Go("BrokenPot", pot.transform, false);
+        GameObject water = Go("Water");
+        water.AddComponent<MeshRenderer>();
+        water.AddComponent<Water>();
+        water.AddComponent<WaterBasic>();
+        water.AddComponent<PlanarReflection>();
+        Add<VolumetricLightBeam>("Light Beam").gameObject.AddComponent<Light>().type = LightType.Spot;
+        Add<Light>("Fire").gameObject.AddComponent<UnityStandardAssets.Effects.FireLight>();
+        Add<DF_SkyRotation>("Sky");
+
+        // A gun lying on the ground, out of reach of the player's start.
+        Weapon(null, "Pistol", new Vector3(4f, 0f, 0f));
+    }
+
+    private static FirstPersonController Player(string name, bool owner, Vector3 position, KillCam killCam)
+    {
+        GameObject go = Go(name, null, false);
+        go.tag = "Player";
+        go.transform.position = position;
+        go.AddComponent<AudioSource>();
+        PlayerValues values = go.AddComponent<PlayerValues>();
+        PlayerPickup pickup = go.AddComponent<PlayerPickup>();
+        PlayerHealth health = go.AddComponent<PlayerHealth>();
+        PlayerSetup setup = go.AddComponent<PlayerSetup>();
+        FirstPersonController fpc = go.AddComponent<FirstPersonController>();
+        values.IsOwner = pickup.IsOwner = health.IsOwner = setup.IsOwner = fpc.IsOwner = owner;
+        health.killCamScript = killCam;
+        go.AddComponent<Animator>();
+        Canvas tag = Canvas("NameTag", go.transform);
+        tag.renderMode = RenderMode.WorldSpace;
+        tag.gameObject.AddComponent<VisualInfo>().IsOwner = owner;
+        Text("Name", tag.transform, name);
+        Add<SkinnedMeshRenderer>("Body", go.transform);
+        setup.bodyRenderers = new Renderer[] { go.transform.Find("Body").GetComponent<Renderer>() };
+        Go("Head_Col", go.transform).AddComponent<BoxCollider>();
+        Go("Neck_1_Col", go.transform).AddComponent<BoxCollider>();
+        setup.hatToWearPosition = Go("HatPosition", go.transform).transform;
+
+        // The player's camera (tagged MainCamera on the owner), under it the bob point with the arms and the weapon camera.
+        Camera cam = Add<Camera>("PlayerCamera", go.transform);
+        cam.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        if (owner) cam.tag = "MainCamera";
+        if (owner) cam.gameObject.AddComponent<AudioListener>();
+        cam.gameObject.AddComponent<PostProcessLayer>();
+        cam.gameObject.AddComponent<CameraEffect>();
+        cam.gameObject.AddComponent<CameraShakeConstrains>();
+        PostProcessVolume volume = cam.gameObject.AddComponent<PostProcessVolume>();
+        volume.sharedProfile = new PostProcessProfile();
+        volume.sharedProfile.settings.Add(new ColorGrading());
+        Transform bob = Go("BobPosition", cam.transform).transform;
+        Transform armsRoot = Go("FPArms", bob).transform;
+        armsRoot.gameObject.AddComponent<FPArms>();
+        GameObject arms = Go("Arms", armsRoot);
+        arms.AddComponent<SkinnedMeshRenderer>();
+        pickup.rightHand = Go("RightHand", armsRoot).transform;
+        pickup.leftHand = Go("LeftHand", armsRoot).transform;
+        Camera weaponCam = Add<Camera>("WeaponCam", cam.transform);
+        weaponCam.gameObject.AddComponent<PostProcessLayer>();
+        setup.cameras = new[] { cam, weaponCam };
+        setup.fpArms = new[] { arms };
+        setup.highMask = ~0;
+        go.SetActive(true);
+
+        Weapon gun = Weapon(pickup, "Pistol", position);
+        gun.cam = cam;
+        gun.camAnimScript = cam.GetComponent<CameraShakeConstrains>();
+        gun.IsOwner = gun.behaviour.IsOwner = owner;
+        return fpc;
+    }
+
+    // A gun (held by pickup's right hand, or loose in the world) with its muzzle, trail and hit marker.
+    private static Weapon Weapon(PlayerPickup pickup, string name, Vector3 position)
+    {
+        GameObject go = Go(name, null, false);
+        go.transform.position = position;
+        go.AddComponent<MeshRenderer>();
+        go.AddComponent<AudioSource>();
+        ItemBehaviour item = go.AddComponent<ItemBehaviour>();
+        item.weaponName = name;
+        item.hoveredObjectMat.Add(new Material(Shader.Find("Standard")) { name = "Outline" });
+        item.smokeTrail = Go("SmokeTrail", go.transform).AddComponent<ParticleSystem>();
+        Gun gun = go.AddComponent<Gun>();
+        gun.shootPoint = Go("ShootPoint", go.transform).transform;
+        gun.shootPoint.localPosition = new Vector3(0f, 0.05f, 0.3f);
+        GameObject trail = Go("BulletTrail", go.transform, false);
+        gun.bulletTrailLocal = trail.AddComponent<LineRenderer>();
+        gun.bulletTrailLocal.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
+        trail.AddComponent<LineFade>();
+        gun.hitMarker = Go("HitMarker", go.transform, false);
+        gun.hitMarker.AddComponent<Image>();
+        gun.muzzleFlash = Go("MuzzleFlash", go.transform, false);
+        gun.muzzleFlash.AddComponent<ParticleSystem>();
+        gun.fireClip = Clip("fire");
+        gun.headHitClip = Clip("head hit");
+        gun.bodyHitClip = Clip("body hit");
+        gun.deathClip = Clip("death");
+        go.SetActive(true);
+        if (pickup != null) pickup.PickUp(item, false);
+        return gun;
+    }
+
+    // ---- VictoryScene: the room with the rematch sign ----
+    private static void Victory()
+    {
+        Add<Camera>("Main Camera").tag = "MainCamera";
+        Add<Light>("Directional Light").type = LightType.Directional;
+        Canvas canvas = Canvas("VictoryCanvas");
+        canvas.renderMode = RenderMode.WorldSpace;
+        GameObject sign = Go("RematchSign", canvas.transform, false);
+        VictoryMenu rematch = sign.AddComponent<VictoryMenu>();
+        rematch.restartGame = true;
+        rematch.textObject = Text("Text", sign.transform, "Rematch").gameObject;
+        sign.SetActive(true);
+        VictoryMenu leave = Add<VictoryMenu>("LeaveSign", canvas.transform);
+        leave.textObject = Text("Text", leave.transform, "Main menu").gameObject;
+    }
+}
