@@ -15,6 +15,16 @@ namespace Tests
         public static string Folder { get; private set; }
         private static readonly object Gate = new object();
 
+        // Settings files from older versions, in the config folder before the start (the "old keys carried over" jobs).
+        private static readonly (string Guid, string Text)[] OldSettings =
+        {
+            ("brarafen.straftat.galrobex", "[Viewmodel]\nBullet Trail Opacity = 0.05\n\n[HUD]\nHitmarker Scale = big\n"),
+            ("brarafen.straftat.cameratweaks", "[Camera]\nSprintFovIncrease = 20\n"),
+            ("brarafen.straftat.swordstance", "[Sword Stance]\nWeapons = Sword, Nonsense, AK-K\nViewmodel FOV = 90\n\n[Experimental]\nOne Camera Hides Weapon Effects = false\n"),
+            ("modauthor.straftat.minimalviewmodels", "[Viewmodel]\nViewmodel FOV = 150\nViewmodel X Offset = left\nInvisible Viewmodels = false\n"),
+            ("brarafen.straftat.nogore", "[NoRagdoll]\nEnabled = true\n\n[NoBloodTextures]\nEnabled = false\n\n[Bodies]\nHide Hats = true\n"),
+        };
+
         public static void Start()
         {
             lock (Gate)
@@ -26,6 +36,11 @@ namespace Tests
                 Directory.CreateDirectory(plugins);
                 foreach (string dll in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "plugins"), "*.dll"))
                     File.Copy(dll, Path.Combine(plugins, Path.GetFileName(dll)));
+                Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+                HudSoundStatsTests.OwnFiles(plugins);
+                foreach (var (guid, text) in OldSettings)
+                    File.WriteAllText(Path.Combine(folder, "BepInEx", "config", guid + ".cfg"), text);
+                Driver.GameFolder = folder;
                 GameScenes.Install();
                 Driver.LoadScene("MainMenu");
                 Chainloader.Start(folder);

@@ -101,9 +101,12 @@ namespace Tests
             Game.Keys(KeyCode.F2);
             try
             {
-                // "Other mods" is the twelfth category; E opens it and then the mod's own page.
-                for (int i = 0; i < 11; i++) Game.Keys(KeyCode.S);
-                Game.Keys(KeyCode.E, KeyCode.E);
+                // Down the categories to "Other mods", E opens it; down its list to this mod, E opens the mod's page.
+                for (int i = 0; i < 20 && !Driver.ScreenText().Contains("\"Other mods\" #"); i++) Game.Keys(KeyCode.S);
+                Game.Keys(KeyCode.E);
+                var mods = Array.FindAll(Driver.ScreenText().Split('\n'), l => l.Contains("►"));
+                for (int i = Array.FindIndex(mods, l => l.Contains("Other Mod ")); i > 0; i--) Game.Keys(KeyCode.S);
+                Game.Keys(KeyCode.E);
                 string screen = Driver.ScreenText();
                 Assert.Contains("Other mods \\ Other Mod", screen);
                 Assert.Contains("Greeting", screen);

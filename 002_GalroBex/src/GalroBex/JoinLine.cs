@@ -63,7 +63,7 @@ internal static class JoinLine
             string before = value;
             // Keeps color, b, i, u, s and "#" tags. For example, "<size=50>hi</size>" becomes "hi"
             // and "<b>hi</b>" stays.
-            value = Regex.Replace(value, @"</?(?!(?:color|b|i|u|s)(?=[\s=>])|#)[^<>]*>", "");
+            value = Regex.Replace(value, @"<(?>/?)(?!(?:color|b|i|u|s)(?=[\s=>])|#)[^<>]*>", "");
             if (value == before) break;
         }
         value = value.Trim();

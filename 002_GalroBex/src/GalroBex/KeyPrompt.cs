@@ -80,6 +80,10 @@ namespace GalroBex
                 return;
             }
 
+            // Already cut by the other prompt hook this frame: left as it is.
+            if (shown == _to)
+                return;
+
             // Only the last bracket goes: "Pick up [Gun] [E]" becomes "Pick up [Gun]", and "Grab
             // [E]" becomes "Grab".
             var open = shown.LastIndexOf(" [", StringComparison.Ordinal);

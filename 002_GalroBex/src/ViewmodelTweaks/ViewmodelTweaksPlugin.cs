@@ -1165,11 +1165,11 @@ namespace ViewmodelTweaks
         {
             Log = Logger;
             Log.LogInfo("ViewmodelTweaks 2.0.6 loaded. Brarafen was here.");
-            Detail = Config.Bind("Internal", "Detailed Log", false, "Writes what One Camera does to the log (for measuring). Off: only problems are written.");
             // Both rewrite the file on disk and reload it before any slot is bound, so the
             // bindings read migrated values.
             FromSwordStance();
             NoSword();
+            Detail = Config.Bind("Internal", "Detailed Log", false, "Writes what One Camera does to the log (for measuring). Off: only problems are written.");
             for (int i = 1; i <= MaxSlots; i++)
             {
                 string section = "Weapon " + i;

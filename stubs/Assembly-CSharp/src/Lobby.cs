@@ -35,6 +35,7 @@ public class ClientInstance : NetworkBehaviour
     {
         if (IsOwner) { Instance = this; record.Enable(); }
         RpcLogic___AddNewPlayer_2166193949(PlayerId);
+        if (PauseManager.Instance != null) PauseManager.Instance.WriteLog(PlayerName + " joined the lobby");
         if (IsOwner && LobbyController.Instance != null) LobbyController.Instance.LocalPlayerController = this;
     }
 
@@ -74,6 +75,7 @@ public class SteamLobby : MonoBehaviour
     private void Awake()
     {
         Instance = this;
+        Heathen.Steamworks.SteamTools.Initialize();
     }
 
     private void Start()

@@ -51,8 +51,6 @@ public class PauseManager : MonoBehaviour
         bool minimal = Settings.Instance != null && Settings.Instance.minimalistUi;
         if (minimalistUi != null) minimalistUi.SetActive(minimal && !inMainMenu);
         if (crosshairImage != null) crosshairImage.enabled = !pause && !inMainMenu && SceneManager.GetActiveScene().name != "Lobby";
-        if (minimalFpsText != null) minimalFpsText.enabled = minimal && SceneManager.GetActiveScene().name != "MainMenu";
-        if (minimalPingText != null) minimalPingText.enabled = minimal && !inMainMenu;
     }
 
     // Escape: the pause menu opens or closes.
@@ -131,6 +129,7 @@ public class Settings : MonoBehaviour
         Instance = this;
         normalFovValue = PlayerPrefs.GetFloat("fovValue", normalFovValue);
         qualitySetting = PlayerPrefs.GetInt("qualitySetting", qualitySetting);
+        QualitySettings.SetQualityLevel(qualitySetting, true);
         minimalistUi = PlayerPrefs.GetInt("minimalistUi", 0) == 1;
     }
 

@@ -140,6 +140,19 @@ public class FirstPersonController : NetworkBehaviour
         RpcLogic___AboubiPlayObservers_3316948804(index);
     }
 
+    // A slide on the ground when the last one's cooldown is over; it ends by StopSlide and restarts the cooldown.
+    public void Slide()
+    {
+        if (isGrounded && slideResetTimer <= 0f) isSliding = true;
+    }
+
+    public void StopSlide()
+    {
+        if (!isSliding) return;
+        isSliding = false;
+        slideResetTimer = slideResetTime;
+    }
+
     public void Jump(InputAction.CallbackContext ctx)
     {
         if (!canMove) return;
@@ -283,6 +296,8 @@ public class PlayerPickup : NetworkBehaviour
         item.transform.SetParent(null, true);
         ItemBehaviour b = item.GetComponent<ItemBehaviour>();
         if (b != null) { b.rootObject = null; b.playerController = null; }
+        Weapon weapon = item.GetComponent<Weapon>();
+        if (weapon != null) weapon.SetLayerAllChildren(item.transform, 0);
         dropped = item;
     }
 
@@ -319,6 +334,9 @@ public class PlayerPickup : NetworkBehaviour
         item.transform.SetParent(left ? leftHand : rightHand, false);
         item.rootObject = gameObject;
         item.playerController = GetComponent<FirstPersonController>();
+        // The owner's weapon is drawn by the weapon camera, which draws only the held-weapon layer.
+        Weapon weapon = item.GetComponent<Weapon>();
+        if (IsOwner && weapon != null) weapon.SetLayerAllChildren(item.transform, LayerMask.NameToLayer("HeldWeapon"));
     }
 }
 

@@ -1,5 +1,6 @@
 // Stand-in for the game's scenes (the engine's scene files are not available): makes each scene's objects when it loads.
 using TMPro;
+using HeathenEngineering.DEMO;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Rendering.PostProcessing;
@@ -11,6 +12,11 @@ public static class GameScenes
 {
     private static bool installed;
     private static bool managers;
+    // The weapons' effect prefabs (assets outside every scene), made once.
+    private static GameObject flashPrefab, impactPrefab;
+    private static GameObject hitMarkerPrefab, casePrefab;
+    // Blood and body prefabs (the guns' hit blood, a player's death blood, ragdoll and parts) and the placement preview.
+    private static GameObject headBlood, bodyBlood, splatter, deathBlood, ragdoll, bodyPart, preview;
 
     public static void Install()
     {
@@ -93,7 +99,8 @@ public static class GameScenes
         Add<SkinnedMeshRenderer>("Body", doll.transform);
 
         Canvas canvas = Canvas("MainMenuCanvas");
-        Text("TrainingGroundText", canvas.transform, "Training Ground");
+        // The menu's text on the left of the screen (an overlay canvas: world units are screen pixels).
+        Text("TrainingGroundText", canvas.transform, "Training Ground").transform.position = new Vector3(300f, 640f, 0f);
         foreach (string label in new[] { "Play", "Settings", "Quit" })
         {
             Button b = Add<Button>(label + "Button", canvas.transform);
@@ -104,6 +111,7 @@ public static class GameScenes
         Add<WindowPositionTween>("Window", canvas.transform);
         TMP_InputField chat = Add<TMP_InputField>("ChatInput", canvas.transform);
         chat.gameObject.AddComponent<MatchChat>().inputField = chat;
+        Add<LobbyChatUILogic>("LobbyChat", canvas.transform);
         Settings(canvas.transform);
 
         OutlineHandler outline = Add<OutlineHandler>("OutlineHandler", canvas.transform);
@@ -174,7 +182,7 @@ public static class GameScenes
         steamLobby.friendlyFireToggle = Add<Toggle>("FriendlyFireToggle", steamLobby.transform);
         LobbyController lobby = Add<LobbyController>("LobbyController", t);
         lobby.playerListContent = Go("PlayerList", lobby.transform).transform;
-        lobby.tabScreen = Go("TabScreen", lobby.transform).transform;
+        lobby.tabScreen = Go("TabScreen", lobby.transform, false).AddComponent<TabScreen>().transform;   // shown while Tab is held
         Add<PlayerNameGradientManager>("PlayerNameGradientManager", t);
         Add<SceneLoader>("SceneLoader", t);
         Add<GameManager>("GameManager", t);
@@ -186,13 +194,21 @@ public static class GameScenes
         cosmetics.mats = new[] { new Material(shader) { name = "Default suit" }, new Material(shader) { name = "Red suit" }, new Material(shader) { name = "Blue suit" } };
         GameObject hats = Go("Hats", cosmetics.transform, false);
         cosmetics.hats = new[] { Go("Cap", hats.transform), Go("Top hat", hats.transform) };
-        foreach (GameObject hat in cosmetics.hats) hat.AddComponent<MeshRenderer>();
+        foreach (GameObject hat in cosmetics.hats) { hat.AddComponent<MeshRenderer>(); hat.tag = "Hat"; }
         cosmetics.suitsChildren = new CosmeticInstance[cosmetics.mats.Length];
         for (int i = 0; i < cosmetics.mats.Length; i++) cosmetics.suitsChildren[i] = Cosmetic(cosmetics.transform, cosmetics.mats[i].name);
         cosmetics.hatsChildren = new CosmeticInstance[cosmetics.hats.Length];
         for (int i = 0; i < cosmetics.hats.Length; i++) cosmetics.hatsChildren[i] = Cosmetic(cosmetics.transform, cosmetics.hats[i].name);
 
-        Add<MapsManager>("MapsManager", t);
+        MapsManager maps = Add<MapsManager>("MapsManager", t);
+        maps.activePlaylistText = Text("ActivePlaylist", maps.transform, "");
+        maps.currentPlaylistText = Text("CurrentPlaylist", maps.transform, "");
+        flashPrefab = Effect("MuzzleFlash", "Flash");
+        flashPrefab.AddComponent<Light>();
+        flashPrefab.AddComponent<CFX_LightIntensityFade>();
+        impactPrefab = Effect("GenericImpact", "Impact");
+        Effect("Sparks", "Sparks").transform.SetParent(impactPrefab.transform, false);
+        Effect("Smoke", "Smoke").transform.SetParent(impactPrefab.transform, false);
         ProgressManager progress = Add<ProgressManager>("ProgressManager", t);
 
         // The pause menu and the HUD that the pause manager drives.
@@ -205,9 +221,9 @@ public static class GameScenes
         pm.pressMenuClip = Clip("press");
         pm.pauseMenu = Go("PauseMenu", c, false);
         Text("Title", pm.pauseMenu.transform, "Paused");
-        pm.grabPopup = Text("GrabPopup", c, "");
+        pm.grabPopup = Prompt("GrabPopup", c);
         pm.grabPopup.gameObject.SetActive(false);
-        pm.interactPopup = Text("InteractPopup", c, "");
+        pm.interactPopup = Prompt("InteractPopup", c);
         pm.interactPopup.gameObject.SetActive(false);
         pm.rightGunAmmo = Text("RightGunAmmo", c, "");
         pm.leftGunAmmo = Text("LeftGunAmmo", c, "");
@@ -226,6 +242,26 @@ public static class GameScenes
         pmGo.SetActive(true);
     }
 
+    // A prompt: white text with the game's orange outline.
+    private static TextMeshProUGUI Prompt(string name, Transform parent)
+    {
+        TextMeshProUGUI t = Text(name, parent, "");
+        t.fontSharedMaterial = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "Prompt Outline" };
+        t.fontSharedMaterial.SetColor(ShaderUtilities.ID_OutlineColor, new Color32(255, 141, 0, 255));
+        t.fontSharedMaterial.SetFloat(ShaderUtilities.ID_OutlineWidth, 0.2f);
+        return t;
+    }
+
+    // An effect prefab: particles that end themselves.
+    private static GameObject Effect(string name, string material)
+    {
+        GameObject go = StandIn.Driver.Prefab(name);
+        go.AddComponent<ParticleSystem>();
+        go.AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit")) { name = material };
+        go.AddComponent<CFX_AutoDestructShuriken>();
+        return go;
+    }
+
     private static CosmeticInstance Cosmetic(Transform parent, string name)
     {
         CosmeticInstance c = Add<CosmeticInstance>(name, parent);
@@ -238,23 +274,26 @@ public static class GameScenes
     private static void Map()
     {
         Add<Light>("Directional Light").type = LightType.Directional;
-        Add<PostProcessVolume>("Global Volume");
+        PostProcessVolume global = Add<PostProcessVolume>("Global Volume");
+        global.sharedProfile = new PostProcessProfile();
+        global.sharedProfile.settings.AddRange(new PostProcessEffectSettings[] { new Bloom(), new Vignette(), new ColorGrading() });
 
         KillCam killCam = Add<KillCam>("KillCam");
+        // The kill cam's camera is the map's MainCamera: on (Camera.main) only while the local player is dead or watching.
         killCam.gameObject.AddComponent<Camera>().enabled = false;
+        killCam.tag = "MainCamera";
         killCam.enabled = false;
 
-        FirstPersonController local = Player("Player", true, new Vector3(0f, 0f, 0f), killCam);
-        Player("Enemy", false, new Vector3(0f, 0f, 10f), killCam);
-
-        // The HUD: FPS and ping counters, the health, the crosshair.
+        // The HUD: FPS and ping counters, the health, the speedometer (the local player's), the crosshair.
         Canvas hud = Canvas("HUD");
         Transform h = hud.transform;
-        Text("FPS", h, "").gameObject.AddComponent<HUD>().fpsDisplay = true;
-        Text("Ping", h, "").gameObject.AddComponent<HUD>().pingDisplay = true;
-        Text("AmmoRight", h, "").gameObject.AddComponent<HUD>().ammoRight = true;
+        FirstPersonController local = Player("Player", true, new Vector3(0f, 0f, 0f), killCam, Text("Speedometer", h, "0"));
+        Player("Enemy", false, new Vector3(0f, 0f, 10f), killCam);
+        Counter("FPS", h, "FPS");
+        Counter("Ping", h, "PING");
+        Add<FpsCounter>("FpsCounter", h);
+        Counter("AmmoRight", h, "AMMO");
         Text("Health", h, "100").gameObject.AddComponent<HealthTween>().text = h.Find("Health").GetComponent<TMP_Text>();
-        local.speedometer = Text("Speedometer", h, "0");
         TabScreen tab = Add<TabScreen>("TabScreen", h);
         tab.mapText = Text("MapName", tab.transform, "");
         GameObject crossGo = Go("Crosshair", h, false);
@@ -290,12 +329,34 @@ public static class GameScenes
         Add<VolumetricLightBeam>("Light Beam").gameObject.AddComponent<Light>().type = LightType.Spot;
         Add<Light>("Fire").gameObject.AddComponent<UnityStandardAssets.Effects.FireLight>();
         Add<DF_SkyRotation>("Sky");
+        Add<Wobble>("Lamp").gameObject.AddComponent<MeshRenderer>();
+        Add<Animator>("Fan");
+        Material waves = new Material(Shader.Find("FX/Water")) { name = "Water" };
+        waves.SetFloat(Shader.PropertyToID("_WaveSpeed"), 0.5f);
+        water.GetComponent<MeshRenderer>().sharedMaterial = waves;
+        Material wall = new Material(Shader.Find("Standard")) { name = "Wall" };
+        wall.mainTexture = new Texture2D(256, 256, TextureFormat.RGBA32, true) { name = "Wall" };
+        wall.SetFloat(Shader.PropertyToID("_Glossiness"), 0.5f);
+        building.GetComponent<MeshRenderer>().sharedMaterial = wall;
+        Add<MeshRenderer>("God Rays").sharedMaterial = new Material(Shader.Find("Legacy Shaders/Particles/Additive")) { name = "Rays", renderQueue = 3000 };
 
         // A gun lying on the ground, out of reach of the player's start.
         Weapon(null, "Pistol", new Vector3(4f, 0f, 0f));
     }
 
-    private static FirstPersonController Player(string name, bool owner, Vector3 position, KillCam killCam)
+    // A HUD counter beside its label, in a holder that wakes once both are in it (as a scene file loads them).
+    private static void Counter(string name, Transform parent, string label)
+    {
+        GameObject holder = Go(name + "Display", parent, false);
+        Text(name + "Label", holder.transform, label);
+        HUD counter = Text(name, holder.transform, "").gameObject.AddComponent<HUD>();
+        counter.fpsDisplay = name == "FPS";
+        counter.pingDisplay = name == "Ping";
+        counter.ammoRight = name == "AmmoRight";
+        holder.SetActive(true);
+    }
+
+    private static FirstPersonController Player(string name, bool owner, Vector3 position, KillCam killCam, TextMeshProUGUI speedometer = null)
     {
         GameObject go = Go(name, null, false);
         go.tag = "Player";
@@ -308,6 +369,13 @@ public static class GameScenes
         FirstPersonController fpc = go.AddComponent<FirstPersonController>();
         values.IsOwner = pickup.IsOwner = health.IsOwner = setup.IsOwner = fpc.IsOwner = owner;
         health.killCamScript = killCam;
+        if (deathBlood == null) BodyPrefabs();
+        health.bloodFX = deathBlood;
+        health.ragdollPrefab = ragdoll;
+        health.bodyParts = new[] { bodyPart };
+        WeaponHandSpawner spawner = go.AddComponent<WeaponHandSpawner>();
+        spawner.IsOwner = owner;
+        spawner.previewPrefab = preview;
         go.AddComponent<Animator>();
         Canvas tag = Canvas("NameTag", go.transform);
         tag.renderMode = RenderMode.WorldSpace;
@@ -319,12 +387,12 @@ public static class GameScenes
         Go("Neck_1_Col", go.transform).AddComponent<BoxCollider>();
         setup.hatToWearPosition = Go("HatPosition", go.transform).transform;
 
-        // The player's camera (tagged MainCamera on the owner), under it the bob point with the arms and the weapon camera.
+        // The player's camera (untagged: the game's MainCamera is the kill cam), under it the bob point with the arms and the weapon camera.
         Camera cam = Add<Camera>("PlayerCamera", go.transform);
+        cam.renderingPath = RenderingPath.DeferredShading;
         cam.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-        if (owner) cam.tag = "MainCamera";
         if (owner) cam.gameObject.AddComponent<AudioListener>();
-        cam.gameObject.AddComponent<PostProcessLayer>();
+        cam.gameObject.AddComponent<PostProcessLayer>().antialiasingMode = PostProcessLayer.Antialiasing.SubpixelMorphologicalAntialiasing;
         cam.gameObject.AddComponent<CameraEffect>();
         cam.gameObject.AddComponent<CameraShakeConstrains>();
         PostProcessVolume volume = cam.gameObject.AddComponent<PostProcessVolume>();
@@ -332,7 +400,7 @@ public static class GameScenes
         volume.sharedProfile.settings.Add(new ColorGrading());
         Transform bob = Go("BobPosition", cam.transform).transform;
         Transform armsRoot = Go("FPArms", bob).transform;
-        armsRoot.gameObject.AddComponent<FPArms>();
+        armsRoot.gameObject.AddComponent<FPArms>().enabled = owner; // only the local player's arms are drawn and moved
         GameObject arms = Go("Arms", armsRoot);
         arms.AddComponent<SkinnedMeshRenderer>();
         pickup.rightHand = Go("RightHand", armsRoot).transform;
@@ -342,6 +410,7 @@ public static class GameScenes
         setup.cameras = new[] { cam, weaponCam };
         setup.fpArms = new[] { arms };
         setup.highMask = ~0;
+        fpc.speedometer = speedometer;
         go.SetActive(true);
 
         Weapon gun = Weapon(pickup, "Pistol", position);
@@ -351,6 +420,51 @@ public static class GameScenes
         return fpc;
     }
 
+    // A player joining the match, as the network spawns one: its client (kept for the session, as the lobby's are) with
+    // name, Steam id and team, for the map's player of that name or for a new player on the map.
+    public static ClientInstance Join(string name, int team, ulong steam)
+    {
+        GameObject body = GameObject.Find(name);
+        PlayerValues values = body != null ? body.GetComponent<PlayerValues>() : null;
+        if (values == null)
+            values = Player(name, false, new Vector3(3f * Object.FindObjectsOfType<PlayerValues>().Length, 0f, 5f), Object.FindObjectOfType<KillCam>(true)).GetComponent<PlayerValues>();
+        ClientInstance[] others = Object.FindObjectsOfType<ClientInstance>(true);
+        GameObject go = Go("Client " + name, null, false);
+        Object.DontDestroyOnLoad(go);
+        ClientInstance c = go.AddComponent<ClientInstance>();
+        c.PlayerName = name;
+        c.PlayerSteamID = steam;
+        while (System.Array.Exists(others, o => o.PlayerId == c.PlayerId)) c.PlayerId++;
+        c.IsOwner = values.IsOwner;
+        ScoreManager.Instance.PlayerIdToTeamId[c.PlayerId] = team;
+        values.playerClient = c;
+        go.SetActive(true);
+        return c;
+    }
+
+    // The death's blood, the ragdoll and a body part (each with renderer, collider, rigidbody), the guns' hit blood, and
+    // the placement preview (its model on the weapon camera's layer).
+    private static void BodyPrefabs()
+    {
+        deathBlood = Effect("DeathBlood", "Blood");
+        headBlood = Effect("HeadBlood", "Blood");
+        bodyBlood = Effect("BodyBlood", "Blood");
+        splatter = StandIn.Driver.Prefab("BloodSplatter");
+        splatter.AddComponent<MeshRenderer>();
+        ragdoll = StandIn.Driver.Prefab("Ragdoll");
+        bodyPart = StandIn.Driver.Prefab("BodyPart");
+        foreach (GameObject body in new[] { Go("Hips", ragdoll.transform), bodyPart })
+        {
+            body.AddComponent<SkinnedMeshRenderer>();
+            body.AddComponent<BoxCollider>();
+            body.AddComponent<Rigidbody>();
+        }
+        preview = StandIn.Driver.Prefab("PlacementPreview");
+        GameObject model = Go("Model", preview.transform);
+        model.AddComponent<MeshRenderer>();
+        model.layer = LayerMask.NameToLayer("HeldWeapon");
+    }
+
     // A gun (held by pickup's right hand, or loose in the world) with its muzzle, trail and hit marker.
     private static Weapon Weapon(PlayerPickup pickup, string name, Vector3 position)
     {
@@ -358,28 +472,63 @@ public static class GameScenes
         go.transform.position = position;
         go.AddComponent<MeshRenderer>();
         go.AddComponent<AudioSource>();
+        go.AddComponent<SetEffectVolume>();
         ItemBehaviour item = go.AddComponent<ItemBehaviour>();
         item.weaponName = name;
-        item.hoveredObjectMat.Add(new Material(Shader.Find("Standard")) { name = "Outline" });
+        Material outline = new Material(Shader.Find("Custom/Outline")) { name = "Outline" };
+        outline.SetColor(Shader.PropertyToID("_Color_Outline"), new Color32(255, 209, 109, 255));
+        item.hoveredObjectMat.Add(outline);
         item.smokeTrail = Go("SmokeTrail", go.transform).AddComponent<ParticleSystem>();
         Gun gun = go.AddComponent<Gun>();
         gun.shootPoint = Go("ShootPoint", go.transform).transform;
         gun.shootPoint.localPosition = new Vector3(0f, 0.05f, 0.3f);
-        GameObject trail = Go("BulletTrail", go.transform, false);
+        GameObject trail = StandIn.Driver.Prefab("BulletTrail");
         gun.bulletTrailLocal = trail.AddComponent<LineRenderer>();
         gun.bulletTrailLocal.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
         trail.AddComponent<LineFade>();
-        gun.hitMarker = Go("HitMarker", go.transform, false);
-        gun.hitMarker.AddComponent<Image>();
-        gun.muzzleFlash = Go("MuzzleFlash", go.transform, false);
-        gun.muzzleFlash.AddComponent<ParticleSystem>();
+        gun.hitMarker = hitMarkerPrefab != null ? hitMarkerPrefab : (hitMarkerPrefab = HitMarker());
+        gun.ejectCaseVfx = casePrefab != null ? casePrefab : (casePrefab = StandIn.Driver.Prefab("BulletCase"));
+        if (casePrefab.GetComponent<EjectedCaseScript>() == null)
+        {
+            casePrefab.AddComponent<AudioSource>();
+            casePrefab.AddComponent<EjectedCaseScript>().clips = new[] { Clip("case") };
+        }
+        gun.muzzleFlash = flashPrefab;
+        gun.genericImpact = impactPrefab;
+        if (headBlood == null) BodyPrefabs();
+        gun.headImpact = headBlood;
+        gun.bodyImpact = gun.genericBodyImpact = bodyBlood;
+        gun.bloodSplatter = splatter;
         gun.fireClip = Clip("fire");
+        gun.fireClip.UnloadAudioData();
         gun.headHitClip = Clip("head hit");
         gun.bodyHitClip = Clip("body hit");
         gun.deathClip = Clip("death");
         go.SetActive(true);
         if (pickup != null) pickup.PickUp(item, false);
         return gun;
+    }
+
+    // The hit marker prefab: a 32 x 32 picture of four white diagonal lines around an empty middle (not readable, as
+    // the game's pictures are).
+    private static GameObject HitMarker()
+    {
+        Texture2D tex = new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = "hitmarker" };
+        Color32[] px = new Color32[32 * 32];
+        for (int y = 0; y < 32; y++)
+            for (int x = 0; x < 32; x++)
+            {
+                float dx = Mathf.Abs(x + 0.5f - 16f), dy = Mathf.Abs(y + 0.5f - 16f), r = (dx + dy) / 2f;
+                px[y * 32 + x] = Mathf.Abs(dx - dy) < 1.5f && r > 5f && r < 13f ? new Color32(255, 255, 255, 255) : new Color32(0, 0, 0, 0);
+            }
+        tex.SetPixels32(px);
+        tex.Apply(false, true);
+        GameObject go = StandIn.Driver.Prefab("HitMarker");
+        Image image = go.AddComponent<Image>();
+        image.sprite = UnityEngine.Sprite.Create(tex, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 100f);
+        image.sprite.name = "hitmarker";
+        image.rectTransform.sizeDelta = new Vector2(32f, 32f);
+        return go;
     }
 
     // ---- VictoryScene: the room with the rematch sign ----
@@ -396,5 +545,6 @@ public static class GameScenes
         sign.SetActive(true);
         VictoryMenu leave = Add<VictoryMenu>("LeaveSign", canvas.transform);
         leave.textObject = Text("Text", leave.transform, "Main menu").gameObject;
+        Add<LobbyChatUILogic>("LobbyChat", canvas.transform);
     }
 }

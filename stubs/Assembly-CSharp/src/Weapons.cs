@@ -5,6 +5,7 @@ using FishNet.Object;
 using HeathenEngineering.PhysKit;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class Weapon : NetworkBehaviour
 {
@@ -170,7 +171,8 @@ public class Weapon : NetworkBehaviour
         PauseManager pm = PauseManager.Instance;
         if (hitMarker == null || pm == null || !IsOwner) return;
         GameObject marker = Object.Instantiate(hitMarker, pm.transform);
-        marker.transform.DOPunchScale(Vector3.one * (head ? 0.5f : 0.25f), 0.2f, 10, 1f);
+        if (head && marker.GetComponent<Graphic>() != null) marker.GetComponent<Graphic>().color = Color.red;
+        marker.transform.DOPunchScale(Vector3.one * (head ? 3f : 1.2f), 0.2f, 10, 1f);
         Object.Destroy(marker, 0.3f);
     }
 
@@ -554,7 +556,7 @@ public class ShrapnelBallistic : Explosive
         line.positionCount = 2;
         line.SetPosition(0, transform.position);
         line.SetPosition(1, transform.position + direction * length);
-        go.AddComponent<LineFade>().speed = 2.6f;
+        go.AddComponent<LineFade>();
         lines.Add(go);
         Object.Destroy(go, 2.5f);
     }

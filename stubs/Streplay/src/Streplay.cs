@@ -31,6 +31,9 @@ namespace Streplay
             Instance._weaponCam = new GameObject("ReplayWeaponCamera").AddComponent<Camera>();
             Instance._weaponCam.transform.SetParent(Instance._cam.transform, false);
             if (KestrelViewmodels._looked && KestrelViewmodels._fov != null) Instance._weaponCam.fieldOfView = KestrelViewmodels._fov.Value;
+            // The weapon camera moves opposite the given offset, so the weapon shows moved by it.
+            if (KestrelViewmodels._looked && KestrelViewmodels._x != null)
+                Instance._weaponCam.transform.localPosition = -new Vector3(KestrelViewmodels._x.Value, KestrelViewmodels._y.Value, KestrelViewmodels._z.Value);
             HudReplay.Bind();
             return Instance;
         }

@@ -73,6 +73,9 @@ namespace StandIn
 
         internal static void Build(string name) => SceneBuilding?.Invoke(name);
 
+        // A prefab asset: a root object outside every scene (its scripts don't wake; Instantiate makes scene copies).
+        public static GameObject Prefab(string name) => new GameObject(name) { sceneInfo = null };
+
         public static void Frame()
         {
             MediaBeforeFrame();
@@ -131,8 +134,11 @@ namespace StandIn
         internal static void SendToAll(string message)
         {
             foreach (MonoBehaviour b in MonoBehaviour.All.ToArray())
-                if (b.live && !b.destroyed && MonoBehaviour.Message(b.GetType(), message) != null) b.Send(message);
+                if (b.live && !b.destroyed && MonoBehaviour.Message(b.GetType(), message) != null && !NoLayout(b, message)) b.Send(message);
         }
+
+        // As Unity: a behaviour with useGUILayout off gets no OnGUI call for the Layout event.
+        static bool NoLayout(MonoBehaviour b, string message) => message == "OnGUI" && !b.useGUILayout && Event.current?.type == EventType.Layout;
 
         static partial void InputBeforeFrame();
         static partial void InputAfterFrame();

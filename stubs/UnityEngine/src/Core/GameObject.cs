@@ -32,7 +32,8 @@ namespace UnityEngine
         public bool CompareTag(string tag) => this.tag == tag;
         public Scene scene => new Scene(transform.root.gameObject.sceneInfo);
         public bool activeSelf => activeOwn;
-        public bool activeInHierarchy => !destroyed && activeOwn && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        // A prefab (no scene) is never active in a hierarchy, so its scripts don't wake.
+        public bool activeInHierarchy => !destroyed && activeOwn && (transform.parent == null ? sceneInfo != null : transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
         {

@@ -28,6 +28,7 @@ namespace UnityEngine
         }
 
         public bool LoadAudioData() { loadState = AudioDataLoadState.Loaded; return true; }
+        public bool UnloadAudioData() { loadState = AudioDataLoadState.Unloaded; return true; }
 
         // Interleaved samples from/to the sample frame offsetSamples, wrapping round as Unity does.
         public bool GetData(float[] data, int offsetSamples)
