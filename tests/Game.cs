@@ -46,6 +46,7 @@ namespace Tests
                 Chainloader.Start(folder);
                 Driver.Frames(3);
                 Folder = folder;
+                StartLog = Log;
             }
         }
 
@@ -54,6 +55,9 @@ namespace Tests
         {
             foreach (var key in keys) { Driver.Press(key); Driver.Frame(); }
         }
+
+        // The log as it stood once the program had started.
+        public static string StartLog { get; private set; }
 
         public static string Log => File.ReadAllText(Path.Combine(Folder, "BepInEx", "LogOutput.log"));
         public static string Config(string guid) => File.ReadAllText(Path.Combine(Folder, "BepInEx", "config", guid + ".cfg"));

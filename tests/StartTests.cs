@@ -25,7 +25,7 @@ namespace Tests
                 if (guid != "kestrel.straftat.modmenu")
                     Assert.Contains("[", Game.Config(guid));
             }
-            string log = Game.Log;
+            string log = Game.StartLog;
             Assert.Contains("MONOLITH 2.9.5 loaded.", log);
             Assert.DoesNotContain("[Error", log);
             Assert.Contains("Chainloader startup complete", log);

@@ -51,16 +51,17 @@ namespace TrueSens
 
         static void Attach(DisplayLoadValues screen)
         {
-            // Each screen is taken over once. Its own reloads and MONOLITH's land here again.
+            // Each screen is taken over once. Its own reloads and MONOLITH's land here again. The
+            // Takeover goes first, so a toggle that fails isn't tried again on every load.
             if (screen == null || screen.GetComponent<Takeover>() != null) return;
             var go = screen.gameObject;
+            go.AddComponent<Takeover>().Init(screen);
             foreach (var t in go.GetComponentsInChildren<Toggle>(true))
             {
                 if (FindLabel(t.transform, s => s.Contains("axis")) == null) continue;
                 go.AddComponent<SwitchTakeover>().Init(t);
                 break;
             }
-            go.AddComponent<Takeover>().Init(screen);
         }
 
         /// <summary>

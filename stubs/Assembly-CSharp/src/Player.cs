@@ -26,9 +26,9 @@ public class FirstPersonController : NetworkBehaviour
     public GameObject[] vfx = new GameObject[0];
     public float slideResetTimer;
     public float slideResetTime = 1.5f;
-    public float distToRunFov = 10f;
-    public float distToSlideFov = 15f;
-    public float distToRunSlideFov = 20f;
+    public float distToRunFov = 15f;
+    public float distToSlideFov = 12f;
+    public float distToRunSlideFov = 15f;
     public float tiltAmount = 2f;
     public float slideTiltAmount = 6f;
     public float rotationAmount = 1.5f;

@@ -131,23 +131,24 @@ public static class GameScenes
     private static void Settings(Transform parent)
     {
         GameObject screen = Go("SettingsMenu", parent, false);
+        screen.AddComponent<RectTransform>().position = new Vector3(960f, 800f, 0f);
         DisplayLoadValues d = screen.AddComponent<DisplayLoadValues>();
         d.fovSlider = Slider(screen.transform, "FOV", 60f, 120f, 90f);
         d.sensitivitySlider = Slider(screen.transform, "Sensitivity", 0.01f, 10f, 1f);
         d.aimSensitivitySlider = Slider(screen.transform, "Aim sensitivity", 0.01f, 10f, 1f);
         d.scopeSensitivitySlider = Slider(screen.transform, "Scope sensitivity", 0.01f, 10f, 1f);
+        d.twoAxisToggle = Toggle(screen.transform, "Two-axis sensitivity");
         d.horizontalSensitivitySlider = Slider(screen.transform, "Horizontal sensitivity", 0.01f, 10f, 1f);
         d.verticalSensitivitySlider = Slider(screen.transform, "Vertical sensitivity", 0.01f, 10f, 1f);
-        d.twoAxisToggle = Toggle(screen.transform, "Two-axis sensitivity");
         d.minimalistToggle = Toggle(screen.transform, "Minimalist UI");
         screen.SetActive(true);
     }
 
     private static Slider Slider(Transform parent, string label, float min, float max, float value)
     {
-        Transform row = Go(label + " Row", parent).transform;
+        Transform row = Row(parent, label);
         Text("Label", row, label);
-        Slider s = Add<Slider>("Slider", row);
+        Slider s = Ui<Slider>("Slider", row);
         s.minValue = min;
         s.maxValue = max;
         s.SetValueWithoutNotify(value);
@@ -157,9 +158,29 @@ public static class GameScenes
 
     private static Toggle Toggle(Transform parent, string label)
     {
-        Transform row = Go(label + " Row", parent).transform;
+        Transform row = Row(parent, label);
         Text("Label", row, label);
-        return Add<Toggle>("Toggle", row);
+        // as Unity's default toggle: a Background image (the box) with a Checkmark image (the tick) in it
+        Toggle t = Ui<Toggle>("Toggle", row);
+        t.targetGraphic = Add<Image>("Background", t.transform);
+        t.graphic = Add<Image>("Checkmark", t.targetGraphic.transform);
+        return t;
+    }
+
+    // A settings row (a UI object), 40 pixels below the one before it.
+    private static Transform Row(Transform parent, string label)
+    {
+        Transform row = Go(label + " Row", parent).AddComponent<RectTransform>();
+        row.localPosition = new Vector3(0f, -40f * (parent.childCount - 1), 0f);
+        return row;
+    }
+
+    // A UI control with its RectTransform, the size of a settings row's control.
+    private static T Ui<T>(string name, Transform parent) where T : Component
+    {
+        T c = Add<T>(name, parent);
+        c.gameObject.AddComponent<RectTransform>().sizeDelta = new Vector2(160f, 20f);
+        return c;
     }
 
     private static void Managers()

@@ -61,11 +61,17 @@ namespace HeathenEngineering.SteamworksIntegration.API
             Pending.Enqueue(callback);
         }
 
-        private void LateUpdate()
+        private static bool steamRunning = true;
+
+        // The callback pump, while Steam runs.
+        private void Update()
         {
-            if (!SteamAPI.IsSteamRunning()) return;
+            if (!steamRunning) return;
             for (int n = Pending.Count; n > 0; n--) Pending.Dequeue()();
         }
+
+        // Whether Steam still runs, checked after each frame's scripts.
+        private void LateUpdate() { steamRunning = SteamAPI.IsSteamRunning(); }
     }
 }
 
