@@ -21,29 +21,12 @@ namespace Tests
     {
         private const string Guid = "brarafen.straftat.galrobex";
 
-        private static ConfigEntryBase Entry(string section, string key) =>
-            Chainloader.PluginInfos[Guid].Instance.Config[new ConfigDefinition(section, key)];
+        private static ConfigEntryBase Entry(string section, string key) => Game.Entry(Guid, section, key);
 
         // The separate effects switches live in a file of their own; reached through the plug-in's field.
         private static ConfigEntryBase Inside(string field) =>
             (ConfigEntryBase)AccessTools.Field(AccessTools.TypeByName("GalroBex.GalroBexPlugin"), field).GetValue(null);
 
-        // Runs act with the settings set, then puts them back and returns to the main menu.
-        private static void With(Action act, params (ConfigEntryBase entry, object value)[] settings)
-        {
-            object[] old = settings.Select(s => s.entry.BoxedValue).ToArray();
-            try
-            {
-                foreach (var s in settings) s.entry.BoxedValue = s.value;
-                act();
-            }
-            finally
-            {
-                for (int i = settings.Length - 1; i >= 0; i--) settings[i].entry.BoxedValue = old[i];
-                if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != "MainMenu") Driver.LoadScene("MainMenu");
-                Driver.Frames(2);
-            }
-        }
 
         private static void Map()
         {
@@ -63,7 +46,7 @@ namespace Tests
         public void G19_OthersVoiceTextAndTauntsAreMutedMineStay()
         {
             Game.Start();
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 FirstPersonController enemy = Player(false), me = Player(true);
@@ -89,7 +72,7 @@ namespace Tests
         public void G20_AutoGgSaysTheMessageOnTheVictoryScreen()
         {
             Game.Start();
-            With(() =>
+            Game.With(() =>
             {
                 Driver.LoadScene("VictoryScene");
                 LobbyChatUILogic chat = UnityEngine.Object.FindObjectOfType<LobbyChatUILogic>();
@@ -104,7 +87,7 @@ namespace Tests
         public void G20_ABlankGgMessageSaysNothing()
         {
             Game.Start();
-            With(() =>
+            Game.With(() =>
             {
                 Driver.LoadScene("VictoryScene");
                 Driver.Frames(150);
@@ -117,7 +100,7 @@ namespace Tests
         {
             Game.Start();
             ConfigEntryBase hide = Entry("HUD", "Hide Near Miss Vignette");
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 CameraEffect fx = Player(true).playerCamera.GetComponent<CameraEffect>();
@@ -133,7 +116,7 @@ namespace Tests
         public void G22_TheCameraEffectSleepsUntilAHitAndAfterItFades()
         {
             Game.Start();
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 CameraEffect fx = Player(true).playerCamera.GetComponent<CameraEffect>();
@@ -152,7 +135,7 @@ namespace Tests
         {
             Game.Start();
             ConfigEntryBase reduce = Entry("Menus", "Reduce UI Animations");
-            With(() =>
+            Game.With(() =>
             {
                 ButtonSizeTween play = One<ButtonSizeTween>("PlayButton");
                 Transform model = UnityEngine.Object.FindObjectOfType<MenuAnimation>().transform;
@@ -177,7 +160,7 @@ namespace Tests
         {
             Game.Start();
             ConfigEntryBase still = Inside("StaticTextures");
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 Water water = UnityEngine.Object.FindObjectOfType<Water>();
@@ -202,7 +185,7 @@ namespace Tests
         {
             Game.Start();
             ConfigEntryBase rain = Inside("DisableRain");
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 GameObject heavy = GameObject.Find("HeavyRain");
@@ -222,7 +205,7 @@ namespace Tests
         {
             Game.Start();
             ConfigEntryBase rain = Inside("DisableRain");
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 ParticleSystem[] parts = new[] { "Drizzle", "Rainbow", "Terrain Dust" }
@@ -236,7 +219,7 @@ namespace Tests
         public void G26_AMapLoadWarmsTheEffectsAndSoundsAndFreesLeftovers()
         {
             Game.Start();
-            With(() =>
+            Game.With(() =>
             {
                 Driver.LoadScene("Harbor");
                 Driver.Frames(3);
@@ -253,7 +236,7 @@ namespace Tests
         {
             Game.Start();
             ConfigEntryBase reuse = Inside("ReduceEffects");
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 Gun gun = (Gun)Player(true).GetComponentInChildren<Weapon>();
@@ -276,7 +259,7 @@ namespace Tests
         {
             Game.Start();
             ConfigEntryBase reduce = Inside("ReduceEffects");
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 Gun gun = (Gun)Player(true).GetComponentInChildren<Weapon>();
@@ -309,7 +292,7 @@ namespace Tests
             ConfigEntryBase reduce = Inside("ReduceEffects");
             global::Settings settings = global::Settings.Instance;
             int level = settings.qualitySetting;
-            With(() =>
+            Game.With(() =>
             {
                 settings.SetQualityLevelDropdown(4);
                 Assert.Equal(ShadowQuality.Disable, QualitySettings.shadows);
@@ -329,7 +312,7 @@ namespace Tests
             Game.Start();
             ConfigEntryBase aniso = Entry("World", "Anisotropic Filtering");
             Assert.Equal(AnisotropicFiltering.ForceEnable, QualitySettings.anisotropicFiltering);
-            With(() => Assert.Equal(AnisotropicFiltering.Enable, QualitySettings.anisotropicFiltering), (aniso, false));
+            Game.With(() => Assert.Equal(AnisotropicFiltering.Enable, QualitySettings.anisotropicFiltering), (aniso, false));
             Assert.Equal(AnisotropicFiltering.ForceEnable, QualitySettings.anisotropicFiltering);
         }
 
@@ -338,7 +321,7 @@ namespace Tests
         {
             Game.Start();
             ConfigEntryBase lower = Entry("World", "Lower Textures");
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 Material wall = GameObject.Find("Building").GetComponent<MeshRenderer>().sharedMaterial;
@@ -359,7 +342,7 @@ namespace Tests
             Game.Start();
             ConfigEntryBase reduce = Inside("ReduceEffects");
             float bias = QualitySettings.lodBias;
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 reduce.BoxedValue = true;
@@ -385,7 +368,7 @@ namespace Tests
         {
             Game.Start();
             ConfigEntryBase none = Entry("World", "No Post-Processing");
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 PostProcessLayer layer = Player(true).playerCamera.GetComponent<PostProcessLayer>();
@@ -408,7 +391,7 @@ namespace Tests
             ConfigEntryBase hide = Entry("Menus", "Hide Default Playlists");
             try
             {
-                With(() =>
+                Game.With(() =>
                 {
                     Assert.Equal(new[] { "Small maps (edited)" }, maps.Playlists.Select(p => p.Name));
                     Assert.Equal("Small maps (edited)", maps.currentPlaylistText.text);
@@ -446,7 +429,7 @@ namespace Tests
         public void G35_MyJoinLineIsTheJoinMessageOthersStay()
         {
             Game.Start();
-            With(() =>
+            Game.With(() =>
             {
                 Assert.Equal("<b>Player</b> is here", Joins("Player"));
                 Assert.Equal("Bob joined the lobby", Joins("Bob"));
@@ -458,7 +441,7 @@ namespace Tests
         {
             Game.Start();
             ConfigEntryBase join = Entry("Menus", "Join Message");
-            With(() =>
+            Game.With(() =>
             {
                 Assert.Equal("Player joined the lobby", Joins("Player"));
                 join.BoxedValue = new string('a', 121);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using StandIn;
 using Xunit;
 
@@ -47,6 +48,27 @@ namespace Tests
                 Driver.Frames(3);
                 Folder = folder;
                 StartLog = Log;
+            }
+        }
+
+        public static ConfigEntryBase Entry(string guid, string section, string key) =>
+            Chainloader.PluginInfos[guid].Instance.Config[new ConfigDefinition(section, key)];
+
+        // Runs act with the settings set, then puts them back and returns to the main menu.
+        public static void With(Action act, params (ConfigEntryBase entry, object value)[] settings)
+        {
+            Start();
+            object[] old = Array.ConvertAll(settings, s => s.entry.BoxedValue);
+            try
+            {
+                foreach (var s in settings) s.entry.BoxedValue = s.value;
+                act();
+            }
+            finally
+            {
+                for (int i = settings.Length - 1; i >= 0; i--) settings[i].entry.BoxedValue = old[i];
+                Driver.LoadScene("MainMenu");
+                Driver.Frames(2);
             }
         }
 

@@ -42,28 +42,8 @@ namespace Tests
             File.WriteAllText(Path.Combine(hits, "cracked.wav"), "RIFF, but no sound");
         }
 
-        private static ConfigEntryBase Entry(string guid, string section, string key) =>
-            Chainloader.PluginInfos[guid].Instance.Config[new ConfigDefinition(section, key)];
+        private static ConfigEntryBase Sound(string key) => Game.Entry(CombatSoundsPlugin.Guid, "Sounds", key);
 
-        private static ConfigEntryBase Sound(string key) => Entry(CombatSoundsPlugin.Guid, "Sounds", key);
-
-        // Runs act with the settings set, then puts them back and returns to the main menu.
-        private static void With(Action act, params (ConfigEntryBase entry, object value)[] settings)
-        {
-            Game.Start();
-            object[] old = settings.Select(s => s.entry.BoxedValue).ToArray();
-            try
-            {
-                foreach (var s in settings) s.entry.BoxedValue = s.value;
-                act();
-            }
-            finally
-            {
-                for (int i = settings.Length - 1; i >= 0; i--) settings[i].entry.BoxedValue = old[i];
-                Driver.LoadScene("MainMenu");
-                Driver.Frames(2);
-            }
-        }
 
         private static void Map()
         {
@@ -108,7 +88,7 @@ namespace Tests
         [Fact]
         public void E1_OwnCrosshairWithPictureColourScaleAndScopedChoice()
         {
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 RawImage image = Ours();
@@ -129,7 +109,7 @@ namespace Tests
         [Fact]
         public void E2_TheGamesCrosshairHiddenWhileOursShowsAndBackWhenOff()
         {
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 CanvasRenderer game = Crosshair.Instance.image.canvasRenderer;
@@ -147,7 +127,7 @@ namespace Tests
         [Fact]
         public void E3_TheFolderHasTheBundledPicturesAndMineShrunk()
         {
-            With(() =>
+            Game.With(() =>
             {
                 foreach (string name in EzCrosshairPlugin.Names) Assert.True(File.Exists(Path.Combine(Custom.Folder, name + ".png")), name);
                 Assert.Equal(new[] { "Default", "dot" }, Custom.All.Take(2));
@@ -164,7 +144,7 @@ namespace Tests
         [Fact]
         public void E3_AFileThatIsNoPictureIsLeftOutWithAWarning()
         {
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 Assert.False(Ours().enabled);
@@ -175,7 +155,7 @@ namespace Tests
         [Fact]
         public void E4_AHitFlashesTheHitColour()
         {
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 Shoot("Body");
@@ -189,7 +169,7 @@ namespace Tests
         public void E5_AStreplayReplayShowsItWhileDead()
         {
             Type replays = AccessTools.TypeByName("Streplay.ReplayPlayer");
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 UnityEngine.Object.FindObjectOfType<KillCam>().GetComponent<Camera>().enabled = true;
@@ -210,7 +190,7 @@ namespace Tests
         [Fact]
         public void S1_MyFileBoostedForHitsSameAsHitForHeadsNoneForKills()
         {
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 Loaded();
@@ -230,7 +210,7 @@ namespace Tests
         [Fact]
         public void S1_DefaultPlaysTheGamesOwnAtItsVolume()
         {
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 Hush();
@@ -243,7 +223,7 @@ namespace Tests
         [Fact]
         public void S1_ASoundThatDoesNotDecodeLeavesTheGamesOwn()
         {
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 Loaded(() => Game.Log.Contains("Couldn't load cracked.wav ("));
@@ -257,7 +237,7 @@ namespace Tests
         [Fact]
         public void S2_AChangePreviewsALoadedConfigDoesNot()
         {
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 var before = Monolith.Profiles.Capture("before");
@@ -279,7 +259,7 @@ namespace Tests
         public void S3_GunSoundsTakeTheirShareOfTheEffectVolume()
         {
             AudioSource effects = null;
-            With(() =>
+            Game.With(() =>
             {
                 Map();
                 effects = SoundManager.Instance._effectsSource;
@@ -304,7 +284,7 @@ namespace Tests
         private static void Round(Action check)
         {
             var clients = new List<ClientInstance>();
-            With(() =>
+            Game.With(() =>
             {
                 try
                 {

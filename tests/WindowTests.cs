@@ -69,9 +69,6 @@ namespace Tests
             return lines.First(l => l.StartsWith("label    (2") && l.Split(',')[1] == y);
         }
 
-        private static ConfigEntryBase Entry(string guid, string section, string key) =>
-            Chainloader.PluginInfos[guid].Instance.Config[new ConfigDefinition(section, key)];
-
         [Fact]
         public void M1_F2OpensTheWindowAndF2EscOrASceneChangeCloseIt()
         {
@@ -112,8 +109,8 @@ namespace Tests
         public void M2_KeysMoveThroughCategoriesAndRowsAndSetTogglesAndSliders()
         {
             Game.Start();
-            var size = (ConfigEntry<float>)Entry(Cross, "Crosshair", "Scale");
-            var scoped = (ConfigEntry<bool>)Entry(Cross, "Crosshair", "Show While Scoped");
+            var size = (ConfigEntry<float>)Game.Entry(Cross, "Crosshair", "Scale");
+            var scoped = (ConfigEntry<bool>)Game.Entry(Cross, "Crosshair", "Show While Scoped");
             try
             {
                 Open();
@@ -146,7 +143,7 @@ namespace Tests
         public void M2_TypedHexSetsTheColourAndABadHexIsOnlyCleared()
         {
             Game.Start();
-            var color = (ConfigEntry<Color>)Entry(Cross, "Crosshair", "Color");
+            var color = (ConfigEntry<Color>)Game.Entry(Cross, "Crosshair", "Color");
             try
             {
                 color.Value = new Color(1f, 1f, 1f, 0.5f);
@@ -176,7 +173,7 @@ namespace Tests
         public void M2_AnActionNeedingASecondPressIsOnlyArmedByTheFirst()
         {
             Game.Start();
-            var size = (ConfigEntry<float>)Entry(Cross, "Crosshair", "Scale");
+            var size = (ConfigEntry<float>)Game.Entry(Cross, "Crosshair", "Scale");
             try
             {
                 size.Value = 1.5f;
@@ -221,7 +218,7 @@ namespace Tests
                 Key(KeyCode.Return);
                 Assert.Contains("Join Message = gl hf", Game.Config("brarafen.straftat.galrobex"));
             }
-            finally { Shut(); BundleMenu.Key.Value = KeyCode.F2; Entry("brarafen.straftat.galrobex", "Menus", "Join Message").BoxedValue = ""; }
+            finally { Shut(); BundleMenu.Key.Value = KeyCode.F2; Game.Entry("brarafen.straftat.galrobex", "Menus", "Join Message").BoxedValue = ""; }
         }
 
         [Fact]
@@ -253,7 +250,7 @@ namespace Tests
         public void M4_EveryCategoryHasItsPageAndRowsGreyWhileWhatTheyNeedIsOff()
         {
             Game.Start();
-            var style = (ConfigEntry<string>)Entry(Cross, "Crosshair", "Crosshair");
+            var style = (ConfigEntry<string>)Game.Entry(Cross, "Crosshair", "Crosshair");
             string was = style.Value;
             try
             {
