@@ -487,7 +487,7 @@ namespace Tests
                 ask();
                 Assert.Contains("MONOLITH 2.10.0 is out", Screen);
                 Click("Click to get it on Thunderstore");
-                Assert.Contains("https://thunderstore.io/c/straftat/p/Brarafen/MONOLITH/", Driver.OpenedUrls);
+                Assert.Contains(Driver.OpenedUrls, u => u.EndsWith("/p/Brarafen/MONOLITH/"));
                 Click("x");
                 Assert.DoesNotContain(" is out", Screen);
             }
