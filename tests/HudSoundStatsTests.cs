@@ -40,6 +40,7 @@ namespace Tests
             for (int i = 0; i < 2205; i++) wav.Write((short)(16384 * Math.Sin(i * 2 * Math.PI * 440 / 22050)));
             wav.Dispose();
             File.WriteAllText(Path.Combine(hits, "cracked.wav"), "RIFF, but no sound");
+            File.Copy(Path.Combine(hits, "ping.wav"), Path.Combine(Directory.CreateDirectory(Path.Combine(plugins, "MONOLITH", "MeleeKillSounds")).FullName, "slash.wav"));
         }
 
         private static ConfigEntryBase Sound(string key) => Game.Entry(CombatSoundsPlugin.Guid, "Sounds", key);
@@ -232,6 +233,25 @@ namespace Tests
                 Assert.Contains("so the game's own hit sound plays.", Game.Log);
                 Assert.Equal(new[] { "fire 1", "body hit 1" }, GamePlayed);
             }, (Sound("Hit Sound"), "cracked"));
+        }
+
+        [Fact]
+        public void S1_AMeleeKillPlaysTheMeleeKillSound()
+        {
+            Game.With(() =>
+            {
+                Map();
+                MeleeWeapon knife = GameScenes.Knife(UnityEngine.Object.FindObjectsOfType<PlayerPickup>().First(p => p.IsOwner));
+                knife.damage = 4f;
+                Loaded(() => CombatSoundsPlugin.MeleeKill.HasSound);
+                Hush();
+                knife.target = Body("Enemy").transform.Find("Body").gameObject;
+                knife.Fire();
+                Driver.Frame();
+                Assert.True(Body("Enemy").isDead);
+                Assert.Equal(new[] { "slash 1" }, Played);
+                Assert.Equal(new[] { "knife body hit 0.8" }, knife.audio.Plays.Select(p => p.clip.name + " " + p.volume));
+            }, (Sound("Kill Sound"), "None"), (Sound("Melee Kill Sound"), "slash"));
         }
 
         [Fact]

@@ -463,6 +463,22 @@ public static class GameScenes
         return c;
     }
 
+    // A knife (a melee weapon, which the map has none of lying about) with its own sounds, picked up into pickup's left hand.
+    public static MeleeWeapon Knife(PlayerPickup pickup)
+    {
+        GameObject go = Go("Knife", null, false);
+        go.AddComponent<AudioSource>();
+        ItemBehaviour item = go.AddComponent<ItemBehaviour>();
+        MeleeWeapon knife = go.AddComponent<MeleeWeapon>();
+        knife.headHitClip = Clip("knife head hit");
+        knife.bodyHitClip = Clip("knife body hit");
+        knife.deathClip = Clip("knife death");
+        knife.IsOwner = item.IsOwner = pickup.IsOwner;
+        go.SetActive(true);
+        pickup.PickUp(item, true);
+        return knife;
+    }
+
     // The death's blood, the ragdoll and a body part (each with renderer, collider, rigidbody), the guns' hit blood, and
     // the placement preview (its model on the weapon camera's layer).
     private static void BodyPrefabs()
