@@ -23,7 +23,7 @@ namespace Tests
                 Assert.True(Chainloader.PluginInfos.TryGetValue(guid, out var info), guid + " is not loaded");
                 Assert.NotNull(info.Instance);
                 if (guid != "kestrel.straftat.modmenu")
-                    Assert.Contains("[", Game.Config(guid));
+                    Assert.Contains("# Setting type:", Game.Config(guid));
             }
             string log = Game.StartLog;
             Assert.Contains("MONOLITH 2.9.5 loaded.", log);
