@@ -80,6 +80,7 @@ namespace Tests
         [Fact]
         public void M7_SavedConfigsSaveLoadUndoExportDeleteImport()
         {
+            Game.Start();
             int was = FrameCap.Fps.Value;
             try
             {
@@ -181,6 +182,7 @@ namespace Tests
         [Fact]
         public void M8_GameSettingsTravelInConfigs()
         {
+            Game.Start();
             string[] keys = { "fovValue", "masterVolume", "mouseSensitivity" };
             var had = keys.ToDictionary(k => k, k => PlayerPrefs.HasKey(k) ? (float?)PlayerPrefs.GetFloat(k) : null);
             InputAction jump = InputManager.inputActions.Player.Jump;
@@ -225,13 +227,13 @@ namespace Tests
         [Fact]
         public void M8_WithoutIncludeControlsSensitivityAndBindingsStay()
         {
+            Game.Start();
             InputAction jump = InputManager.inputActions.Player.Jump;
             var p = new Profiles.Profile { Name = "j6" };
             p.Values[Profiles.IdOf(GameConfig.Mod, GameConfig.Settings, "mouseSensitivity")] = "3";
             p.Values[Profiles.IdOf(GameConfig.Mod, GameConfig.Binds, "all")] = "1";
             p.Values[Profiles.IdOf(GameConfig.Mod, GameConfig.Binds, GameConfig.BindKey(jump, 0))] = "<Keyboard>/f";
             p.Values[Profiles.IdOf(GameConfig.Mod, GameConfig.Settings, "damageIntensity")] = "0.25";
-            Game.Start();
             Settings s = Settings.Instance;
             float sens = s.mouseSensitivity, damage = s.damageIntensity;
             bool had = PlayerPrefs.HasKey("damageIntensity");
@@ -253,6 +255,7 @@ namespace Tests
         [Fact]
         public void M9_ExtraJumpKeyAndAWheelJumpDoesNotDrop()
         {
+            Game.Start();
             InputAction drop = InputManager.inputActions.Player.Drop;
             try
             {
@@ -416,6 +419,7 @@ namespace Tests
         [Fact]
         public void M15_FrameCapThroughThePlayerLoop()
         {
+            Game.Start();
             int vsync = QualitySettings.vSyncCount, fps = FrameCap.Fps.Value;
             Func<bool> stepped = () => PlayerLoop.GetCurrentPlayerLoop().subSystemList[0].subSystemList[0].type.Name == "StartStep";
             try

@@ -100,7 +100,7 @@ namespace Tests
                 Assert.True(TweaksPlugin.JobLimit && TweaksPlugin.VoiceOffThread && TweaksPlugin.MouseEventsOff);
                 Assert.False(TweaksPlugin.CrosshairFix || TweaksPlugin.KillCamLean);
             }, () => { TweaksPlugin.Test("solo", ""); GalroBexPlugin.UltimateTweaksOn.Value = true; });
-            Assert.Equal(2, JobsUtility.JobWorkerCount);
+            Assert.Equal(Math.Min(2, JobsUtility.JobWorkerMaximumCount), JobsUtility.JobWorkerCount);   // at most what the machine has
         }
 
         [Fact]
@@ -375,7 +375,7 @@ namespace Tests
         public void U14_PreCompileVoiceKeyOffThreadJobWorkers()
         {
             Game.Start();
-            Assert.Equal(2, JobsUtility.JobWorkerCount);
+            Assert.Equal(Math.Min(2, JobsUtility.JobWorkerMaximumCount), JobsUtility.JobWorkerCount);
             var early = (HashSet<Type>)AccessTools.Field(typeof(Patches), "preInited").GetValue(null);
             Assert.Equal(new[] { "EasyDecalManager", "MeshUtil" }, early.Select(t => t.Name).OrderBy(n => n));
             MethodInfo start = M(typeof(Steamworks.SteamUser), "StartVoiceRecording");

@@ -255,7 +255,8 @@ namespace Tests
             try
             {
                 Open();
-                string[] heads = { "Style", "Back / forward", "No tilt", "", "", "", "", "", "", "", "Language / Язык" };
+                string[] heads = { "Style", "Back / forward", "No tilt", "Match stats", "Hide my tracers", "Suit", "Hitsound",
+                "Sensitivity in cm/360", "Reduce VFX+", "Save as new", "Language / Язык" };
                 for (int i = 0; i < heads.Length; i++)
                 {
                     Page(i);

@@ -85,7 +85,6 @@ namespace HeathenEngineering.DEMO
         /// <summary>Sends to the lobby; Steam hands every message back to its sender too.</summary>
         public void SendChatMessage(string message)
         {
-            if (string.IsNullOrWhiteSpace(message)) return;
             LobbyChatMsg sent = new LobbyChatMsg { sender = UserData.Me, message = message };
             Api.Post(() => { if (this != null) HandleChatMessage(sent); });
         }
