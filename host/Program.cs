@@ -27,8 +27,8 @@ namespace Host
 
             GameScenes.Install();
             Driver.GameFolder = game;
-            Driver.LoadScene("MainMenu");
             Chainloader.Start(game);
+            Driver.LoadScene("MainMenu");
             Driver.Frames(3);
             Console.WriteLine($"Game folder {game}: {Chainloader.PluginInfos.Count} plug-ins loaded");
             foreach (var info in Chainloader.PluginInfos.Values)

@@ -318,9 +318,11 @@ namespace Tests
             using (Map(P.MinimalHudColor.Entry))
             {
                 TMP_Text speed = Me.speedometer;
+                // Cyan, saved in the file before the start.
+                Assert.Equal(Color.cyan, Pm.minimalistHealthText.color);
+                Assert.Equal(Color.cyan, Pm.rightGunAmmo.color);
+                Assert.Equal(Color.cyan, speed.color);
                 P.MinimalHudColor.Entry.BoxedValue = new Color(0f, 1f, 1f, 0.5f);
-                Assert.Equal(new Color(0f, 1f, 1f, 0.5f), Pm.minimalistHealthText.color);
-                Assert.Equal(new Color(0f, 1f, 1f, 0.5f), Pm.rightGunAmmo.color);
                 Assert.Equal(new Color(0f, 1f, 1f, 0.5f), speed.color);
                 P.MinimalHudColor.Entry.BoxedValue = P.MinimalHudColor.Entry.DefaultValue;
                 Assert.Equal(Color.white, speed.color);
@@ -335,19 +337,18 @@ namespace Tests
                 NextToLooseGun();
                 TMP_Text grab = Pm.grabPopup;
                 Vector2 at = grab.rectTransform.anchoredPosition;
-                Material game = grab.fontSharedMaterial;
-                P.PromptColor.Entry.BoxedValue = Color.green;
+                // Green, saved in the file before the start.
+                Assert.Equal(Color.green, grab.fontSharedMaterial.GetColor(ShaderUtilities.ID_OutlineColor));
                 P.PromptX.Value = 100f;
                 P.PromptScale.Value = 1.5f;
-                Assert.Equal(Color.green, grab.fontSharedMaterial.GetColor(ShaderUtilities.ID_OutlineColor));
-                Assert.Equal(new Color32(255, 141, 0, 255), (Color32)game.GetColor(ShaderUtilities.ID_OutlineColor));
                 Assert.Equal(at + new Vector2(100f, 0f), grab.rectTransform.anchoredPosition);
                 Assert.Equal(1.5f, grab.rectTransform.localScale.x);
                 P.HidePickupPrompts.Value = true;
                 Assert.Equal(0f, grab.GetComponent<CanvasGroup>().alpha);
                 Assert.Equal(1f, Pm.interactPopup.GetComponent<CanvasGroup>()?.alpha ?? 1f);
                 P.PromptColor.Entry.BoxedValue = P.PromptColor.Entry.DefaultValue;
-                Assert.Same(game, grab.fontSharedMaterial);
+                Assert.Equal("Prompt Outline", grab.fontSharedMaterial.name);
+                Assert.Equal(new Color32(255, 141, 0, 255), (Color32)grab.fontSharedMaterial.GetColor(ShaderUtilities.ID_OutlineColor));
             }
         }
 
@@ -358,9 +359,11 @@ namespace Tests
             {
                 NextToLooseGun();
                 Assert.Equal("Pick up [Pistol] [E]", Pm.grabPopup.text);
+                Assert.Equal("Interact [E]", Pm.interactPopup.text);
                 P.HideKeyPrompt.Value = true;
                 Driver.Frame();
                 Assert.Equal("Pick up [Pistol]", Pm.grabPopup.text);
+                Assert.Equal("Interact", Pm.interactPopup.text);
             }
         }
 

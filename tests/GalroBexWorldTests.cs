@@ -311,8 +311,16 @@ namespace Tests
         {
             Game.Start();
             ConfigEntryBase aniso = Entry("World", "Anisotropic Filtering");
+            global::Settings settings = global::Settings.Instance;
+            int level = settings.qualitySetting;
             Assert.Equal(AnisotropicFiltering.ForceEnable, QualitySettings.anisotropicFiltering);
-            Game.With(() => Assert.Equal(AnisotropicFiltering.Enable, QualitySettings.anisotropicFiltering), (aniso, false));
+            Game.With(() =>
+            {
+                Assert.Equal(AnisotropicFiltering.Enable, QualitySettings.anisotropicFiltering);    // the game's level 2
+                settings.SetQualityLevelDropdown(0);
+                Assert.Equal(AnisotropicFiltering.Disable, QualitySettings.anisotropicFiltering);
+            }, (aniso, false));
+            settings.SetQualityLevelDropdown(level);
             Assert.Equal(AnisotropicFiltering.ForceEnable, QualitySettings.anisotropicFiltering);
         }
 

@@ -10,16 +10,17 @@ using Xunit;
 namespace Tests
 {
     // The program as host/ starts it, once per test run: a game folder with the built plug-ins in BepInEx/plugins,
-    // the scene MainMenu, the Chainloader, a few frames. The tests then act as the game does.
+    // the Chainloader, the scene MainMenu, a few frames. The tests then act as the game does.
     public static class Game
     {
         public static string Folder { get; private set; }
         private static readonly object Gate = new object();
 
-        // Settings files from older versions, in the config folder before the start (the "old keys carried over" jobs).
+        // Settings files from older versions, in the config folder before the start (the "old keys carried over" jobs),
+        // and colours saved before the start (G13, G14).
         private static readonly (string Guid, string Text)[] OldSettings =
         {
-            ("brarafen.straftat.galrobex", "[Viewmodel]\nBullet Trail Opacity = 0.05\n\n[HUD]\nHitmarker Scale = big\n"),
+            ("brarafen.straftat.galrobex", "[Viewmodel]\nBullet Trail Opacity = 0.05\n\n[HUD]\nHitmarker Scale = big\nMinimal HUD Color = 00FFFFFF\n\n[Interaction]\nPrompt Color = 00FF00FF\n"),
             ("brarafen.straftat.cameratweaks", "[Camera]\nSprintFovIncrease = 20\n"),
             ("brarafen.straftat.swordstance", "[Sword Stance]\nWeapons = Sword, Nonsense, AK-K\nViewmodel FOV = 90\n\n[Experimental]\nOne Camera Hides Weapon Effects = false\n"),
             ("modauthor.straftat.minimalviewmodels", "[Viewmodel]\nViewmodel FOV = 150\nViewmodel X Offset = left\nInvisible Viewmodels = false\n"),
@@ -43,8 +44,8 @@ namespace Tests
                     File.WriteAllText(Path.Combine(folder, "BepInEx", "config", guid + ".cfg"), text);
                 Driver.GameFolder = folder;
                 GameScenes.Install();
-                Driver.LoadScene("MainMenu");
                 Chainloader.Start(folder);
+                Driver.LoadScene("MainMenu");
                 Driver.Frames(3);
                 Folder = folder;
                 StartLog = Log;

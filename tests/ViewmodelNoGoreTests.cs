@@ -175,7 +175,13 @@ namespace Tests
                     float ratio = Mathf.Tan(cam.fieldOfView / 2f * Mathf.Deg2Rad) / Mathf.Tan(View.Fov.Value / 2f * Mathf.Deg2Rad);
                     Assert.Equal(ratio, posed.x, 4);
                     Assert.Equal(Vector3.one, bob.localScale);
-                }, (ViewmodelTweaksPlugin.OneCamera, true));
+                    // My muzzle flash: drawn by the second camera while the setting is off, not drawn while it is on.
+                    Renderer Flash() { Pistol(me).Fire(); Driver.Frame(); return Pistol(me).spawned.Last(x => x != null && x.name == "MuzzleFlash(Clone)").GetComponentInChildren<Renderer>(true); }
+                    Assert.True(Flash().enabled);
+                    Assert.True(weaponCam.enabled);
+                    ViewmodelTweaksPlugin.HideEffects.Value = true;
+                    Assert.False(Flash().enabled);
+                }, (ViewmodelTweaksPlugin.OneCamera, true), (ViewmodelTweaksPlugin.HideEffects, false));
             }
             finally { Camera.onPreCull -= look; }
             Assert.True(weaponCam.enabled);

@@ -11,14 +11,11 @@ namespace GalroBex
     internal static class KeyPrompt
     {
         /// <summary>
-        /// Last cut, so that a line written again every frame is searched once and
-        /// not once per frame it is on screen.
+        /// Last cut of each prompt (0 grab, 1 interact), so that a line written again every frame
+        /// is searched once and not once per frame it is on screen.
         /// </summary>
-        static string _from;
-        /// <summary>
-        /// One cache shared by both prompts; switching between them triggers a fresh search.
-        /// </summary>
-        static string _to;
+        static readonly string[] _from = new string[2];
+        static readonly string[] _to = new string[2];
 
         internal static void Install()
         {
@@ -45,8 +42,8 @@ namespace GalroBex
                 if (manager == null)
                     return;
 
-                Cut(manager.grabPopup);
-                Cut(manager.interactPopup);
+                Cut(manager.grabPopup, 0);
+                Cut(manager.interactPopup, 1);
             }
             catch (Exception error)
             {
@@ -60,7 +57,7 @@ namespace GalroBex
         /// Only a line that ends in "]" and holds a " [" is cut; anything else is
         /// left alone.
         /// </summary>
-        static void Cut(TMP_Text text)
+        static void Cut(TMP_Text text, int i)
         {
             // A hidden prompt is left as it is.
             if (text == null || !text.gameObject.activeSelf)
@@ -73,15 +70,15 @@ namespace GalroBex
 
             // Only changes when the line does, so the same line is not searched
             // for its bracket twice in a row.
-            if (ReferenceEquals(shown, _from) || shown == _from)
+            if (ReferenceEquals(shown, _from[i]) || shown == _from[i])
             {
                 // The game wrote the full line again, so the cut form is put back.
-                text.text = _to;
+                text.text = _to[i];
                 return;
             }
 
             // Already cut by the other prompt hook this frame: left as it is.
-            if (shown == _to)
+            if (shown == _to[i])
                 return;
 
             // Only the last bracket goes: "Pick up [Gun] [E]" becomes "Pick up [Gun]", and "Grab
@@ -91,9 +88,9 @@ namespace GalroBex
             if (open < 0)
                 return;
 
-            _from = shown;
-            _to = shown.Substring(0, open);
-            text.text = _to;
+            _from[i] = shown;
+            _to[i] = shown.Substring(0, open);
+            text.text = _to[i];
         }
     }
 }

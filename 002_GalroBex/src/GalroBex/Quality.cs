@@ -16,7 +16,6 @@ namespace GalroBex
         static int _textures;
         static int _msaa;
         static AnisotropicFiltering _aniso;
-        static bool _anisoRead;
         const int PerFrame = 8;
         static int _level;
         static int _run;
@@ -113,15 +112,9 @@ namespace GalroBex
                 _reflections = QualitySettings.realtimeReflectionProbes;
                 _textures = QualitySettings.masterTextureLimit;
                 _msaa = QualitySettings.antiAliasing;
+                _aniso = QualitySettings.anisotropicFiltering;
                 _saved = true;
-                // Anisotropic filtering is read only once, and later quality level changes don't
-                // refresh the saved value.
-                if (!_anisoRead)
-                {
-                    _aniso = QualitySettings.anisotropicFiltering;
-                    _anisoRead = true;
-                    GalroBexPlugin.Log.LogInfo("The game's anisotropic filtering: " + _aniso + ".");
-                }
+                GalroBexPlugin.Log.LogInfo("The game's anisotropic filtering: " + _aniso + ".");
             }
 
             ShadowQuality wantShadows = reduce ? ShadowQuality.Disable : _shadows;

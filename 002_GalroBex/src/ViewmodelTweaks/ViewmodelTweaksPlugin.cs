@@ -101,7 +101,7 @@ namespace ViewmodelTweaks
 
         private static bool HidesEffects
         {
-            get { return true; }
+            get { return HideEffects.Value; }
         }
 
         /// <summary>

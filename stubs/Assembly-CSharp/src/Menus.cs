@@ -128,8 +128,7 @@ public class Settings : MonoBehaviour
     {
         Instance = this;
         normalFovValue = PlayerPrefs.GetFloat("fovValue", normalFovValue);
-        qualitySetting = PlayerPrefs.GetInt("qualitySetting", qualitySetting);
-        QualitySettings.SetQualityLevel(qualitySetting, true);
+        SetQualityLevelDropdown(PlayerPrefs.GetInt("qualitySetting", qualitySetting));
         minimalistUi = PlayerPrefs.GetInt("minimalistUi", 0) == 1;
     }
 

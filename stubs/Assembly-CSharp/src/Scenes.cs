@@ -361,8 +361,10 @@ public static class GameScenes
         building.GetComponent<MeshRenderer>().sharedMaterial = wall;
         Add<MeshRenderer>("God Rays").sharedMaterial = new Material(Shader.Find("Legacy Shaders/Particles/Additive")) { name = "Rays", renderQueue = 3000 };
 
-        // A gun lying on the ground, out of reach of the player's start.
+        // A gun lying on the ground and a door beside it, out of reach of the player's start.
         Weapon(null, "Pistol", new Vector3(4f, 0f, 0f));
+        local.GetComponent<PlayerPickup>().interactTarget = Go("Door");
+        local.GetComponent<PlayerPickup>().interactTarget.transform.position = new Vector3(4f, 0f, 2f);
     }
 
     // A HUD counter beside its label, in a holder that wakes once both are in it (as a scene file loads them).

@@ -62,8 +62,7 @@ namespace BepInEx
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
                 ?? throw new InvalidOperationException($"{GetType()} inherits from BaseUnityPlugin without a BepInPlugin attribute");
             if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info))
-                info = new PluginInfo { Metadata = meta, Dependencies = Array.Empty<BepInDependency>(), Location = GetType().Assembly.Location, Type = GetType() };
-            info.Instance = this;
+                info = new PluginInfo { Metadata = meta, Dependencies = Array.Empty<BepInDependency>(), Location = GetType().Assembly.Location, Type = GetType(), Instance = this };
             Info = info;
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
