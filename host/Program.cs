@@ -80,7 +80,7 @@ namespace Host
             object target = method.IsStatic ? null : UnityEngine.Object.FindObjectsOfType(type).FirstOrDefault();
             if (!method.IsStatic && target == null) { Console.WriteLine($"no {type.Name} in the scene"); return; }
             var ps = method.GetParameters();
-            object[] values = args.Select((a, i) => ps[i].ParameterType.IsEnum ? Enum.Parse(ps[i].ParameterType, a, true)
+            object[] values = args.Select((a, i) => a == "null" && !ps[i].ParameterType.IsValueType ? null : ps[i].ParameterType.IsEnum ? Enum.Parse(ps[i].ParameterType, a, true)
                 : Convert.ChangeType(a, ps[i].ParameterType, CultureInfo.InvariantCulture)).ToArray();
             object result = method.Invoke(target, values);
             Console.WriteLine(method.ReturnType == typeof(void) ? "done" : "= " + (result ?? "null"));

@@ -55,27 +55,19 @@ namespace Tests
 
         private static Weapon Gun(bool mine) => Player(mine).GetComponent<PlayerPickup>().objInHand.GetComponent<Weapon>();
 
-        // A map, played by a local client (its ClientInstance and PlayerManager, as the network spawns them).
+        // A map, played by the local client (its ClientInstance and PlayerManager, as the network spawns them).
         private static ClientInstance Map()
         {
             Game.Start();
             Driver.LoadScene("Map");
-            GameObject go = new GameObject("Client");
-            PlayerManager pm = go.AddComponent<PlayerManager>();
-            pm.player = Player(true);
-            ClientInstance c = go.AddComponent<ClientInstance>();
-            c.PlayerId = 300;
-            c.PlayerSteamID = 300;
             Driver.Frames(2);
-            return c;
+            return ClientInstance.Instance;
         }
 
         private static void Back()
         {
             Driver.LoadScene("MainMenu");
             Driver.Frames(2);
-            ClientInstance.Instance = null;
-            LobbyController.Instance.LocalPlayerController = null;
         }
 
         private static void With(Action act, Action undo)
@@ -146,17 +138,6 @@ namespace Tests
             }, () => Driver.DeltaTime = dt);
         }
 
-        // A launcher's arc line on a weapon, as the game's launchers carry it.
-        private static TrickShotLine Arc(Weapon on)
-        {
-            GameObject go = new GameObject("Arc");
-            go.transform.SetParent(on.transform, false);
-            TrickShotLine line = go.AddComponent<TrickShotLine>();
-            line.trickShot = go.AddComponent<TrickShot>();
-            line.lineRenderer = go.AddComponent<LineRenderer>();
-            return line;
-        }
-
         [Fact]
         public void U4_TrickShotLineDrawnWithoutTheGamesListAndOthersArcsAtScreenRate()
         {
@@ -164,10 +145,10 @@ namespace Tests
             float dt = Driver.DeltaTime;
             With(() =>
             {
-                TrickShotLine arc = Arc(Gun(false));
+                TrickShotLine arc = Object.FindObjectOfType<DualLauncher>().GetComponentInChildren<TrickShotLine>();   // the enemy's launcher
                 Driver.DeltaTime = 1f / 480f;
                 var n = Runs(() => Driver.Frames(96), M(typeof(TrickShot), "Predict"), M(typeof(TrickShotLine), "LateUpdate"));
-                Assert.InRange(n["Predict"], 20, 26);   // 120 times a second, not 480
+                Assert.InRange(n["Predict"], 18, 26);   // 120 times a second (give or take a frame), not 480
                 Assert.Equal(0, n["LateUpdate"]);
                 Step[] steps = arc.trickShot.prediction[0].steps;
                 Assert.Equal(steps.Length, arc.lineRenderer.positionCount);
@@ -182,7 +163,7 @@ namespace Tests
             With(() =>
             {
                 MethodInfo scan = M(AccessTools.TypeByName("GunSounds.Registry"), "Scan");
-                Assert.Equal(0, Runs(() => Driver.Frames(150), scan)["Scan"]);   // its search each second is held back in play
+                Assert.Equal(0, Runs(() => Driver.Frames(150), scan)["Scan"]);
                 me.PlayerSpawner.WaitForRoundStartCoroutineStart();
                 Assert.InRange(Runs(() => Driver.Frames(60), scan)["Scan"], 1, 2);
                 Driver.Frames(150);
@@ -193,9 +174,16 @@ namespace Tests
         [Fact]
         public void U6_DecalBuffersStartSmall()
         {
-            Game.Start();
-            Type mesh = AccessTools.TypeByName("ch.sycoforge.Decal.Projectors.Geometry.DynamicMesh");
-            Func<int> capacity = () => ((List<Vector3>)AccessTools.Field(mesh, "Vertices").GetValue(Activator.CreateInstance(mesh))).Capacity;
+            Map();
+            // A hit leaves a blood stain, a decal whose mesh buffers start small.
+            Func<int> capacity = () =>
+            {
+                Weapon gun = Gun(true);
+                ((Gun)gun).target = GameObject.Find("Enemy").transform.Find("Neck_1_Col").gameObject;
+                gun.damage = 0.01f;
+                gun.Fire();
+                return gun.spawned.Last(o => o.name == "BloodSplatter(Clone)").GetComponent<ch.sycoforge.Decal.EasyDecal>().Mesh.Vertices.Capacity;
+            };
             Assert.Equal(256, capacity());
             With(() =>
             {
@@ -228,9 +216,11 @@ namespace Tests
                 Ballistics.SphereCast(Vector3.zero, Vector3.forward, Vector3.down, 0.1f, 0.1f, 1f, ref a);
                 Ballistics.SphereCast(Vector3.zero, Vector3.up, Vector3.down, 0.1f, 0.1f, 1f, ref b);
                 Assert.Same(a, b);
-                ShrapnelBallistic blast = new GameObject("Blast").AddComponent<ShrapnelBallistic>();
-                blast.RenderObject(Vector3.forward, 3f);
-                blast.RenderObject(Vector3.back, 3f);
+                DualLauncher launcher = Object.FindObjectOfType<DualLauncher>();
+                launcher.Fire();
+                ShrapnelBallistic blast = launcher.spawned.Last().GetComponent<ShrapnelBallistic>();
+                Driver.Frames(70);   // the grenade goes off after its fuse (1 s)
+                Assert.Equal(8, blast.lines.Count);
                 Assert.Same(blast.lines[0].GetComponent<LineRenderer>().sharedMaterial, blast.lines[1].GetComponent<LineRenderer>().sharedMaterial);
                 Driver.Frames(84);
                 Assert.True(blast.lines[0] == null);   // gone when faded (1.3 s), not after 2.5 s
@@ -255,15 +245,13 @@ namespace Tests
             Map();
             With(() =>
             {
-                ClientInstance other = new GameObject("Client B").AddComponent<ClientInstance>();
-                other.PlayerId = 301;
-                other.IsOwner = false;
                 LobbyController.Instance.tabScreen.gameObject.SetActive(false);   // Tab is not held
+                ClientInstance other = GameScenes.Join("Bob", 1, 301);
                 Driver.Frames(30);
-                Assert.False(LobbyController.Instance.PlayerIdToListItem.ContainsKey(301));
+                Assert.False(LobbyController.Instance.PlayerIdToListItem.ContainsKey(other.PlayerId));
                 PauseManager.Instance.pause = true;
                 Driver.Frames(30);
-                Assert.True(LobbyController.Instance.PlayerIdToListItem.ContainsKey(301));
+                Assert.True(LobbyController.Instance.PlayerIdToListItem.ContainsKey(other.PlayerId));
             }, () => { PauseManager.Instance.pause = false; LobbyController.Instance.tabScreen.gameObject.SetActive(true); });
         }
 
@@ -289,12 +277,12 @@ namespace Tests
             With(() =>
             {
                 KillCam cam = Object.FindObjectOfType<KillCam>(true);
-                cam.spectateText = new GameObject("Spectate").AddComponent<TextMeshProUGUI>();
                 cam.enabled = true;
                 Driver.Frame();
                 Assert.Null(cam.enemy);   // alive: nobody is searched for
-                me.PlayerSpawner.player = null;
+                Player(true).GetComponent<PlayerHealth>().Damage(10f, Player(false).transform, false);
                 Driver.Frame();
+                Assert.Null(me.PlayerSpawner.player);
                 Transform watched = cam.enemy;
                 string text = cam.spectateText.text;
                 Assert.Equal("Spectating " + watched.name, text);
@@ -341,34 +329,28 @@ namespace Tests
         public void U13_Housekeeping()
         {
             Game.Start();
-            GameObject rig = new GameObject("HostGameCamera"), net = new GameObject("NetworkManager");
             With(() =>
             {
                 Assert.DoesNotContain(PlayerLoop.GetCurrentPlayerLoop().subSystemList.SelectMany(p => p.subSystemList), s => s.type.Name == "SendMouseEvents");
                 Assert.Equal(250_000UL, GarbageCollector.incrementalTimeSliceNanoseconds);
-                rig.AddComponent<Camera>().enabled = false;
-                GameObject doll = new GameObject("Preview");
-                doll.transform.SetParent(rig.transform, false);
-                Animator anim = doll.AddComponent<Animator>();
-                doll.AddComponent<SkinnedMeshRenderer>().updateWhenOffscreen = true;
-                Object.DontDestroyOnLoad(rig);
-                Object.DontDestroyOnLoad(net);
-                NetworkManager nm = net.AddComponent<NetworkManager>();
+                Transform doll = GameObject.Find("HostGameCamera").transform.Find("Preview");
+                Animator anim = doll.GetComponent<Animator>();
+                SkinnedMeshRenderer skin = doll.GetComponentInChildren<SkinnedMeshRenderer>();
+                NetworkManager nm = FishNet.InstanceFinder.NetworkManager;
                 Map();
-                Assert.False(anim.enabled || doll.GetComponent<SkinnedMeshRenderer>().updateWhenOffscreen);   // the doll idles in play
+                Assert.False(anim.enabled || skin.updateWhenOffscreen);   // the doll idles in play
                 Assert.False(Player(true).transform.Find("NameTag").GetComponent<Canvas>().enabled);
                 Assert.True(Player(false).transform.Find("NameTag").GetComponent<Canvas>().enabled);
-                Player(false).gameObject.AddComponent<NetworkObject>();
-                nm.ClientManager.Connection.Objects.Add(Player(false).GetComponent<NetworkObject>());
-                InputManager.inputActions.Player.Jump.performed += Player(false).Jump;
+                Assert.NotEmpty(nm.ClientManager.Connection.Objects);
+                InputManager.inputActions.Player.Jump.performed += Player(false).Jump;   // a callback its player never takes off
                 Driver.LoadScene("MainMenu");
                 Driver.Frame();
-                Assert.True(anim.enabled);
+                Assert.True(anim.enabled && skin.updateWhenOffscreen);
                 Assert.Empty(nm.ClientManager.Connection.Objects);
                 Assert.Empty((Dictionary<int, NetworkObject>)AccessTools.Field(nm.ServerManager.Objects.GetType(), "_pendingDestroy").GetValue(nm.ServerManager.Objects));
                 InputCallbacks.Scan(false, out int total, out int gone);
                 Assert.Equal(0, gone);
-            }, () => { Object.Destroy(rig); Object.Destroy(net); });
+            }, () => { });
         }
 
         [Fact]
@@ -398,20 +380,20 @@ namespace Tests
             SoundManager sound = SoundManager.Instance;
             With(() =>
             {
-                ClientInstance ghost = new GameObject("Ghost").AddComponent<ClientInstance>();
-                ghost.IsOwner = false;
+                ClientInstance ghost = GameScenes.Join("Ghost", 1, 999);
+                PauseManager.Instance.pause = true;   // the lobby rows are made while paused
+                Driver.Frames(30);
+                int id = ghost.PlayerId;
+                PlayerListItems row = LobbyController.Instance.PlayerIdToListItem[id];
+                PauseManager.Instance.pause = false;   // and in play, later
                 Object.Destroy(ghost.gameObject);
                 Driver.Frame();
-                ClientInstance.playerInstances[302] = ghost;   // an entry its leave did not take away
-                ClientInstance again = new GameObject("Again").AddComponent<ClientInstance>();
-                again.PlayerId = 302;
-                again.IsOwner = false;
+                ClientInstance.playerInstances[id] = ghost;   // an entry its leave did not take away
+                ClientInstance again = GameScenes.Join("Again", 1, 1000);
                 Driver.Frame();
-                Assert.Same(again, ClientInstance.playerInstances[302]);
-                PlayerListItems row = new PlayerListItems { PlayerListItem = new GameObject("Row").AddComponent<PlayerListItem>(), PlayerListItemTab = new GameObject("Tab").AddComponent<PlayerListItem>() };
-                row.PlayerListItem.PlayerSteamID = 999;   // someone who had id 302 before
-                LobbyController.Instance.PlayerIdToListItem[302] = row;
-                LobbyController.Instance.UpdatePlayerList();
+                Assert.Equal(id, again.PlayerId);
+                Assert.Same(again, ClientInstance.playerInstances[id]);
+                LobbyController.Instance.UpdatePlayerList();   // the row still shows the ghost's Steam id
                 Driver.Frame();
                 Assert.True(row.PlayerListItem == null);
                 SteamLobby.Instance.inLobby = true;

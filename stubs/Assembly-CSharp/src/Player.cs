@@ -410,6 +410,9 @@ public class PlayerHealth : NetworkBehaviour
         if (spawnedRagdoll) return;
         spawnedRagdoll = true;
         isDead = true;
+        // The local player's death: its client lets go of the player, and the kill cam watches the others.
+        if (IsOwner && playerValues != null && playerValues.playerClient != null && playerValues.playerClient.PlayerSpawner != null) playerValues.playerClient.PlayerSpawner.player = null;
+        if (IsOwner && killCamScript != null) killCamScript.enabled = killCamScript.GetComponent<Camera>().enabled = true;
         if (bloodFX != null) spawned.Add(Object.Instantiate(bloodFX, transform.position, Quaternion.identity, transform));
         if (hatObject != null) Hat(hatObject);
         if (explode)

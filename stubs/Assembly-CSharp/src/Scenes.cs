@@ -14,7 +14,7 @@ public static class GameScenes
     private static bool managers;
     // The weapons' effect prefabs (assets outside every scene), made once.
     private static GameObject flashPrefab, impactPrefab;
-    private static GameObject hitMarkerPrefab, casePrefab;
+    private static GameObject hitMarkerPrefab, casePrefab, grenadePrefab;
     // Blood and body prefabs (the guns' hit blood, a player's death blood, ragdoll and parts) and the placement preview.
     private static GameObject headBlood, bodyBlood, splatter, deathBlood, ragdoll, bodyPart, preview;
 
@@ -85,18 +85,13 @@ public static class GameScenes
             managers = true;
             Managers();
         }
+        // Back in the main menu the match is over: its clients go.
+        foreach (ClientInstance c in Object.FindObjectsOfType<ClientInstance>(true)) Object.DestroyImmediate(c.gameObject);
         Add<EventSystem>("EventSystem");
         Camera cam = Add<Camera>("Main Camera");
         cam.tag = "MainCamera";
         Add<Light>("Directional Light").type = LightType.Directional;
         Add<MenuAnimation>("MenuModel");
-        // The outfit preview doll, drawn by its own camera into the menu.
-        GameObject host = Go("HostGameCamera");
-        host.AddComponent<Camera>().enabled = false;
-        GameObject doll = Go("Preview", host.transform);
-        doll.AddComponent<Animator>();
-        doll.AddComponent<AboubiPreview>();
-        Add<SkinnedMeshRenderer>("Body", doll.transform);
 
         Canvas canvas = Canvas("MainMenuCanvas");
         // The menu's text on the left of the screen (an overlay canvas: world units are screen pixels).
@@ -190,6 +185,15 @@ public static class GameScenes
         Transform t = root.transform;
         Add<InputManager>("InputManager", t);
         Add<global::Settings>("Settings", t);
+        Add<FishNet.Managing.NetworkManager>("NetworkManager", t);
+        // The outfit preview doll, drawn by its own camera into the menus.
+        GameObject host = Go("HostGameCamera");
+        Object.DontDestroyOnLoad(host);
+        host.AddComponent<Camera>().enabled = false;
+        GameObject doll = Go("Preview", host.transform);
+        doll.AddComponent<Animator>();
+        doll.AddComponent<AboubiPreview>();
+        Add<SkinnedMeshRenderer>("Body", doll.transform).updateWhenOffscreen = true;
 
         SoundManager sound = Add<SoundManager>("SoundManager", t);
         sound._effectsSource = sound.gameObject.AddComponent<AudioSource>();
@@ -309,7 +313,11 @@ public static class GameScenes
         Canvas hud = Canvas("HUD");
         Transform h = hud.transform;
         FirstPersonController local = Player("Player", true, new Vector3(0f, 0f, 0f), killCam, Text("Speedometer", h, "0"));
-        Player("Enemy", false, new Vector3(0f, 0f, 10f), killCam);
+        FirstPersonController enemy = Player("Enemy", false, new Vector3(0f, 0f, 10f), killCam);
+        Launcher(enemy.GetComponent<PlayerPickup>());
+        Join("Player", 0, StandIn.Steam.SteamId);
+        Join("Enemy", 1, StandIn.Steam.SteamId + 1);
+        killCam.spectateText = Text("SpectateText", h, "");
         Counter("FPS", h, "FPS");
         Counter("Ping", h, "PING");
         Add<FpsCounter>("FpsCounter", h);
@@ -385,6 +393,8 @@ public static class GameScenes
         go.tag = "Player";
         go.transform.position = position;
         go.AddComponent<AudioSource>();
+        FishNet.Object.NetworkObject net = go.AddComponent<FishNet.Object.NetworkObject>();
+        if (owner && FishNet.InstanceFinder.NetworkManager != null) FishNet.InstanceFinder.NetworkManager.ClientManager.Connection.Objects.Add(net);
         PlayerValues values = go.AddComponent<PlayerValues>();
         PlayerPickup pickup = go.AddComponent<PlayerPickup>();
         PlayerHealth health = go.AddComponent<PlayerHealth>();
@@ -443,8 +453,9 @@ public static class GameScenes
         return fpc;
     }
 
-    // A player joining the match, as the network spawns one: its client (kept for the session, as the lobby's are) with
-    // name, Steam id and team, for the map's player of that name or for a new player on the map.
+    // A player joining the match, as the network spawns one: its client (kept until the match ends, as the lobby's are)
+    // with name, Steam id and team, and its PlayerManager with the map's player of that name or a new player on the map.
+    // A client already in the match gets its player on the new map.
     public static ClientInstance Join(string name, int team, ulong steam)
     {
         GameObject body = GameObject.Find(name);
@@ -452,16 +463,22 @@ public static class GameScenes
         if (values == null)
             values = Player(name, false, new Vector3(3f * Object.FindObjectsOfType<PlayerValues>().Length, 0f, 5f), Object.FindObjectOfType<KillCam>(true)).GetComponent<PlayerValues>();
         ClientInstance[] others = Object.FindObjectsOfType<ClientInstance>(true);
-        GameObject go = Go("Client " + name, null, false);
-        Object.DontDestroyOnLoad(go);
-        ClientInstance c = go.AddComponent<ClientInstance>();
-        c.PlayerName = name;
+        ClientInstance c = System.Array.Find(others, o => o.PlayerName == name);
+        if (c == null)
+        {
+            GameObject go = Go("Client " + name, null, false);
+            Object.DontDestroyOnLoad(go);
+            go.AddComponent<PlayerManager>().IsOwner = values.IsOwner;
+            c = go.AddComponent<ClientInstance>();
+            c.PlayerName = name;
+            while (System.Array.Exists(others, o => o.PlayerId == c.PlayerId)) c.PlayerId++;
+            c.IsOwner = values.IsOwner;
+            go.SetActive(true);
+        }
         c.PlayerSteamID = steam;
-        while (System.Array.Exists(others, o => o.PlayerId == c.PlayerId)) c.PlayerId++;
-        c.IsOwner = values.IsOwner;
+        c.PlayerSpawner.player = values.GetComponent<FirstPersonController>();
         ScoreManager.Instance.PlayerIdToTeamId[c.PlayerId] = team;
         values.playerClient = c;
-        go.SetActive(true);
         return c;
     }
 
@@ -481,6 +498,26 @@ public static class GameScenes
         return knife;
     }
 
+    // A grenade launcher in pickup's left hand, with its trick-shot arc; its grenades go off and throw shrapnel lines.
+    public static DualLauncher Launcher(PlayerPickup pickup)
+    {
+        GameObject go = Go("Launcher", null, false);
+        go.AddComponent<MeshRenderer>();
+        ItemBehaviour item = go.AddComponent<ItemBehaviour>();
+        item.weaponName = "Dual Launcher";
+        DualLauncher launcher = go.AddComponent<DualLauncher>();
+        launcher.shootPoint = Go("ShootPoint", go.transform).transform;
+        launcher.grenadePrefab = grenadePrefab != null ? grenadePrefab : (grenadePrefab = StandIn.Driver.Prefab("Grenade"));
+        if (grenadePrefab.GetComponent<ShrapnelBallistic>() == null) grenadePrefab.AddComponent<ShrapnelBallistic>();
+        TrickShotLine arc = Add<TrickShotLine>("TrickShotLine", go.transform);
+        arc.trickShot = arc.gameObject.AddComponent<HeathenEngineering.PhysKit.TrickShot>();
+        arc.lineRenderer = arc.gameObject.AddComponent<LineRenderer>();
+        launcher.IsOwner = item.IsOwner = pickup.IsOwner;
+        go.SetActive(true);
+        pickup.PickUp(item, true);
+        return launcher;
+    }
+
     // The death's blood, the ragdoll and a body part (each with renderer, collider, rigidbody), the guns' hit blood, and
     // the placement preview (its model on the weapon camera's layer).
     private static void BodyPrefabs()
@@ -490,6 +527,7 @@ public static class GameScenes
         bodyBlood = Effect("BodyBlood", "Blood");
         splatter = StandIn.Driver.Prefab("BloodSplatter");
         splatter.AddComponent<MeshRenderer>();
+        splatter.AddComponent<ch.sycoforge.Decal.EasyDecal>();   // the stain a hit leaves on the wall behind
         ragdoll = StandIn.Driver.Prefab("Ragdoll");
         bodyPart = StandIn.Driver.Prefab("BodyPart");
         foreach (GameObject body in new[] { Go("Hips", ragdoll.transform), bodyPart })

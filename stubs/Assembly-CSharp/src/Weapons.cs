@@ -542,9 +542,18 @@ public class Explosive : MonoBehaviour
 
 public class ShrapnelBallistic : Explosive
 {
+    public float fuse = 1f;
+
     private void Awake()
     {
         if (bloodSplatter != null) bloodSplatter.SetActive(false);
+    }
+
+    // Goes off when its fuse ends: fragment lines all around.
+    private System.Collections.IEnumerator Start()
+    {
+        yield return new WaitForSeconds(fuse);
+        for (int i = 0; i < 8; i++) RenderObject(Quaternion.Euler(0f, i * 45f, 0f) * Vector3.forward, 3f);
     }
 
     public void RenderObject(Vector3 direction, float length)

@@ -24,6 +24,14 @@ namespace ch.sycoforge.Decal
 
         static EasyDecalManager() { Meshes = new List<DynamicMesh>(); }
     }
+
+    // A decal in the world (a bullet hole, say): its mesh is built when it wakes.
+    public class EasyDecal : MonoBehaviour
+    {
+        public DynamicMesh Mesh;
+
+        private void Awake() { Mesh = new DynamicMesh(); }
+    }
 }
 
 namespace ch.sycoforge.Decal.Projectors.Geometry
