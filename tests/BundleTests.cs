@@ -332,20 +332,11 @@ namespace Tests
         [Fact]
         public void M12_EnemyOutfitAndHatAndTheHatFallsOffOnDeath()
         {
-            var clients = new ClientInstance[2];
             try
             {
-                Map();
+                Map();   // the local player on team 0, the enemy on team 1
                 PlayerSetup[] setups = UnityEngine.Object.FindObjectsOfType<PlayerSetup>();
                 PlayerSetup me = setups.First(p => p.IsOwner), enemy = setups.First(p => !p.IsOwner);
-                for (int i = 0; i < 2; i++)
-                {
-                    clients[i] = new GameObject("Client").AddComponent<ClientInstance>();
-                    clients[i].PlayerId = i + 100;
-                    clients[i].IsOwner = i == 0;
-                    (i == 0 ? me : enemy).GetComponent<PlayerValues>().playerClient = clients[i];
-                }
-                Driver.Frame();
                 Players.EnemyOutfit.Value = "Red suit";
                 Players.EnemyHat.Value = "Top hat";
                 enemy.RpcLogic___ChangeDress_2383453543(0, -1, Vector3.forward);
@@ -362,11 +353,8 @@ namespace Tests
             finally
             {
                 Players.EnemyOutfit.Value = Players.EnemyHat.Value = "";
-                foreach (var c in clients) if (c != null) UnityEngine.Object.Destroy(c.gameObject);
                 Driver.LoadScene("MainMenu");
                 Driver.Frame();
-                ClientInstance.Instance = null;
-                LobbyController.Instance.LocalPlayerController = null;
             }
         }
 
@@ -510,11 +498,14 @@ namespace Tests
         [Fact]
         public void M19_OldStreplayAddOnSwitchedOff()
         {
-            Game.Start();
-            Assert.True(Chainloader.PluginInfos.ContainsKey("brarafen.straftat.monolithstreplay"));
-            Assert.Contains("MONOLITH-STREPLAY is still installed", Game.Log);
-            var info = Harmony.GetPatchInfo(AccessTools.Method(typeof(Weapon), "OnShoot"));
-            Assert.True(info == null || !info.Owners.Contains("brarafen.straftat.monolithstreplay"));
+            Map();
+            // The add-on hooked the shots at its start, and then MONOLITH's start took its hooks off.
+            int hooked = Game.StartLog.IndexOf("Hooked the game's shots"), off = Game.StartLog.IndexOf("MONOLITH-STREPLAY is still installed");
+            Assert.True(hooked >= 0 && off > hooked, Game.StartLog);
+            var shots = AccessTools.Field(Chainloader.PluginInfos["brarafen.straftat.monolithstreplay"].Instance.GetType(), "Shots");
+            int before = (int)shots.GetValue(null);
+            Settings.Instance.localPlayer.GetComponent<PlayerPickup>().objInHand.GetComponent<Weapon>().Fire();
+            Assert.Equal(before, (int)shots.GetValue(null));   // a shot no longer reaches it
         }
     }
 }

@@ -420,12 +420,9 @@ namespace Tests
         // A player's client arriving in the lobby, as the network spawns it.
         private static string Joins(string name)
         {
-            GameObject go = new GameObject("Client " + name);
-            ClientInstance c = go.AddComponent<ClientInstance>();
-            c.PlayerName = name;
-            c.PlayerId = 900;
+            ClientInstance c = GameScenes.Join(name, 0, 900);
             Driver.Frame();
-            UnityEngine.Object.Destroy(go);
+            UnityEngine.Object.Destroy(c.gameObject);
             Driver.Frame();
             List<string> log = PauseManager.Instance.log;
             string line = log.Last();

@@ -18,17 +18,43 @@ namespace Tests
         static ConfigFile OtherConfig => Chainloader.PluginInfos[Other].Instance.Config;
         static int Clicks => (int)Chainloader.PluginInfos[Other].Instance.GetType().GetField("Clicks").GetValue(null);
 
+        // The bundle's window on the "Other mods" page of Other Mod: down the categories to "Other mods", E opens it;
+        // down its list to this mod (the screen then is kept in List), E opens the mod's page. Then check runs and the
+        // window is closed.
+        static string List;
+        static void OnItsPage(Action check)
+        {
+            Game.Start();
+            Driver.LoadScene("MainMenu");
+            Game.Keys(KeyCode.F2);
+            try
+            {
+                for (int i = 0; i < 20 && !Driver.ScreenText().Contains("\"Other mods\" #"); i++) Game.Keys(KeyCode.S);
+                Game.Keys(KeyCode.E);
+                var mods = Array.FindAll(Driver.ScreenText().Split('\n'), l => l.Contains("►"));
+                for (int i = Array.FindIndex(mods, l => l.Contains("Other Mod ")); i > 0; i--) Game.Keys(KeyCode.S);
+                List = Driver.ScreenText();
+                Game.Keys(KeyCode.E);
+                Assert.Contains("Other mods \\ Other Mod", Driver.ScreenText());
+                check();
+            }
+            finally { Game.Keys(KeyCode.Q, KeyCode.Q, KeyCode.Escape); Driver.Frame(); }   // back to the categories, closed
+        }
+
         [Fact]
         public void MM1_RegistrationIsKeyedByTheCallingPluginAndHidingIsKept()
         {
-            Game.Start();
-            // OtherMod registered its page from its own assembly: Owner.Of found its plug-in.
-            Assert.True(ModMenuCustomisation.Builders.ContainsKey(Other));
-            Assert.True(Pages.Has(Other));
-            ConfigEntryBase greeting = OtherConfig[new ConfigDefinition("Text", "Greeting")];
-            ModMenuCustomisation.HideEntries(new[] { greeting });
-            try { Assert.Contains(greeting, ModMenuCustomisation.HiddenConfigEntries); }
-            finally { ModMenuCustomisation.HiddenConfigEntries.Remove(greeting); }
+            // OtherMod registered its page, hid its "Runs" and gave its description from its own assembly: Owner.Of
+            // found its plug-in.
+            OnItsPage(() =>
+            {
+                Assert.True(Pages.Has(Other));
+                Assert.Equal("Does other things.", ModMenuCustomisation.Descriptions[Other]);
+                string screen = Driver.ScreenText();
+                Assert.Contains("Greeting", screen);
+                Assert.DoesNotContain("Runs", screen);
+                Assert.Contains("Does other things.", List);   // in the info box beside the list of mods
+            });
         }
 
         [Fact]
@@ -96,27 +122,19 @@ namespace Tests
         [Fact]
         public void M18_OtherModsPageShowsTheModsSettingsAndRunsItsButton()
         {
-            Game.Start();
-            Driver.LoadScene("MainMenu");
-            Game.Keys(KeyCode.F2);
-            try
+            OnItsPage(() =>
             {
-                // Down the categories to "Other mods", E opens it; down its list to this mod, E opens the mod's page.
-                for (int i = 0; i < 20 && !Driver.ScreenText().Contains("\"Other mods\" #"); i++) Game.Keys(KeyCode.S);
+                var enabled = (ConfigEntry<bool>)OtherConfig[new ConfigDefinition("General", "Enabled")];
+                Assert.Contains("A page built by Other Mod.", Driver.ScreenText());
+                Game.Keys(KeyCode.E);   // the first row, "Enabled", switched off
+                Assert.False(enabled.Value);
                 Game.Keys(KeyCode.E);
-                var mods = Array.FindAll(Driver.ScreenText().Split('\n'), l => l.Contains("►"));
-                for (int i = Array.FindIndex(mods, l => l.Contains("Other Mod ")); i > 0; i--) Game.Keys(KeyCode.S);
-                Game.Keys(KeyCode.E);
-                string screen = Driver.ScreenText();
-                Assert.Contains("Other mods \\ Other Mod", screen);
-                Assert.Contains("Greeting", screen);
-                Assert.Contains("A page built by Other Mod.", screen);
+                Assert.True(enabled.Value);
 
                 int clicks = Clicks;
                 Game.Keys(KeyCode.S, KeyCode.S, KeyCode.S, KeyCode.S, KeyCode.E);
                 Assert.Equal(clicks + 1, Clicks);
-            }
-            finally { Game.Keys(KeyCode.Escape); Driver.Frame(); }
+            });
         }
     }
 }

@@ -13,6 +13,7 @@ namespace MonolithStreplay
         {
             new Harmony("brarafen.straftat.monolithstreplay").Patch(AccessTools.Method(typeof(Weapon), "OnShoot"),
                 postfix: new HarmonyMethod(typeof(StreplayPlugin), nameof(Shot)));
+            Logger.LogInfo("Hooked the game's shots");
         }
 
         // Each shot is counted, as the add-on marked shots for the replay's hitmarkers.

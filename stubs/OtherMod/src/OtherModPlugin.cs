@@ -12,6 +12,7 @@ namespace OtherMod
         public static ConfigEntry<bool> Enabled;
         public static ConfigEntry<float> Strength;
         public static ConfigEntry<string> Greeting;
+        public static ConfigEntry<int> Runs;
 
         void Awake()
         {
@@ -19,11 +20,14 @@ namespace OtherMod
             Strength = Config.Bind("General", "Strength", 0.5f,
                 new ConfigDescription("How strong it is.", new AcceptableValueRange<float>(0f, 1f)));
             Greeting = Config.Bind("Text", "Greeting", "hello", "Said on start.");
+            Runs = Config.Bind("General", "Runs", 0, "How often the mod has started; kept by the mod, not for a menu.");
         }
 
         // From Start: Mod Menu finds the calling plug-in only once its instance is set.
         void Start()
         {
+            ModMenuCustomisation.SetPluginDescription("Does other things.");
+            ModMenuCustomisation.HideEntry(Runs);
             ModMenuCustomisation.RegisterContentBuilder(c =>
             {
                 c.AppendHeader("Extras");
