@@ -228,7 +228,7 @@ namespace Tests
             Console.SetOut(console);
             try
             {
-                new GameObject("Speaker").AddComponent<AudioSource>().PlayOneShot(null);
+                SoundManager.Instance._effectsSource.PlayOneShot(null);
                 Debug.Log("reload0");
                 Debug.Log("reload123");
                 Debug.LogError("Cannot complete action because server is not active");

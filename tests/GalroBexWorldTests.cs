@@ -208,8 +208,7 @@ namespace Tests
             Game.With(() =>
             {
                 Map();
-                ParticleSystem[] parts = new[] { "Drizzle", "Rainbow", "Terrain Dust" }
-                    .Select(n => new GameObject(n).AddComponent<ParticleSystem>()).ToArray();
+                ParticleSystem[] parts = new[] { "Drizzle", "Rainbow", "Terrain Dust" }.Select(n => One<ParticleSystem>(n)).ToArray();
                 rain.BoxedValue = true;
                 Assert.Equal(new[] { false, true, true }, parts.Select(p => p.emission.enabled));
             }, (rain, false));

@@ -26,7 +26,8 @@ namespace Tests
         {
             Game.Start();
             Driver.LoadScene("MainMenu");
-            Game.Keys(KeyCode.F2);
+            Driver.MoveMouse(0f, 0f);   // off the window: the info box tells of the cursor's row
+            Game.Keys(KeyCode.F2, KeyCode.Q, KeyCode.Q, KeyCode.Q);
             try
             {
                 for (int i = 0; i < 20 && !Driver.ScreenText().Contains("\"Other mods\" #"); i++) Game.Keys(KeyCode.S);

@@ -261,7 +261,7 @@ namespace Tests
             Map();
             With(() =>
             {
-                Camera cam = new GameObject("Camera").AddComponent<Camera>();
+                Camera cam = Object.FindObjectOfType<KillCam>(true).GetComponent<Camera>();
                 Tween a = cam.DOFieldOfView(100f, 0.5f), b = cam.DOFieldOfView(110f, 0.5f), c = cam.DOFieldOfView(120f, 1f);
                 Assert.False(a.active);   // outlasted by a later one
                 Assert.True(b.active && c.active);
@@ -306,10 +306,9 @@ namespace Tests
                 Game.Keys(KeyCode.F8);
                 Driver.Frame();
                 Assert.True(viewer.useGUILayout);   // its panel shows
-                new GameObject("Spawn 1");
                 MethodInfo refresh = M(viewer.GetType(), "RefreshPostfix");
                 Assert.Equal(0, Runs(() => { refresh.Invoke(viewer, null); Driver.Frame(); }, refresh)["RefreshPostfix"]);
-                Assert.Contains("1 spawn points", Driver.ScreenText());
+                Assert.Contains("2 spawn points", Driver.ScreenText());   // the map's, searched in its Update
             }, () => Game.Keys(KeyCode.F8));
         }
 
@@ -321,7 +320,8 @@ namespace Tests
             {
                 Assert.All(Object.FindObjectsOfType<Weapon>(), w => Assert.Null(w.playerControls));
                 GalroBexPlugin.UltimateTweaksOn.Value = false;
-                Assert.NotNull(new GameObject("Gun").AddComponent<Gun>().playerControls);
+                Driver.LoadScene("Map");
+                Assert.NotNull(Gun(true).playerControls);
             }, () => GalroBexPlugin.UltimateTweaksOn.Value = true);
         }
 

@@ -332,12 +332,10 @@ namespace Tests
                 Assert.DoesNotContain(gun.spawned, g => g != null && g.name == "HeadBlood(Clone)");
                 Assert.Contains(gun.spawned, g => g != null && g.name == "BloodSplatter(Clone)");
                 Assert.Same(headBlood, gun.headImpact);
-                // A projectile's own blood is emptied when it is made.
-                GameObject bullet = Driver.Prefab("Bullet");
-                var shot = bullet.AddComponent<PredictedProjectile>();
-                shot.bloodVfx = headBlood;
-                shot.bloodSplatter = splatter;
-                shot = UnityEngine.Object.Instantiate(bullet).GetComponent<PredictedProjectile>();
+                // A projectile's own blood is emptied when it is made: the enemy's launcher fires a grenade.
+                DualLauncher launcher = Enemy.GetComponent<PlayerPickup>().objInLeftHand.GetComponent<DualLauncher>();
+                launcher.Fire();
+                var shot = launcher.spawned.Last().GetComponent<PredictedProjectile>();
                 Assert.Equal("NoGore_EmptyBlood", shot.bloodVfx.name);
                 Assert.Same(splatter, shot.bloodSplatter);
             }, (NoGorePlugin.NoBlood, false), (NoGorePlugin.NoHitBlood, true), (NoGorePlugin.NoBloodStains, false));

@@ -333,11 +333,12 @@ public static class GameScenes
         cross.invisibleCrosshair = Sprite("invisible crosshair");
         crossGo.SetActive(true);
 
-        // The world: rain with its sound, glass, a loose chunk, a pot, water, a light beam, a fire.
+        // The world: rain with its sound (and other particles), glass, a loose chunk, a pot, water, a light beam, a fire.
         GameObject rain = Go("HeavyRain");
         rain.AddComponent<ParticleSystem>();
         rain.AddComponent<ParticleSystemRenderer>();
         rain.AddComponent<AudioSource>().loop = true;
+        foreach (string name in new[] { "Drizzle", "Rainbow", "Terrain Dust" }) Add<ParticleSystem>(name);
         GameObject glass = Go("Window Glass");
         glass.AddComponent<MeshRenderer>();
         glass.AddComponent<BoxCollider>();
@@ -369,7 +370,9 @@ public static class GameScenes
         building.GetComponent<MeshRenderer>().sharedMaterial = wall;
         Add<MeshRenderer>("God Rays").sharedMaterial = new Material(Shader.Find("Legacy Shaders/Particles/Additive")) { name = "Rays", renderQueue = 3000 };
 
-        // A gun lying on the ground and a door beside it, out of reach of the player's start.
+        // Two spawn points; a gun lying on the ground and a door beside it, out of reach of the player's start.
+        Go("Spawn 1").transform.position = new Vector3(0f, 0f, -5f);
+        Go("Spawn 2").transform.position = new Vector3(0f, 0f, 15f);
         Weapon(null, "Pistol", new Vector3(4f, 0f, 0f));
         local.GetComponent<PlayerPickup>().interactTarget = Go("Door");
         local.GetComponent<PlayerPickup>().interactTarget.transform.position = new Vector3(4f, 0f, 2f);
@@ -498,7 +501,7 @@ public static class GameScenes
         return knife;
     }
 
-    // A grenade launcher in pickup's left hand, with its trick-shot arc; its grenades go off and throw shrapnel lines.
+    // A grenade launcher in pickup's left hand, with its trick-shot arc; its grenades fly, then go off and throw shrapnel lines.
     public static DualLauncher Launcher(PlayerPickup pickup)
     {
         GameObject go = Go("Launcher", null, false);
@@ -508,7 +511,13 @@ public static class GameScenes
         DualLauncher launcher = go.AddComponent<DualLauncher>();
         launcher.shootPoint = Go("ShootPoint", go.transform).transform;
         launcher.grenadePrefab = grenadePrefab != null ? grenadePrefab : (grenadePrefab = StandIn.Driver.Prefab("Grenade"));
-        if (grenadePrefab.GetComponent<ShrapnelBallistic>() == null) grenadePrefab.AddComponent<ShrapnelBallistic>();
+        if (grenadePrefab.GetComponent<ShrapnelBallistic>() == null)
+        {
+            PredictedProjectile flight = grenadePrefab.AddComponent<PredictedProjectile>();
+            flight.bloodVfx = flight.headBloodVfx = bodyBlood;
+            flight.bloodSplatter = splatter;
+            grenadePrefab.AddComponent<ShrapnelBallistic>();
+        }
         TrickShotLine arc = Add<TrickShotLine>("TrickShotLine", go.transform);
         arc.trickShot = arc.gameObject.AddComponent<HeathenEngineering.PhysKit.TrickShot>();
         arc.lineRenderer = arc.gameObject.AddComponent<LineRenderer>();
