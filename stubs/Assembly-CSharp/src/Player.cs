@@ -411,8 +411,12 @@ public class PlayerHealth : NetworkBehaviour
         spawnedRagdoll = true;
         isDead = true;
         // The local player's death: its client lets go of the player, and the kill cam watches the others.
-        if (IsOwner && playerValues != null && playerValues.playerClient != null && playerValues.playerClient.PlayerSpawner != null) playerValues.playerClient.PlayerSpawner.player = null;
-        if (IsOwner && killCamScript != null) killCamScript.enabled = killCamScript.GetComponent<Camera>().enabled = true;
+        if (IsOwner)
+        {
+            PlayerManager spawner = playerValues != null && playerValues.playerClient != null ? playerValues.playerClient.PlayerSpawner : null;
+            if (spawner != null) spawner.player = null;
+            if (killCamScript != null) killCamScript.enabled = killCamScript.GetComponent<Camera>().enabled = true;
+        }
         if (bloodFX != null) spawned.Add(Object.Instantiate(bloodFX, transform.position, Quaternion.identity, transform));
         if (hatObject != null) Hat(hatObject);
         if (explode)

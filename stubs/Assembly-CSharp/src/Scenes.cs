@@ -85,7 +85,7 @@ public static class GameScenes
             managers = true;
             Managers();
         }
-        // Back in the main menu the match is over: its clients go.
+        // Back in the main menu the match is over: its clients go, at once, so that a map loaded next makes its own.
         foreach (ClientInstance c in Object.FindObjectsOfType<ClientInstance>(true)) Object.DestroyImmediate(c.gameObject);
         Add<EventSystem>("EventSystem");
         Camera cam = Add<Camera>("Main Camera");
@@ -374,8 +374,9 @@ public static class GameScenes
         Go("Spawn 1").transform.position = new Vector3(0f, 0f, -5f);
         Go("Spawn 2").transform.position = new Vector3(0f, 0f, 15f);
         Weapon(null, "Pistol", new Vector3(4f, 0f, 0f));
-        local.GetComponent<PlayerPickup>().interactTarget = Go("Door");
-        local.GetComponent<PlayerPickup>().interactTarget.transform.position = new Vector3(4f, 0f, 2f);
+        GameObject door = Go("Door");
+        door.transform.position = new Vector3(4f, 0f, 2f);
+        local.GetComponent<PlayerPickup>().interactTarget = door;
     }
 
     // A HUD counter beside its label, in a holder that wakes once both are in it (as a scene file loads them).
@@ -510,14 +511,15 @@ public static class GameScenes
         item.weaponName = "Dual Launcher";
         DualLauncher launcher = go.AddComponent<DualLauncher>();
         launcher.shootPoint = Go("ShootPoint", go.transform).transform;
-        launcher.grenadePrefab = grenadePrefab != null ? grenadePrefab : (grenadePrefab = StandIn.Driver.Prefab("Grenade"));
-        if (grenadePrefab.GetComponent<ShrapnelBallistic>() == null)
+        if (grenadePrefab == null)
         {
+            grenadePrefab = StandIn.Driver.Prefab("Grenade");
             PredictedProjectile flight = grenadePrefab.AddComponent<PredictedProjectile>();
             flight.bloodVfx = flight.headBloodVfx = bodyBlood;
             flight.bloodSplatter = splatter;
             grenadePrefab.AddComponent<ShrapnelBallistic>();
         }
+        launcher.grenadePrefab = grenadePrefab;
         TrickShotLine arc = Add<TrickShotLine>("TrickShotLine", go.transform);
         arc.trickShot = arc.gameObject.AddComponent<HeathenEngineering.PhysKit.TrickShot>();
         arc.lineRenderer = arc.gameObject.AddComponent<LineRenderer>();
