@@ -163,6 +163,7 @@ namespace Tests
         {
             using (Map())
             {
+                Driver.Frames(310);                                                  // 5 s: a scan an earlier test made where no weapon stood is redone
                 Sprite sprite = Hitmarkers.Common().GetComponent<Image>().sprite;
                 GapKept.CanSample(sprite);
                 Driver.Frames(2);                                                     // the pixels come back from the card
