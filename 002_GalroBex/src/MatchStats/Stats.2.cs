@@ -280,9 +280,13 @@ namespace MatchStats
             // Clutch: left standing against two or more alive on the other side.
             int ours = Team(h.Victim);
             int mine = 0, theirs = 0; P last = null;
+            // Players in the match who have not been hit yet are added so they count as alive.
+            foreach (KeyValuePair<int, ClientInstance> ci in ClientInstance.playerInstances)
+                if (ci.Value != null) Get(ci.Key);
             foreach (KeyValuePair<int, P> e in All)
             {
-                if (!e.Value.Alive) continue;
+                // Players who have left are not counted.
+                if (!e.Value.Alive || !ClientInstance.playerInstances.ContainsKey(e.Key)) continue;
                 if (Team(e.Key) == ours) { mine++; last = e.Value; } else theirs++;
             }
             if (mine == 1 && theirs >= 2 && last != null) last.LastAlive = true;
