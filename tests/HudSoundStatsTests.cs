@@ -300,8 +300,8 @@ namespace Tests
 
         // A round on the map: Player and Dave against Enemy and Carol, Sam only watching (his Steam id is in the lobby's
         // spectator list). Dave hits Carol, Player kills Enemy, Carol kills Dave and Player: Carol's clutch with a trade
-        // and a double. Then check runs, and everything is put back.
-        private static void Round(Action check)
+        // and a double. Then check runs, and everything is put back. Other hits may be given in place of these.
+        private static void Round(Action check, params (string, string, float)[] hits)
         {
             var clients = new List<ClientInstance>();
             Game.With(() =>
@@ -316,7 +316,8 @@ namespace Tests
                     SteamMatchmaking.SetLobbyData(new CSteamID(5), "dorsth_t_spec", "104");
                     Driver.Frame();
                     GameManager.Instance.RpcLogic___ObserversRoundSpawn_3428404692();
-                    foreach (var (victim, by, amount) in new[] { ("Carol", "Dave", 1f), ("Enemy", "Player", 4f), ("Dave", "Carol", 4f), ("Player", "Carol", 4f) })
+                    if (hits.Length == 0) hits = new[] { ("Carol", "Dave", 1f), ("Enemy", "Player", 4f), ("Dave", "Carol", 4f), ("Player", "Carol", 4f) };
+                    foreach (var (victim, by, amount) in hits)
                     {
                         Body(victim).Damage(amount, Body(by).transform, false);
                         Driver.Frame();
@@ -365,6 +366,12 @@ namespace Tests
                 Assert.Equal("0 0 0 0-0 0 0 0 0", Counts("Sam"));
                 Assert.DoesNotContain(Stats.Sorted(), p => p.Value.Name == "Sam");
             });
+            // Carol, not hit yet when Enemy dies in the match's first round, is still counted as left standing.
+            Round(() =>
+            {
+                RoundManager.Instance.NextRoundCall();
+                Assert.Equal(1, Of("Carol").Clutch);
+            }, ("Enemy", "Player", 4f), ("Dave", "Carol", 4f), ("Player", "Carol", 4f));
         }
 
         [Fact]

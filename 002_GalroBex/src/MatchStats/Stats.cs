@@ -261,10 +261,12 @@ namespace MatchStats
             int team = Team(h.Victim);
             int alive = 0, opp = 0;
             P stander = null;
-            // Only players with a record and not watching are counted, and the check runs after
-            // every death. LastAlive, once set, stays on until the take ends.
+            // Players on hand and not watching are counted, and the check runs after every death.
+            // LastAlive, once set, stays on until the take ends.
+            foreach (KeyValuePair<int, ClientInstance> c in ClientInstance.playerInstances)
+                if (c.Value != null) Get(c.Key);
             foreach (KeyValuePair<int, P> pair in All) {
-                if (!pair.Value.Alive || !Playing(pair.Key)) continue;
+                if (!pair.Value.Alive || !ClientInstance.playerInstances.ContainsKey(pair.Key) || !Playing(pair.Key)) continue;
                 if (Team(pair.Key) == team) { alive++; stander = pair.Value; } else opp++;
             }
             if (alive == 1 && opp >= 2 && stander != null) stander.LastAlive = true;
