@@ -104,7 +104,7 @@ namespace CombatSounds
         private readonly ConfigEntry<int> _volume;
         private readonly string _name;
         private readonly SoundKind _kind;
-        private readonly SoundSlot _hit;
+        private readonly SoundSlot _follows;
         private readonly string _same;
         private readonly Dictionary<string, string> _files = new Dictionary<string, string>();
         private AudioSource _source;
@@ -125,7 +125,7 @@ namespace CombatSounds
         {
             _kind = kind;
             _name = name;
-            _hit = follows;
+            _follows = follows;
             _same = same;
 
             List<string> options = new List<string> { Default, None };
@@ -177,7 +177,7 @@ namespace CombatSounds
         {
             // A slot set to its "same as" option takes the followed slot's clip and file name but
             // keeps its own volume.
-            get { return _following ? _hit.Pick : this; }
+            get { return _following ? _follows.Pick : this; }
         }
 
         internal bool PlayGame(AudioSource audio, AudioClip clip)
@@ -322,7 +322,7 @@ namespace CombatSounds
             int id = ++_loadId;
             string choice = _choice.Value;
             _none = choice == None;
-            _following = _hit != null && choice == _same;
+            _following = _follows != null && choice == _same;
             // Until the new file loads the slot has no clip, so the game's sound plays, or nothing
             // under None.
             if (_clip != null) { UnityEngine.Object.Destroy(_clip); }

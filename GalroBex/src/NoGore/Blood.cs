@@ -58,8 +58,8 @@ namespace NoGore
                 // find is called right away inside on, so each lambda sees this iteration's type.
                 System.Type gun = guns[i];
                 on(() => NoGorePlugin.Method(gun, "ShootServer"), weapon);
-                where(() => NoGorePlugin.Rpc(gun, "ObserversFX"));
-                where(() => NoGorePlugin.Rpc(gun, "SpawnVFX"));
+                patchWeapon(() => NoGorePlugin.Rpc(gun, "ObserversFX"));
+                patchWeapon(() => NoGorePlugin.Rpc(gun, "SpawnVFX"));
             }
 
             on(() => NoGorePlugin.Method(typeof(LargeRaycastGun), "ShootServerBox"), weapon);
@@ -87,7 +87,7 @@ namespace NoGore
 
             // Local function, callable above its declaration. It patches with the plain weapon
             // prefix.
-            void where(System.Func<System.Reflection.MethodInfo> f) => on(f, weapon);
+            void patchWeapon(System.Func<System.Reflection.MethodInfo> f) => on(f, weapon);
         }
 
         /// <summary>

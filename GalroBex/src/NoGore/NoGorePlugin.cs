@@ -108,7 +108,7 @@ namespace NoGore
             var blood = read("NoBlood");
             var particles = read("NoBloodParticles");
             var textures = read("NoBloodTextures");
-            string text2;
+            string oldText;
             bool flag;
 
             // Only an explicit false turns the master off.
@@ -123,11 +123,11 @@ namespace NoGore
             }
             else if (blood == false) NoBlood.Value = false;
             // Text that doesn't parse as a bool leaves the default.
-            if (orphans.TryGetValue(new ConfigDefinition("Bodies", "Hide Hats"), out text2) && bool.TryParse(text2, out flag))
+            if (orphans.TryGetValue(new ConfigDefinition("Bodies", "Hide Hats"), out oldText) && bool.TryParse(oldText, out flag))
                 HideHats.Value = flag;
             // The old blood spray option covered both hit and death blood.
-            if (orphans.TryGetValue(new ConfigDefinition("Blood", "No Blood Spray"), out text2) && text2 != null
-                && string.Equals(text2.Trim(), "true", StringComparison.OrdinalIgnoreCase))
+            if (orphans.TryGetValue(new ConfigDefinition("Blood", "No Blood Spray"), out oldText) && oldText != null
+                && string.Equals(oldText.Trim(), "true", StringComparison.OrdinalIgnoreCase))
             { NoHitBlood.Value = true; NoDeathBlood.Value = true; }
 
             // BepInEx saves orphaned entries too. Clearing them first drops the old keys from the

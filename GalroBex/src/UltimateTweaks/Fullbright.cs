@@ -280,8 +280,7 @@ namespace UltimateTweaks
                             }
                             else
                             {
-                                float old = m.GetFloat(pr.Id);
-                                dulled.Add(new Dulled { M = m, Id = pr.Id, F = old });
+                                dulled.Add(new Dulled { M = m, Id = pr.Id, F = m.GetFloat(pr.Id) });
                                 m.SetFloat(pr.Id, 0f);
                                 took += (took.Length > 0 ? ", " : "") + pr.Name;
                             }

@@ -62,8 +62,7 @@ namespace UltimateTweaks
                     for (int i = 0; i < n; i++)
                     {
                         idx[0] = i;
-                        object d = item.GetValue(list, idx);
-                        Delegate del = d as Delegate;
+                        Delegate del = item.GetValue(list, idx) as Delegate;
                         if (del == null) continue;
                         total++;
                         UnityEngine.Object o = del.Target as UnityEngine.Object;

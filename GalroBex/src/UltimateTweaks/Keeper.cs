@@ -187,9 +187,9 @@ namespace UltimateTweaks
                 for (int i = 0; i < camPaths.Count; i++)
                 {
                     Camera c = camPaths[i].Key;
-                    // Bit 1 is the depth flag. Cameras that already had depth are not recorded, so
-                    // switching off never takes away depth the game set itself.
-                    if (c != null && ((int)c.depthTextureMode & 1) == 0)
+                    // Cameras that already had depth are not recorded, so switching off never takes away
+                    // depth the game set itself.
+                    if (c != null && (c.depthTextureMode & DepthTextureMode.Depth) == 0)
                     {
                         c.depthTextureMode |= DepthTextureMode.Depth;
                         camDepth.Add(c);

@@ -335,8 +335,8 @@ private static float LineLife(float game, LineRenderer line)
             if (f == null) return game;
             float speed = f.speed;
             if (!(speed > 0.5f)) return game;
-            float alpha = 6.5f / speed;
-            return alpha < game ? alpha : game;
+            float life = 6.5f / speed;
+            return life < game ? life : game;
         }
 private static IEnumerable<CodeInstruction> LineLifeTr(IEnumerable<CodeInstruction> ins)
         {
@@ -1196,7 +1196,7 @@ private static Transform KcPick(GameObject[] players, int id, Transform watched)
 private static IEnumerable<CodeInstruction> KillCamPickTr(IEnumerable<CodeInstruction> ins)
         {
             FieldInfo id = AccessTools.Field(typeof(KillCam), "spectatePlayerId");
-            FieldInfo obj = AccessTools.Field(typeof(KillCam), "enemy");
+            FieldInfo enemy = AccessTools.Field(typeof(KillCam), "enemy");
             MethodInfo getTransform = AccessTools.PropertyGetter(typeof(GameObject), "transform");
             List<CodeInstruction> l = new List<CodeInstruction>(ins);
             for (int i = 1; i + 1 < l.Count; i++)
@@ -1205,7 +1205,7 @@ private static IEnumerable<CodeInstruction> KillCamPickTr(IEnumerable<CodeInstru
                 l[i].opcode = OpCodes.Ldarg_0;
                 l[i + 1].opcode = OpCodes.Call;
                 l[i + 1].operand = typeof(Patches).GetMethod("KcPick", BindingFlags.Static | BindingFlags.NonPublic);
-                l.Insert(i + 1, new CodeInstruction(OpCodes.Ldfld, obj));
+                l.Insert(i + 1, new CodeInstruction(OpCodes.Ldfld, enemy));
                 kcPicks++;
             }
             return l;
@@ -1293,16 +1293,16 @@ internal static void PreInitOnMainThread()
     {
         if (TweaksPlugin.PreCompileOn)
         {
-            foreach (string an in MainThreadInit)
+            foreach (string typeName in MainThreadInit)
             {
                 try
                 {
-                    Type t = AccessTools.TypeByName(an);
+                    Type t = AccessTools.TypeByName(typeName);
                     if (t == null) continue;   // this version does not have it
                     RuntimeHelpers.RunClassConstructor(t.TypeHandle);
                     preInited.Add(t);
                 }
-                catch (Exception e) { TweaksPlugin.L.LogWarning("PreCompile: start-up code of " + an + " could not be run ahead: " + e.Message); }
+                catch (Exception e) { TweaksPlugin.L.LogWarning("PreCompile: start-up code of " + typeName + " could not be run ahead: " + e.Message); }
             }
         }
     }

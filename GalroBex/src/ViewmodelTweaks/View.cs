@@ -205,10 +205,10 @@ namespace ViewmodelTweaks
             if (_w == Screen.width && _h == Screen.height) { return false; }
             // _w is 0 only before any check or placement, so the first call records the size and
             // reports no change.
-            bool first = _w != 0;
+            bool changed = _w != 0;
             _w = Screen.width;
             _h = Screen.height;
-            return first;
+            return changed;
         }
 
         internal static void Place(Camera cam, float fov, Vector3 offset)

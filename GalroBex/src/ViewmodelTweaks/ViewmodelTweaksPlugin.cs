@@ -1222,8 +1222,8 @@ namespace ViewmodelTweaks
             try
             {
                 Harmony harmony = new Harmony("brarafen.straftat.viewmodeltweaks.onecamera");
-                // Priority 800 makes this prefix run before prefixes at Harmony's normal priority.
-                HarmonyMethod trailPrefix = new HarmonyMethod(typeof(ViewmodelTweaksPlugin), "TrailPrefix") { priority = 800 };
+                // Priority.First makes this prefix run before prefixes at Harmony's normal priority.
+                HarmonyMethod trailPrefix = new HarmonyMethod(typeof(ViewmodelTweaksPlugin), "TrailPrefix") { priority = Priority.First };
                 HarmonyMethod trailFinalizer = new HarmonyMethod(typeof(ViewmodelTweaksPlugin), "TrailFinalizer");
                 foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(global::Weapon).Assembly))
                 {
@@ -1439,7 +1439,7 @@ namespace ViewmodelTweaks
                 TrackHeld();
                 // Reference comparison: nothing is applied unless the slot changed or something
                 // marked the state dirty.
-                if ((object)held == (object)_shown && !_dirty)
+                if (held == _shown && !_dirty)
                 {
                     return;
                 }
