@@ -300,10 +300,10 @@ namespace GalroBex
 
             // How far the lines reach on average, in the game's picture and at
             // the new gap and length; their ratio is kept as the pop.
-            float outerSpan = 0f, middleSpan = 0f;
-            foreach (Line line in lines) { outerSpan += line.Inner / 4f; middleSpan += (line.Outer - line.Inner) / 4f; }
-            float oldSpan = outerSpan + middleSpan / 2f;
-            float newSpan = outerSpan * gap + middleSpan * length / 2f;
+            float innerSpan = 0f, middleSpan = 0f;
+            foreach (Line line in lines) { innerSpan += line.Inner / 4f; middleSpan += (line.Outer - line.Inner) / 4f; }
+            float oldSpan = innerSpan + middleSpan / 2f;
+            float newSpan = innerSpan * gap + middleSpan * length / 2f;
             // The pop is the ratio of where a line's middle sits before and after. For example,
             // with Inner 10 and length 8 the old middle is at 14; at gap 2 and length 1 the new
             // one is 24, so the pop is about 0.58. It is kept between 0.2 and 5, and is 1 when the

@@ -33,12 +33,11 @@ namespace GalroBex {
              * the live knobs wait for the last tick rather than paying it per step. */
             ConfigEntryBase[] knobs = { GalroBexPlugin.HitmarkerWidth, GalroBexPlugin.HitmarkerLength, GalroBexPlugin.HitmarkerGap, GalroBexPlugin.HitmarkerEnds };
             foreach (ConfigEntryBase knob in knobs) {
-                ConfigEntryBase captured = knob;          /* before the closure binds it */
                 knob.ConfigFile.SettingChanged += (sender, args) => {
                     // SettingChanged on the config file fires for every entry in it, so only this
                     // knob's own change counts. Each change pushes the deadline 0.3 s past the
                     // latest tick, so dragging a slider prepares once, after it stops.
-                    if (ReferenceEquals(args.ChangedSetting, captured)) _prepareAt = Time.unscaledTime + 0.3f;
+                    if (ReferenceEquals(args.ChangedSetting, knob)) _prepareAt = Time.unscaledTime + 0.3f;
                 };
             }
             Host.Add<PrepareClock>();
@@ -310,7 +309,7 @@ namespace GalroBex {
         private const float LineLow = 0.1f;
 
         /* True when the size setting asks for anything other than the stock marker. */
-        internal static bool Resized() => (int)GalroBexPlugin.HitmarkerEnds.Value != 0 || Mathf.Abs(Length - 1f) > 0.001f || Mathf.Abs(Width - 1f) > 0.001f || Mathf.Abs(Gap - 1f) > 0.001f;
+        internal static bool Resized() => GalroBexPlugin.HitmarkerEnds.Value != GalroBexPlugin.LineEnds.Default || Mathf.Abs(Length - 1f) > 0.001f || Mathf.Abs(Width - 1f) > 0.001f || Mathf.Abs(Gap - 1f) > 0.001f;
 
         /* For a marker shown without its pop: holds it, fades it out, then removes it. */
         private sealed class FadeOut : MonoBehaviour {

@@ -90,10 +90,10 @@ namespace GalroBex
             // Saving on each set is held off while settings are bound and migrated, so the file is
             // written once at the end instead of once per moved value.
             Config.SaveOnConfigSet = false;
-            bool saved = false;
-            try { BindSettings(); saved = true; }
+            bool bound = false;
+            try { BindSettings(); bound = true; }
             catch (System.Exception e) { Log.LogError("Settings: " + e); }
-            if (saved)                          // never write the file over something that isn't there yet
+            if (bound)                          // never write the file over something that isn't there yet
             {
                 // ForgetOld must run before Save. Otherwise the old keys are written back beside
                 // the new ones. After it, Old returns null for every key, so all carrying over has

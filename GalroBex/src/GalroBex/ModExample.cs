@@ -115,20 +115,20 @@ internal static class NeckHits
                         // whole install.
                         try { code = PatchProcessor.GetOriginalInstructions(method); }
                         catch { continue; }
-                        bool names = false, after = false;
+                        bool mentionsNeck = false, comparesHead = false;
                         for (int j = 0; j < code.Count; j++)
                         {
                             if (code[j].opcode != OpCodes.Ldstr)
                                 continue;
                             string s = code[j].operand as string;
                             if (s == "Neck_1_Col")
-                                names = true;
+                                mentionsNeck = true;
                             else if (s == "Head_Col" && j + 1 < code.Count && code[j + 1].Calls(streq))
-                                after = true;
+                                comparesHead = true;
                         }
                         // A method is patched only if it mentions the neck name somewhere and also
                         // tests "Head_Col" with ==.
-                        if (!names || !after)
+                        if (!mentionsNeck || !comparesHead)
                             continue;
                         GalroBexPlugin.Harmony.Patch(method, transpiler: transpile);
                         n++;

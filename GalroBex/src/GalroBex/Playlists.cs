@@ -154,8 +154,8 @@ namespace GalroBex
             var list = maps.Playlists;
             // The presets land on a throwaway list and the player's list is left as it was;
             // finally puts the real list back even if the call throws.
-            var wearer = new List<Playlist>();
-            maps.Playlists = wearer;
+            var scratch = new List<Playlist>();
+            maps.Playlists = scratch;
 
             _gettingDefaults = true;
             try
@@ -169,7 +169,7 @@ namespace GalroBex
             }
 
             var defaults = new Dictionary<string, string[]>();
-            foreach (var playlist in wearer)
+            foreach (var playlist in scratch)
             {
                 // When two presets share a name, the first one is used.
                 if (playlist != null && playlist.Name != null && !defaults.ContainsKey(playlist.Name))

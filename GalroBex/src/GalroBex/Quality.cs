@@ -105,7 +105,6 @@ namespace GalroBex
         internal static void Apply()
         {
             bool reduce = GalroBexPlugin.ReduceEffects.Value;
-            bool off = reduce;
             if (!_saved)
             {
                 _shadows = QualitySettings.shadows;
@@ -125,7 +124,7 @@ namespace GalroBex
             if (QualitySettings.antiAliasing != wantMsaa)
                 QualitySettings.antiAliasing = wantMsaa;
 
-            bool wantReflections = !off && _reflections;
+            bool wantReflections = !reduce && _reflections;
             if (QualitySettings.realtimeReflectionProbes != wantReflections)
                 QualitySettings.realtimeReflectionProbes = wantReflections;
 
@@ -185,7 +184,7 @@ namespace GalroBex
             }
             foreach (MonoBehaviour c in Found.Of(typeof(Graphic)))
             {
-                Graphic g = (Graphic)(object)c;
+                Graphic g = (Graphic)c;
                 try
                 {
                     if (g == null) continue;

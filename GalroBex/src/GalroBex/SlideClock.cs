@@ -147,12 +147,11 @@ namespace GalroBex
                     GUI.Box(new Rect(x, by, w, h), GUIContent.none);
                     GUI.color = Fill;
                     float filled = w * Mathf.Clamp01(left / full);
-                    float ox = x; // left to right, to show the time left
                     // The fill is a full-width box cut by the group, so it looks like the back at
                     // any width. Under half a pixel nothing is drawn.
                     if (filled >= 0.5f)
                     {
-                        GUI.BeginGroup(new Rect(ox, by, filled, h));
+                        GUI.BeginGroup(new Rect(x, by, filled, h));
                         GUI.Box(new Rect(0, 0, w, h), GUIContent.none);
                         GUI.EndGroup();
                     }

@@ -215,7 +215,7 @@ namespace GalroBex
                 // menu scene.
                 if (r is ParticleSystemRenderer || !InMainMenuScene(r)) continue;
                 Material[] mats = r.sharedMaterials;
-                for (int j = 0; j < mats.Length; j++) Stills.Freeze(mats[j], 1);
+                for (int j = 0; j < mats.Length; j++) Stills.Freeze(mats[j], Stills.Menu);
             }
             List<UnityEngine.Object> graphics = Scenes.FindAll(typeof(Graphic));
             for (int i = 0; i < graphics.Count; i++)
@@ -223,7 +223,7 @@ namespace GalroBex
                 Graphic g = (Graphic)graphics[i];
                 // TextMeshPro text and its sub-meshes are excluded from material freezing.
                 if (g is TMP_Text || g is TMP_SubMeshUI || !InMenu(g)) continue;
-                Stills.Freeze(g.material, 1);
+                Stills.Freeze(g.material, Stills.Menu);
             }
             World.StillSky();
             List<UnityEngine.Object> cards = Scenes.FindAll(typeof(ButtonSizeTween));
@@ -365,8 +365,8 @@ namespace GalroBex
                 if (pair.Value.Playing) ps.Play(false);
             }
             Particles.Clear();
-            // This pairs with the Stills.Freeze calls in Still, which pass the same 1.
-            Stills.Release(1);
+            // This pairs with the Stills.Freeze calls in Still, which pass the same owner.
+            Stills.Release(Stills.Menu);
             foreach (ScaleTweenLoop loop in StoppedLoops)
             {
                 // Disabled loops and loops already tweening are skipped, so no transform ever gets

@@ -59,21 +59,21 @@ namespace GalroBex
 
         internal static void Install()
         {
-            var GameUpdate = typeof(World);
+            var patches = typeof(World);
 
             // These run a script that moves the water's own texture every frame.
             // Turned off, the surface is left exactly where the last frame put it.
-            GameHook.Add(typeof(Water), "Update", null, GameUpdate, "Skip", null, Textures);
-            GameHook.Add(typeof(WaterBasic), "Update", null, GameUpdate, "Skip", null, Textures);
+            GameHook.Add(typeof(Water), "Update", null, patches, "Skip", null, Textures);
+            GameHook.Add(typeof(WaterBasic), "Update", null, patches, "Skip", null, Textures);
 
-            GameHook.Add(typeof(PlanarReflection), "WaterTileBeingRendered", null, GameUpdate, "Skip", null, Textures);
+            GameHook.Add(typeof(PlanarReflection), "WaterTileBeingRendered", null, patches, "Skip", null, Textures);
 
             // Props that wobble on their own every frame.
-            GameHook.Add(typeof(Wobble), "Update", null, GameUpdate, "Skip", null, Textures);
+            GameHook.Add(typeof(Wobble), "Update", null, patches, "Skip", null, Textures);
 
             // Skipped while either setting is on; SkyPrefix then decides which of the two applies
             // where.
-            GameHook.Add(typeof(DF_SkyRotation), "Update", null, GameUpdate, "SkyPrefix", null,
+            GameHook.Add(typeof(DF_SkyRotation), "Update", null, patches, "SkyPrefix", null,
                 () => GalroBexPlugin.StaticTextures.Value || GalroBexPlugin.ReduceUIAnimations.Value);
 
             GalroBexPlugin.OnChange(GalroBexPlugin.StaticTextures, ApplyTextures);

@@ -13,7 +13,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using TMPro;
 using Object = UnityEngine.Object;
-using Posits = EzCrosshair.Overlay;
+using Overlay = EzCrosshair.Overlay;
 using Pics = EzCrosshair.Pictures;
 namespace Monolith {
     internal sealed partial class BundleMenu : MonoBehaviour {
@@ -2885,7 +2885,7 @@ namespace Monolith {
                     return;
                 }
                 cell = Inner(cell);
-                Vector2Int size = Posits.ScreenSize(tex, 1f);
+                Vector2Int size = Overlay.ScreenSize(tex, 1f);
                 if (size.x < 1 || size.y < 1) return;
                 // Only scales down, never up, so small crosshairs show at their own pixel size.
                 float scale = Mathf.Min(1f, Mathf.Min(cell.width / size.x, cell.height / size.y));

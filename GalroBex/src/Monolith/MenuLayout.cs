@@ -299,9 +299,9 @@ namespace Monolith
                     return new MenuRow { Kind = RowKind.Action, Label = label, Info = label };
                 case "button":
                     var click = (Action)r["click"];
-                    var then = (Func<string>)r["button"];   // its own name for this click
+                    var buttonText = (Func<string>)r["button"];   // its own name for this click
                     return new MenuRow { Kind = RowKind.Action, Label = label,
-                        Dyn = then,
+                        Dyn = buttonText,
                         Take = s => { click(); return null; } }; // Mod Menu's own action
                 case "value":
                     return Value(guid, n, label, r);
@@ -543,12 +543,12 @@ namespace Monolith
                  .Set("Bodyshot color", E(Tweaks, "HUD", "Hitmarker Bodyshot Color"), shown)
                  .Set("Headshot color", E(Tweaks, "HUD", "Hitmarker Headshot Color"), shown);
                 // these rows preview a hitmarker, a headshot one for the headshot settings
-                var d = E(Tweaks, "HUD", "Hitmarker Headshot Color");
-                var d2 = E(Tweaks, "HUD", "Same Headshot Animation");
+                var headColor = E(Tweaks, "HUD", "Hitmarker Headshot Color");
+                var headAnim = E(Tweaks, "HUD", "Same Headshot Animation");
                 for (int i = rt; i < p.Rows.Count; i++)
                 {
                     var row = p.Rows[i];
-                    bool head = row.Entry == d || row.Entry == d2;
+                    bool head = row.Entry == headColor || row.Entry == headAnim;
                     // Headings have no entry and the hide switch shows no preview; every other
                     // hitmarker row previews, as a headshot for the two headshot rows.
                     if (row.Entry != null && row.Entry != noHm) row.Show = () => BundleMenu.I.MarkerShow(head);
@@ -703,15 +703,15 @@ namespace Monolith
             // ----- Players -----
             {
                 var p = new MenuPage(null, "Players", "Forced enemy and teammate outfits, outline colors, mutes.");
-                var outfit = new Action<Rect, object>((r, v) => BundleMenu.I.OutfitIcon(r, false, v));
-                var hatg = new Action<Rect, object>((r, v) => BundleMenu.I.OutfitIcon(r, true, v));
+                var outfitIcon = new Action<Rect, object>((r, v) => BundleMenu.I.OutfitIcon(r, false, v));
+                var hatIcon = new Action<Rect, object>((r, v) => BundleMenu.I.OutfitIcon(r, true, v));
                 p.Head("Enemies")
-                 .Pick("Suit", Players.EnemyOutfit, Players.Outfits, "their own", "Only on your screen, from the next round.", outfit)
-                 .Pick("Hat", Players.EnemyHat, Players.Hats, "their own", "Only on your screen, from the next round.", hatg)
+                 .Pick("Suit", Players.EnemyOutfit, Players.Outfits, "their own", "Only on your screen, from the next round.", outfitIcon)
+                 .Pick("Hat", Players.EnemyHat, Players.Hats, "their own", "Only on your screen, from the next round.", hatIcon)
                  .Set("Outline color", Players.EnemyOutline, null, "The same setting as in the game. Only in lobbies with enemy outlines on.")
                  .Head("Teammates")
-                 .Pick("Suit", Players.TeamOutfit, Players.Outfits, "their own", "Only on your screen, from the next round.", outfit)
-                 .Pick("Hat", Players.TeamHat, Players.Hats, "their own", "Only on your screen, from the next round.", hatg)
+                 .Pick("Suit", Players.TeamOutfit, Players.Outfits, "their own", "Only on your screen, from the next round.", outfitIcon)
+                 .Pick("Hat", Players.TeamHat, Players.Hats, "their own", "Only on your screen, from the next round.", hatIcon)
                  .Set("Outline color", Players.TeamOutline, null, "The same setting as in the game.")
                  .Head("Mute")
                  .Set("Voice chat", E(Tweaks, "Mute", "Voice Chat"), null, "You don't hear other players talk.")

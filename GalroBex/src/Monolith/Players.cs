@@ -135,12 +135,12 @@ namespace Monolith {
       if (health != null) h.Patch(health, prefix: new HarmonyMethod(typeof(Players).GetMethod("Died", BindingFlags.Static | BindingFlags.NonPublic)));
       var mat = typeof(Players).GetMethod("MatTr", BindingFlags.Static | BindingFlags.NonPublic); // transpilers must be static
       var dress = typeof(Players).GetMethod("Dressed", BindingFlags.Static | BindingFlags.NonPublic);
-      var pref = typeof(Players).GetMethod("SavedInGame", BindingFlags.Static | BindingFlags.NonPublic);
+      var saved = typeof(Players).GetMethod("SavedInGame", BindingFlags.Static | BindingFlags.NonPublic);
       // The game's two save methods for outline colors, so a color set in its own settings
       // shows here.
       foreach (var name in new[] { "SaveTeamOutline", "SaveEnemyOutline" }) {
         var set = AccessTools.Method(typeof(OutlineHandler), name);
-        if (set != null) h.Patch(set, postfix: new HarmonyMethod(pref));
+        if (set != null) h.Patch(set, postfix: new HarmonyMethod(saved));
         else BundlePlugin.Log.LogInfo("Players: " + name + " was not found; a color set in the game's own settings shows here after a restart.");
       }
       var lobbyUp = AccessTools.Method(typeof(SteamLobby), "Start");
@@ -233,15 +233,15 @@ namespace Monolith {
         // The entries beside arrays: the clothing's own sprite for the wardrobe, and the name that may be set there.
         var suits = SuitEntries != null ? SuitEntries.GetValue(cm) as CosmeticInstance[] : null;
         var hts = HatEntries != null ? HatEntries.GetValue(cm) as CosmeticInstance[] : null;
-        var fromm = new string[m.Length]; var pm = new Sprite[m.Length];
+        var outfitNames = new string[m.Length]; var outfitPics = new Sprite[m.Length];
         // The array being filled is passed with count i, so each name is checked only against the
         // ones before it.
-        for (int i = 0; i < m.Length; i++) { var e = suits != null && i < suits.Length ? suits[i] : null; fromm[i] = Named(e, m[i] != null ? m[i].name : "outfit " + i, fromm, i); pm[i] = e != null ? e.sprite : null; }
-        var fromht = new string[ht.Length]; var ph = new Sprite[ht.Length];
-        for (int i = 0; i < ht.Length; i++) { var e = hts != null && i < hts.Length ? hts[i] : null; fromht[i] = Named(e, ht[i] != null ? ht[i].name : "no hat", fromht, i); ph[i] = e != null ? e.sprite : null; }
+        for (int i = 0; i < m.Length; i++) { var e = suits != null && i < suits.Length ? suits[i] : null; outfitNames[i] = Named(e, m[i] != null ? m[i].name : "outfit " + i, outfitNames, i); outfitPics[i] = e != null ? e.sprite : null; }
+        var hatNames = new string[ht.Length]; var hatPics = new Sprite[ht.Length];
+        for (int i = 0; i < ht.Length; i++) { var e = hts != null && i < hts.Length ? hts[i] : null; hatNames[i] = Named(e, ht[i] != null ? ht[i].name : "no hat", hatNames, i); hatPics[i] = e != null ? e.sprite : null; }
         // The lists are replaced together once all are built; _from is set last, so a failure
         // leaves the next call to retry.
-        _outfits = fromm; _hats = fromht; _outfitPics = pm; _hatPics = ph; _from = cm;
+        _outfits = outfitNames; _hats = hatNames; _outfitPics = outfitPics; _hatPics = hatPics; _from = cm;
       } catch (Exception e) { BundlePlugin.Log.LogInfo("Players: the game's outfits could not be read: " + e.Message); }
     }
 

@@ -70,11 +70,11 @@ namespace Monolith
             // Only configs without SlideFov need the FOV split below. Later configs already hold
             // all three values.
             if (p.Values.ContainsKey(SlideFov)) return;
-            string at;
+            string text;
             int sprint;
             // A missing or unreadable sprint value counts as 0, so all three FOV values become
             // "0".
-            if (!p.Values.TryGetValue(SprintFov, out at) || !int.TryParse(at, out sprint)) sprint = 0;
+            if (!p.Values.TryGetValue(SprintFov, out text) || !int.TryParse(text, out sprint)) sprint = 0;
             p.Values[SprintFov] = sprint.ToString();
             // Slide gets 80% of the sprint increase. For example, sprint 15 gives slide 12 and
             // sprint-slide 15.
@@ -253,8 +253,8 @@ namespace Monolith
                 if (files.Contains(item.Entry.ConfigFile)) continue;
                 files.Add(item.Entry.ConfigFile);
             }
-            var files2 = new List<bool>();
-            foreach (var f in files) files2.Add(f.SaveOnConfigSet);
+            var saveFlags = new List<bool>();
+            foreach (var f in files) saveFlags.Add(f.SaveOnConfigSet);
             // Stops a disk write for every single value. Each file is saved once in the finally
             // block instead.
             for (int i = 0; i < files.Count; i++) files[i].SaveOnConfigSet = false;
@@ -288,7 +288,7 @@ namespace Monolith
                 // saves the file.
                 for (int i = 0; i < files.Count; i++)
                 {
-                    files[i].SaveOnConfigSet = files2[i];
+                    files[i].SaveOnConfigSet = saveFlags[i];
                     try { files[i].Save(); } catch (Exception e) { BundleMenu.Warn("saving settings", e); }
                 }
             }
@@ -626,9 +626,8 @@ namespace Monolith
             page.Rows.Add(new MenuRow { Kind = RowKind.Entry, Label = "Include controls", Entry = GameConfig.TakeKeys,
                 Tip = "Loading a config also sets its sensitivity and keybinds." });
             bool any = false;
-            foreach (var at in All)
+            foreach (Profile p in All)
             {
-                Profile p = at;
                 // The undo slot is hidden from the list, but it is still in All and in the file.
                 if (string.Equals(p.Name, Before, StringComparison.OrdinalIgnoreCase)) continue;
                 if (!any) { page.Head("Saved", null); any = true; }

@@ -254,7 +254,7 @@ namespace Monolith
                                    h);
                 var xRect = new Rect(box.xMax + 2 * lit, box.y,
                                      _closeSize.x, _closeSize.y);
-                var lit2 = new Rect(box.x - lit, box.y - lit,
+                var litRect = new Rect(box.x - lit, box.y - lit,
                                     xRect.xMax - box.x + 2 * lit, box.height + 2 * lit);
 
                 Event e = Event.current;
@@ -263,7 +263,7 @@ namespace Monolith
                     xRect.width + 2 * lit, xRect.height + 2 * lit).Contains(e.mousePosition);
                 // The body is clickable only as a link, which means only when no manager was
                 // found.
-                bool hit = !xhit && _manager == null && lit2.Contains(e.mousePosition);   // the X is outside it
+                bool hit = !xhit && _manager == null && litRect.Contains(e.mousePosition);   // the X is outside it
                 if (e.type == EventType.MouseDown)
                 {
                     // Only a left-button press is remembered, and a click needs both press and
@@ -300,21 +300,21 @@ namespace Monolith
                 {
                     // The tick plays only when the mouse comes onto the notice from outside, not
                     // when it moves between the body and the X.
-                    bool ms = (hit || xhit) && !_over && !_overX;
+                    bool entered = (hit || xhit) && !_over && !_overX;
                     _over = hit; _overX = xhit;
                     // Focused only - a tick against a window behind the
                     // game doesn't belong.
                     PauseManager p = PauseManager.Instance;
-                    if (ms && p != null && Application.isFocused)
+                    if (entered && p != null && Application.isFocused)
                         try { p.PlayMenuClip(p.genericMenuClip); }
                         catch (Exception) { }
                 }
-                var was2 = GUI.color;
+                var oldColor = GUI.color;
                 if (hit || xhit)
                 {
                     GUI.color = Lit;
-                    GUI.DrawTexture(lit2, Texture2D.whiteTexture);
-                    GUI.color = was2;
+                    GUI.DrawTexture(litRect, Texture2D.whiteTexture);
+                    GUI.color = oldColor;
                 }
                 GUI.Label(xRect, _close, xhit ? _xLit : _x);
 
@@ -330,7 +330,7 @@ namespace Monolith
                     GUI.color = Link;
                     GUI.DrawTexture(new Rect(go.x, go.yMax - line,
                                              go.width, line), Texture2D.whiteTexture);
-                    GUI.color = was2;
+                    GUI.color = oldColor;
                 }
                 GUI.Label(new Rect(box.x, go.yMax + pad,
                                    _noteSize.x, _noteSize.y), _note, _small);
