@@ -59,7 +59,7 @@ namespace Tests
             // The window is left on its first category, as a fresh one opens.
             if (BundleMenu.Opened) { Click("Crosshair"); BundleMenu.I.Close(); }
             Driver.Frames(2);
-            foreach (var p in Profiles.All.Where(p => p.Name.StartsWith("j6")).ToArray()) Profiles.Delete(p);
+            foreach (var p in Profiles.All.Where(p => p.Name.StartsWith("test")).ToArray()) Profiles.Delete(p);
         }
 
         private static void SaveAs(string name)
@@ -86,11 +86,11 @@ namespace Tests
             {
                 Configs();
                 FrameCap.Fps.Value = 123;
-                SaveAs("j6 config");
-                Assert.Contains("Saved j6 config.", Screen);
-                Assert.Contains("MONOLITH:j6 config:", ProfilesFile);
+                SaveAs("test config");
+                Assert.Contains("Saved test config.", Screen);
+                Assert.Contains("MONOLITH:test config:", ProfilesFile);
                 FrameCap.Fps.Value = 200;
-                Click("j6 config");
+                Click("test config");
                 Click("Load");
                 Assert.Equal(123, FrameCap.Fps.Value);
                 Assert.Contains("FPS = 123", Game.Config(Mono));
@@ -98,19 +98,19 @@ namespace Tests
                 Assert.Equal(200, FrameCap.Fps.Value);
                 Click("Redo load");
                 Assert.Equal(123, FrameCap.Fps.Value);
-                Click("j6 config");
+                Click("test config");
                 Click("Export to clipboard");
                 string line = GUIUtility.systemCopyBuffer;
-                Assert.StartsWith("MONOLITH:j6 config:", line);
+                Assert.StartsWith("MONOLITH:test config:", line);
                 Click("Delete");
                 Click("Delete");
-                Assert.DoesNotContain("MONOLITH:j6 config:", ProfilesFile);
+                Assert.DoesNotContain("MONOLITH:test config:", ProfilesFile);
                 FrameCap.Fps.Value = 300;
                 GUIUtility.systemCopyBuffer = "from a friend: " + line;
                 Click("Import from clipboard");
-                Assert.Contains("Loaded j6 config", Screen);
+                Assert.Contains("Loaded test config", Screen);
                 Assert.Equal(123, FrameCap.Fps.Value);
-                Assert.Contains("MONOLITH:j6 config:", ProfilesFile);
+                Assert.Contains("MONOLITH:test config:", ProfilesFile);
             }
             finally { Shut(); FrameCap.Fps.Value = was; }
         }
@@ -162,10 +162,10 @@ namespace Tests
                 string before = Game.Config(Cam);
                 var ms = new MemoryStream();
                 var w = new BinaryWriter(ms, Encoding.UTF8);
-                w.Write((byte)1); w.Write("j6 old"); w.Write((ushort)2);
+                w.Write((byte)1); w.Write("test old"); w.Write((ushort)2);
                 w.Write(Profiles.IdOf(Cam, "Camera", "SprintFovIncrease")); w.Write("15");
                 w.Write(Profiles.IdOf("brarafen.straftat.galrobex", "HUD", "Static Hitmarkers")); w.Write("true");
-                GUIUtility.systemCopyBuffer = "MONOLITH:j6 old:" + Convert.ToBase64String(ms.ToArray());
+                GUIUtility.systemCopyBuffer = "MONOLITH:test old:" + Convert.ToBase64String(ms.ToArray());
                 Click("Import from clipboard");
                 string cfg = Game.Config(Cam);
                 Assert.Contains("SlideFovIncrease = 12", cfg);
@@ -197,12 +197,12 @@ namespace Tests
                 PlayerPrefs.SetFloat("masterVolume", 0.5f);
                 PlayerPrefs.SetFloat("mouseSensitivity", 2f);
                 jump.ApplyBindingOverride(0, "<Keyboard>/f");
-                SaveAs("j6 game");
+                SaveAs("test game");
                 PlayerPrefs.SetFloat("fovValue", 80f);
                 PlayerPrefs.SetFloat("masterVolume", 1f);
                 PlayerPrefs.SetFloat("mouseSensitivity", 1f);
                 jump.RemoveBindingOverride(0);
-                Click("j6 game");
+                Click("test game");
                 Click("Load");
                 Assert.Equal(100f, s.normalFovValue);
                 Assert.Equal(0.5f, AudioListener.volume);
@@ -229,7 +229,7 @@ namespace Tests
         {
             Game.Start();
             InputAction jump = InputManager.inputActions.Player.Jump;
-            var p = new Profiles.Profile { Name = "j6" };
+            var p = new Profiles.Profile { Name = "test" };
             p.Values[Profiles.IdOf(GameConfig.Mod, GameConfig.Settings, "mouseSensitivity")] = "3";
             p.Values[Profiles.IdOf(GameConfig.Mod, GameConfig.Binds, "all")] = "1";
             p.Values[Profiles.IdOf(GameConfig.Mod, GameConfig.Binds, GameConfig.BindKey(jump, 0))] = "<Keyboard>/f";

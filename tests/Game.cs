@@ -16,8 +16,8 @@ namespace Tests
         public static string Folder { get; private set; }
         private static readonly object Gate = new object();
 
-        // Settings files from older versions, in the config folder before the start (the "old keys carried over" jobs),
-        // and colours saved before the start (G13, G14).
+        // Settings files from older versions, in the config folder before the start (for the tests that check old keys
+        // are carried over), and colours saved before the start.
         private static readonly (string Guid, string Text)[] OldSettings =
         {
             ("brarafen.straftat.galrobex", "[Viewmodel]\nBullet Trail Opacity = 0.05\n\n[HUD]\nHitmarker Scale = big\nMinimal HUD Color = 00FFFFFF\n\n[Interaction]\nPrompt Color = 00FF00FF\n"),

@@ -297,7 +297,7 @@ namespace Tests
         public void U11_OnGuiWithoutLayoutAndSpawnViewerWithoutSearch()
         {
             Map();
-            var viewer = (MonoBehaviour)Chainloader.PluginInfos["examplemodder.straftat.spawnviewer"].Instance;
+            var viewer = Chainloader.PluginInfos["examplemodder.straftat.spawnviewer"].Instance;
             With(() =>
             {
                 Assert.False(Player(true).useGUILayout);

@@ -58,18 +58,18 @@ public class CFX_AutoDestructShuriken : MonoBehaviour
 public class CFX_AutoStopLoopedEffect : MonoBehaviour
 {
     public float effectDuration = 2.5f;
-    private float d;
+    private float remaining;
 
     private void OnEnable()
     {
-        d = effectDuration;
+        remaining = effectDuration;
     }
 
     private void Update()
     {
-        if (d <= 0f) return;
-        d -= Time.deltaTime;
-        if (d > 0f) return;
+        if (remaining <= 0f) return;
+        remaining -= Time.deltaTime;
+        if (remaining > 0f) return;
         ParticleSystem ps = GetComponent<ParticleSystem>();
         if (ps != null) ps.Stop();
     }

@@ -11,7 +11,7 @@ using VLB;
 public static class GameScenes
 {
     private static bool installed;
-    private static bool managers;
+    private static bool managersMade;
     // The weapons' effect prefabs (assets outside every scene), made once.
     private static GameObject flashPrefab, impactPrefab;
     private static GameObject hitMarkerPrefab, casePrefab, grenadePrefab;
@@ -80,16 +80,15 @@ public static class GameScenes
     // ---- MainMenu: the managers kept across scenes (made once), the menu and the settings screen ----
     private static void MainMenu()
     {
-        if (!managers)
+        if (!managersMade)
         {
-            managers = true;
+            managersMade = true;
             Managers();
         }
         // Back in the main menu the match is over: its clients go, at once, so that a map loaded next makes its own.
         foreach (ClientInstance c in Object.FindObjectsOfType<ClientInstance>(true)) Object.DestroyImmediate(c.gameObject);
         Add<EventSystem>("EventSystem");
-        Camera cam = Add<Camera>("Main Camera");
-        cam.tag = "MainCamera";
+        Add<Camera>("Main Camera").tag = "MainCamera";
         Add<Light>("Directional Light").type = LightType.Directional;
         Add<MenuAnimation>("MenuModel");
 
@@ -239,8 +238,7 @@ public static class GameScenes
         // The pause menu and the HUD that the pause manager drives.
         GameObject pmGo = Go("PauseManager", t, false);
         PauseManager pm = pmGo.AddComponent<PauseManager>();
-        Canvas canvas = Canvas("PauseCanvas", pmGo.transform);
-        Transform c = canvas.transform;
+        Transform c = Canvas("PauseCanvas", pmGo.transform).transform;
         pm.audio = pmGo.AddComponent<AudioSource>();
         pm.genericMenuClip = Clip("menu");
         pm.pressMenuClip = Clip("press");
@@ -310,8 +308,7 @@ public static class GameScenes
         killCam.enabled = false;
 
         // The HUD: FPS and ping counters, the health, the speedometer (the local player's), the crosshair.
-        Canvas hud = Canvas("HUD");
-        Transform h = hud.transform;
+        Transform h = Canvas("HUD").transform;
         FirstPersonController local = Player("Player", true, new Vector3(0f, 0f, 0f), killCam, Text("Speedometer", h, "0"));
         FirstPersonController enemy = Player("Enemy", false, new Vector3(0f, 0f, 10f), killCam);
         Launcher(enemy.GetComponent<PlayerPickup>());

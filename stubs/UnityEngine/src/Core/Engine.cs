@@ -166,7 +166,7 @@ namespace UnityEngine
         void Log(LogType logType, object message);
     }
 
-    // Writes to the console and raises Application.logMessageReceived.
+    // Writes to the console.
     sealed class ConsoleLogHandler : ILogHandler
     {
         public void LogFormat(LogType logType, Object context, string format, params object[] args)
