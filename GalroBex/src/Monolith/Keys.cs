@@ -78,9 +78,8 @@ namespace Monolith
             // an older form of no key
             if (Jump1.Value == Off) Jump1.Value = "";
             if (Jump2.Value == Off) Jump2.Value = "";
-            foreach (var e in All())
+            foreach (var each in All())
             {
-                var each = e;
                 each.SettingChanged += (s, a) => Listen(each);
                 Listen(each);
             }
