@@ -277,6 +277,9 @@ namespace Tests
                 Driver.Frame();
                 Assert.True(pot == null && GameObject.Find("BrokenPot(Clone)") == null);
                 Assert.Null(GameObject.Find("Window Glass").GetComponent<Renderer>());
+                int shown = gun.spawned.Count;
+                gun.SpawnEffect(gun.genericImpact, Vector3.zero);
+                Assert.True(gun.gameObject.activeSelf && gun.spawned.Count == shown);
                 reduce.BoxedValue = false;
                 Assert.True(global.settings.OfType<Bloom>().Single().enabled.value);
                 Assert.NotEqual(PostProcessLayer.Antialiasing.None, layer.antialiasingMode);

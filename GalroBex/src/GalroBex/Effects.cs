@@ -627,16 +627,10 @@ namespace GalroBex
         /// </summary>
         private static bool Skip() { return false; }
 
-        // The spawned effect object is switched off instead of playing.
-        private static bool DespawnPrefix(Weapon __instance)
+        // The effect is not spawned at all; the weapon that would spawn it stays as it is.
+        private static bool DespawnPrefix()
         {
-            try
-            {
-                if (__instance != null) __instance.gameObject.SetActive(false);
-            }
-            catch (Exception e) { GalroBexPlugin.LogErrorOnce(e, "DespawnPrefix"); }
-            // False even after an error, so the original SpawnEffect never runs while the hook is
-            // active.
+            // False, so the original SpawnEffect never runs while the hook is active.
             return false;
         }
 
