@@ -166,7 +166,7 @@ namespace GalroBex
             // None found: the hook is reported as missing.
             if (spawnVfx == 0) GameHook.Missing.Add("FirstPersonController.SpawnVFXObservers");
 
-            GameHook.Add(typeof(Weapon), "SpawnEffect", null, mine, "DespawnPrefix", null, On, 800);
+            GameHook.Add(typeof(Weapon), "SpawnEffect", null, mine, "Skip", null, On, 800);
 
             // ---- fading lights: off as they come on ----------------------------
             GameHook.Add(typeof(CFX_LightIntensityFade), "OnEnable", null, mine, null, "DarkPostfix", On);
@@ -622,17 +622,10 @@ namespace GalroBex
         }
 
         /// <summary>
-        /// A Harmony prefix that returns false skips the original, so the observers' spawn of the
-        /// effect doesn't happen.
+        /// A Harmony prefix that returns false skips the original, so the observers' or the weapon's
+        /// spawn of the effect doesn't happen; the weapon itself stays as it is.
         /// </summary>
         private static bool Skip() { return false; }
-
-        // The effect is not spawned at all; the weapon that would spawn it stays as it is.
-        private static bool DespawnPrefix()
-        {
-            // False, so the original SpawnEffect never runs while the hook is active.
-            return false;
-        }
 
         // The words in a prefab field's name that make it an effect.
         private static readonly string[] EffectWords =
